@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 
 using DorteVel;
 using DorteVel.Exceptions;
-using DorteVel.Text;
 using GALVITEC;
 using ICSharpCode.SharpZipLib.Zip;
 

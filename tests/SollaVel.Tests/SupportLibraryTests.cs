@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using BriveVex;
+using DorteVel;
+using DorteVel.Collections.Generic;
+using RenroTor;
+using Xunit;
+
+namespace SollaVel.Tests
+{
+    using Units = List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>;
+
+    public class SupportLibraryTests
+    {
+        private static SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>> Unit(string host, params string[] userPass)
+        {
+            var creds = new List<NetworkCredential>();
+            for (int i = 0; i < userPass.Length; i += 2)
+                creds.Add(new NetworkCredential(userPass[i], userPass[i + 1]));
+            return new SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>(new NetworkLocation(host, 80), creds);
+        }
+
+        [Fact]
+        public void HttpGetSendsQueryAndCredentialsAndReturnsTheBody()
+        {
+            string seenAuth = null, seenQuery = null;
+            using (var server = new LoopbackHttp((req, body) =>
+            {
+                seenAuth = req.Headers["Authorization"];
+                seenQuery = req.Url.Query;
+                return seenAuth == null ? null : "<server console-id=\"bb100\"/>";
+            }))
+            {
+                int index;
+                var vars = new List<HTTP.PostVariable> { new HTTP.PostVariable("a", "1 2") };
+                var reply = HTTP.SendGet(new NetworkLocation("127.0.0.1", (ulong)server.Port), "data.xml", 10,
+                    new List<NetworkCredential> { new NetworkCredential("admin", "pw") }, out index, null, vars);
+
+                Assert.Equal(HttpStatusCode.OK, reply.Code);
+                Assert.Contains("console-id=\"bb100\"", reply.Response);
+                Assert.Equal("?a=1%202", seenQuery);
+            }
+        }
+
+        [Fact]
+        public void HttpMultipartUploadCarriesTheFileAndTheFields()
+        {
+            string seenBody = null, seenType = null, seenPath = null;
+            using (var server = new LoopbackHttp((req, body) =>
+            {
+                seenBody = body;
+                seenType = req.ContentType;
+                seenPath = req.Url.AbsolutePath;
+                return "Upload succeeded";
+            }))
+            {
+                byte[] image = Encoding.ASCII.GetBytes(";GM-1\r\n;2.10.3\r\n");
+                var reply = HTTP.UploadFile(image, "firmware.bb1", new NetworkLocation("127.0.0.1", (ulong)server.Port),
+                    "fwupload.htm", "fw_image", null, new List<HTTP.PostVariable> { new HTTP.PostVariable("mode", "1") });
+
+                Assert.Equal(HttpStatusCode.OK, reply.Code);
+                Assert.Contains("succeeded", reply.Response);
+                Assert.Equal("/fwupload.htm", seenPath);
+                Assert.StartsWith("multipart/form-data", seenType);
+                Assert.Contains("name=\"fw_image\"; filename=\"firmware.bb1\"", seenBody);
+                Assert.Contains(";GM-1\r\n;2.10.3\r\n", seenBody);
+                Assert.Contains("name=\"mode\"", seenBody);
+            }
+        }
+
+        [Fact]
+        public void HttpReportsATimeoutAsACodeInsteadOfThrowing()
+        {
+            var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                int index;
+                var reply = HTTP.SendGet(new NetworkLocation("127.0.0.1", (ulong)((IPEndPoint)silent.LocalEndpoint).Port),
+                    "data.xml", 1, null, out index);
+                Assert.Equal(HttpStatusCode.RequestTimeout, reply.Code);
+            }
+            finally
+            {
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void MergeDuplicatesJoinsTheCredentialsOfAHostListedTwice()
+        {
+            var ips = new Units { Unit("10.0.0.1", "a", "1"), Unit("10.0.0.2"), Unit("10.0.0.1", "b", "2", "a", "1", "", "x") };
+
+            int merged = ips.MergeDuplicates();
+
+            Assert.Equal(1, merged);
+            Assert.Equal(new[] { "10.0.0.1", "10.0.0.2" }, ips.Select(u => u.Key.Host));
+            Assert.Equal(new[] { "a", "b" }, ips[0].Value.Select(c => c.UserName));
+        }
+
+        [Fact]
+        public void UpdateAndRemoveDuplicatesMovesCredentialsOfListedUnitsToTheExistingOnes()
+        {
+            var existing = new Dictionary<NetworkLocation, IList<NetworkCredential>>
+            {
+                { new NetworkLocation("10.0.0.1", 80), new List<NetworkCredential> { new NetworkCredential("a", "1") } }
+            };
+            var ips = new Units { Unit("10.0.0.1", "b", "2", "a", "1"), Unit("10.0.0.3", "c", "3") };
+
+            int removed = ips.UpdateAndRemoveDuplicates(existing);
+
+            Assert.Equal(1, removed);
+            Assert.Equal("10.0.0.3", ips.Single().Key.Host);
+            Assert.Equal(new[] { "a", "b" }, existing[new NetworkLocation("10.0.0.1", 80)].Select(c => c.UserName));
+        }
+
+        [Fact]
+        public void ThreadPoolWaitWaitsForEveryItemEvenOneThatThrows()
+        {
+            var wait = new ThreadPoolWait();
+            Assert.True(wait.WaitOne(TimeSpan.Zero, false));
+
+            int finished = 0;
+            var release = new ManualResetEvent(false);
+            for (int i = 0; i < 4; i++)
+            {
+                int n = i;
+                wait.QueueUserWorkItem(_ =>
+                {
+                    release.WaitOne();
+                    Interlocked.Increment(ref finished);
+                    if (n == 0)
+                        throw new InvalidOperationException("item fails");
+                });
+            }
+
+            Assert.False(wait.WaitOne(TimeSpan.FromMilliseconds(200), false));
+            release.Set();
+            Assert.True(wait.WaitOne(TimeSpan.FromSeconds(10), false));
+            Assert.Equal(4, finished);
+
+            // Reusable: a new item makes it wait again.
+            var second = new ManualResetEvent(false);
+            wait.QueueUserWorkItem(_ => second.WaitOne());
+            Assert.False(wait.WaitOne(TimeSpan.FromMilliseconds(100), false));
+            second.Set();
+            Assert.True(wait.WaitOne());
+        }
+
+        [Fact]
+        public void VersionNumbersOrderByPartsThenTag()
+        {
+            var sorted = new[] { "2.10.3", "1.4.12", "2.9.10", "1.48", "2.10.3b", "1.4.2" }
+                .Select(v => new VersionNumber(v)).OrderBy(v => v).Select(v => v.ToString());
+
+            Assert.Equal(new[] { "v1.4.2", "v1.4.12", "v1.48", "v2.9.10", "v2.10.3", "v2.10.3b" }, sorted);
+            Assert.True(new VersionNumber("2.12") > new VersionNumber("2.11"));
+            Assert.True(new VersionNumber("1.2.3", true) > new VersionNumber("1.2.3b", true));
+        }
+    }
+}
