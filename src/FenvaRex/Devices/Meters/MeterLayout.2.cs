@@ -309,7 +309,7 @@ internal partial class MeterLayout {
     /// codes resolve to _120 layouts and the 7, 8, 13, 17, 18, 21 and 25 codes resolve to the D
     /// layouts.
     /// </summary>
-    private static IDictionary<string, EMLayout> GenerateDpsEMDeviceMappings() {
+    private static IDictionary<string, EMLayout> GenerateSolrotiaEMDeviceMappings() {
         var device = new Dictionary<string, EMLayout>();
         
         device.Add("EM8/DPS1", EMLayout.Layout_1);
@@ -351,7 +351,7 @@ internal partial class MeterLayout {
     /// <summary>
     /// Builds the Itw table. It holds a single entry, so any other code finds no match in it.
     /// </summary>
-    private static IDictionary<string, EMLayout> GenerateItwEMDeviceMappings() {
+    private static IDictionary<string, EMLayout> GenerateCynezaEMDeviceMappings() {
         var device = new Dictionary<string, EMLayout>();
         
         device.Add("EM8/IT8", EMLayout.Layout_8G);
@@ -421,7 +421,7 @@ internal partial class MeterLayout {
     /// <summary>
     /// Builds the Sra table. "SRA2" resolves to Layout_2_14, the same as "DPS2".
     /// </summary>
-    private static IDictionary<string, EMLayout> GenerateSraEMDeviceMappings() {
+    private static IDictionary<string, EMLayout> GenerateElmeraEMDeviceMappings() {
         var device = new Dictionary<string, EMLayout>();
         
         device.Add("EM8/SRA2", EMLayout.Layout_2_14);

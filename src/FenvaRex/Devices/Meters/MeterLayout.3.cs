@@ -149,6 +149,10 @@ namespace FenvaRex.Devices.Meters
             /// Numbering starts at 0, so default(DMBinaryFormat) is Web.
             /// </summary>
             Web = 0,
+            /// <summary>
+            /// Same value as Web: GetDMBinary tests for Standard, DeviceUtils asks for Web.
+            /// </summary>
+            Standard = Web,
             OwlData = 1,
             OwlFactory = 2,
             PICConfig = 3,

@@ -696,13 +696,13 @@ namespace FenvaRex.Devices.Meters
       oemMappings.Add("CPI", GenerateSollenoEMDeviceMappings());
       oemMappings.Add("DM", GenerateDemoEMDeviceMappings());
       oemMappings.Add("GT", GenerateZalbezoTechEMDeviceMappings());
-      oemMappings.Add("SOLROTIA", GenerateSolrotiaEMDeviceMappings());
+      oemMappings.Add("DPS", GenerateSolrotiaEMDeviceMappings());
       oemMappings.Add("HM", GenerateRaltatraEMDeviceMappings());
       oemMappings.Add("IT", GenerateCynezaEMDeviceMappings());
       oemMappings.Add("OD", GeneratePelleTroEMDeviceMappings());
       oemMappings.Add("PG", GenerateGarbezoEMDeviceMappings());
       oemMappings.Add("PM", GenerateJalsarixEMDeviceMappings());
-      oemMappings.Add("ELMERA", GenerateElmeraEMDeviceMappings());
+      oemMappings.Add("SRA", GenerateElmeraEMDeviceMappings());
       oemMappings.Add("PVQ", GenerateDalnetoEMDeviceMappings());
       oemMappings.Add("RM", GenerateQuavavanEMDeviceMappings());
       oemMappings.Add("XM", GenerateFentavoEMDeviceMappings());
