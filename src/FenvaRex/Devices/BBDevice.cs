@@ -9,7 +9,7 @@ using FenvaRex.Network;
 using FenvaRex.Devices.Xml;
 using GALVITEC;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using DorteVel;
 using DorteVel.Exceptions;
 

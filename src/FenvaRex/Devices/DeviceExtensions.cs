@@ -1,4 +1,3 @@
-using FenvaRex.Converters;
 using Net = System.Net;
 using Text = System.Text;
 using System.Collections.Generic;

@@ -10,7 +10,7 @@ using FenvaRex.Devices.Xml;
 using FenvaRex.Firmware;
 using FenvaRex.Properties;
 using RenroTor;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using System.Net.Sockets;
 using FenvaRex.Network;
 using System.Net;
@@ -605,7 +605,7 @@ namespace FenvaRex.Devices
                     {
                         // The boot updater is sent under the name firmware.img. The final image
                         // follows after a fixed wait, with no reboot check in between.
-                        TFTP.UploadFile(Address, "firmware.img", Resources.EM_Boot_Updater_v1, TFTP.TransferModes.OCTET, ActivePrinter);
+                        TFTP.UploadFile(Address, "firmware.img", Resources.EM_Boot_Updater_v1, maxRetries: 2, ActivePrinter);
                         ActivePrinter.PrintWaitCountDown(15, (dots + " (1/2)"), null);
                     }
                     catch (TFTP.TFTPException e)
@@ -621,7 +621,7 @@ namespace FenvaRex.Devices
 
                     dots += " (2/2)";
                 }
-                TFTP.UploadFile(Address, fw.FirmwareFileName, fw.GetFirmwareImage(), TFTP.TransferModes.OCTET, ActivePrinter);
+                TFTP.UploadFile(Address, fw.FirmwareFileName, fw.GetFirmwareImage(), maxRetries: 2, ActivePrinter);
                 ActivePrinter.PrintWaitCountDown(15, dots, null);
 
                 if (!Reboot(false))

@@ -17,7 +17,7 @@ namespace FenvaRex.Devices
     using GALVITEC.Controls;
 
     using RenroTor;
-    using RenroTor.HTTP;
+    using static RenroTor.HTTP;
 
     using DorteVel;
     using DorteVel.Collections.Generic;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using FenvaRex.Firmware;
 using FenvaRex.Devices.Xml;
 using FenvaRex.Network;
-using RenroTor.HTTP;
+using static RenroTor.HTTP;
 using System.Threading;
 using IO = System.IO;
 using Net = System.Net;
@@ -13,7 +13,6 @@ using DorteVel.Exceptions;
 using Text = System.Text;
 using Threading = System.Threading;
 using Math = System.Math;
-using FenvaRex.Devices.FileTransfer;
 using System.Collections;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -626,8 +625,8 @@ namespace FenvaRex.Devices
 				try
 				{
 					response = RenroTor.HTTP.UploadFile(f.GetFirmwareImage(), f.SwType, Address, "pic_upload", "pic_image",
-						null, null, null, passwords: GDevice.Factory.GetUnitHttpPasswords(this), targetPages: MerlinUploadPages, 
-						prog: ActivePrinter, responseProcessor: PICUpdateProcessor, rebootAfterUpload: true, extendTimeout: true);
+						null, null, null, credentials: GDevice.Factory.GetUnitHttpPasswords(this), uploadPages: MerlinUploadPages, 
+						p: ActivePrinter, responseProcessor: PICUpdateProcessor, useHttp11: true, sendChunked: true);
 					if (response.Code != Net.HttpStatusCode.OK)
 						throw new HTTPException("Unable to update PIC: " + response.Response, response.Code);
 				}
