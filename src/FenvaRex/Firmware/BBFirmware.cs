@@ -625,7 +625,7 @@ namespace FenvaRex.Firmware
                 }
                 firmwareBinary = new byte[firmwareFileLength];
                 Array.Copy(firmwareBytes, firmwareBinary, firmwareBinary.Length);
-                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version);
+                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
 
                 // The decoded program must contain at least three CRLF pairs. The line after the
                 // first is the version and the line after the second is the device type. With
@@ -663,7 +663,7 @@ namespace FenvaRex.Firmware
                     Array.Copy(firmwareBytes, picFileOffset, tmpPicBuffer, 0, tmpPicBuffer.Length);
                     string picOem;
                     int picVersion;
-                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picVersion);
+                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picVersion, null);
                 }
             }
             else
@@ -671,7 +671,7 @@ namespace FenvaRex.Firmware
                 // Without a boundary marker the whole entry is treated as the program. The version
                 // and device type are left empty, which makes the constructor classify the package
                 // as PreProduction.
-                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version);
+                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
                 firmwareFileLength = firmwareBinary.Length;
                 versionString = "";
                 deviceType = "";

@@ -456,7 +456,7 @@ namespace FenvaRex.Firmware
 				throw new System.IO.IOException(string.Format("Failed to read header from webdata file \"{0}\"", ze.Name));
 			}
 			// Verify it is the correct type
-			if (DorteVel.UtilExtensions.VerifyHeader(buffer, header))
+			if (DorteVel.UtilExtensions.VerifyHeader(buffer, header, 0))
 			{
 				return ze;
 			}
@@ -484,7 +484,7 @@ namespace FenvaRex.Firmware
 				throw new System.IO.IOException(string.Format("Failed to read header from firmware.pkg file \"{0}\"", ze.Name));
 			}
 			// Verify it is the correct type
-			if (DorteVel.UtilExtensions.VerifyHeader(buffer, header))
+			if (DorteVel.UtilExtensions.VerifyHeader(buffer, header, 0))
 			{
 				return ze;
 			}
