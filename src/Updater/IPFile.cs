@@ -40,7 +40,7 @@ namespace Updater
 				reader = new StreamReader(fileName, Encoding.ASCII);
 
 				// Read through the lines until we find an ASU IP.
-				string line = ReadNextLine(reader);
+				string line = reader.ReadNextLine();
 
 				// Check to see if we not really using an ASU file,
 				// so maintain backwards compatiblity.
@@ -92,7 +92,7 @@ namespace Updater
 						var l = new NetworkLocation(line);
 						IPLocations.Add(l, null);
 						p.PerformStep(1);
-						line = ReadNextLine(reader);
+						line = reader.ReadNextLine();
 					}
 				}
 				IPLocations.MergeDuplicates();
@@ -196,7 +196,7 @@ namespace Updater
 			while ((line != null) && !(m = Regex.Match(line, @"ip\s*=(.*)")).Success)
 			{
 				// Skip to the next ip value
-				line = ReadNextLine(reader);
+				line = reader.ReadNextLine();
 			}
 
 			if (line != null)
@@ -204,7 +204,7 @@ namespace Updater
 				ip = m.Groups[1].Value.Trim();
 
 				// Get the other possible values for this IP.
-				line = ReadNextLine(reader);
+				line = reader.ReadNextLine();
 
 				// Any line starting with "ip" ends the section, and that same line is then matched
 				// by the ip= search on the next call.
@@ -240,7 +240,7 @@ namespace Updater
 					}
 					catch (FormatException)		{ }	// Ignore typos in values read from file.
 					catch (OverflowException)	{ }
-					line = ReadNextLine(reader);
+					line = reader.ReadNextLine();
 				}
 			}
 

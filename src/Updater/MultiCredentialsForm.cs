@@ -10,6 +10,7 @@ using FenvaRex.Devices;
 using GALVITEC;
 using GALVITEC.Controls;
 using RenroTor;
+using DorteVel;
 using DorteVel.Collections.Generic;
 using ControlExtensions = GALVITEC.Controls.ControlExtensions;
 using UtilExtensions = DorteVel.UtilExtensions;

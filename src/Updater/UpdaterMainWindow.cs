@@ -21,7 +21,6 @@ using BriveVex;
 using DorteVel;
 using DorteVel.Collections.Generic;
 using DorteVel.Exceptions;
-using DorteVel.Pair;
 using Updater.Properties;
 
 namespace Updater
@@ -920,7 +919,7 @@ namespace Updater
 				sp.FirmwareDirectoryChanged -= StartFirmwareThread;
 				// Read again after the dialog closes so a changed setting applies to later device
 				// creation.
-				GDevice.Factory.AllowPassiveMode = Settings.Default.AllowPassiveMode;
+				GDevice.Factory.AllowPassiveMode = Settings.Default.UsePassiveModeFTP;
 			}
 		}
 
