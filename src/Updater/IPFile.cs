@@ -90,7 +90,7 @@ namespace Updater
 					while (!String.IsNullOrEmpty(line) && !cancel.WaitOne(0, false))    // Read the file until either the lines run out or the user cancels
 					{
 						var l = new NetworkLocation(line);
-						IPLocations.Add(l, null);
+						IPLocations.Add(l, new List<NetworkCredential>());
 						p.PerformStep(1);
 						line = reader.ReadNextLine();
 					}
@@ -154,16 +154,18 @@ namespace Updater
 						unit.Credentials.Add("","");
 					}
 
-					writer.WriteLine(); // Make the file more human-readable.
-					writer.WriteLine("ip={0}", unit.Address.Host);
-					if ((!unit.Address.UseHTTPS && (unit.Address.Port != 80)) ||
-						(unit.Address.UseHTTPS && (unit.Address.Port != 443)))
-					{
-						writer.WriteLine("port={0}", unit.Address.Port);
-					}
-					
+					// One section per login: the reader takes one user and password from each
+					// section and joins the sections of a host.
 					foreach (var cred in unit.Credentials)
 					{
+						writer.WriteLine(); // Make the file more human-readable.
+						writer.WriteLine("ip={0}", unit.Address.Host);
+						if ((!unit.Address.UseHTTPS && (unit.Address.Port != 80)) ||
+							(unit.Address.UseHTTPS && (unit.Address.Port != 443)))
+						{
+							writer.WriteLine("port={0}", unit.Address.Port);
+						}
+
 						string username = cred.UserName;
 						string password = cred.Password;
 

@@ -57,7 +57,8 @@ namespace SollaVel.Tests
         [Fact]
         public void AnIpFileLoadsIntoTheWindowListAndSavesBackAsTheSameSections()
         {
-            string file = "<ASU v1.0>\n\nip=127.0.0.1\nport=18080\nuser=admin\npass=s3cret\n\nip=127.0.0.2\nuser=root\npass=toor\n";
+            string file = "<ASU v1.0>\n\nip=127.0.0.1\nport=18080\nuser=admin\npass=s3cret\n\nip=127.0.0.2\nuser=root\npass=toor\n" +
+                "\nip=127.0.0.2\nuser=op\npass=pw\n";
             string path = TempFile(file);
             try
             {
@@ -103,9 +104,9 @@ namespace SollaVel.Tests
         }
 
         [Fact]
-        public void AFileWithoutAnAsuHeaderIsOneHostPerLineOnPort80()
+        public void AFileWithoutAnAsuHeaderIsOneHostPerLineOnPort80AndRepeatsAreMerged()
         {
-            var ips = Read("127.0.0.1\n\n  127.0.0.2  \n");
+            var ips = Read("127.0.0.1\n\n  127.0.0.2  \n127.0.0.1\n");
 
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, ips.Select(ip => ip.Key.Host));
             Assert.All(ips, ip =>
