@@ -381,7 +381,7 @@ namespace FenvaRex.Devices
 		{
 			try
 			{
-				Byte[] fileContents = PicFirmware.DecodeFirmware( fw.GetWebdataImage(), 59 );
+				Byte[] fileContents = PicFirmware.DecodeFirmware( fw.GetWebdataImage(), 77 );
 
 				HttpResponseBlock postResponse = Network.HTTPWrapper.UploadFile( fileContents, fw.FirmwareFileName, this, "mpfsupload", "i", null, null, null, null, true, null, false, false );
 				if( !postResponse.Response.Contains( "MPFS Update Successful" ) )
