@@ -35,7 +35,12 @@ namespace SollaVel.Tests
         /// </summary>
         private string Zip(string name, params object[] nameThenData)
         {
-            string path = Path.Combine(_dir, name);
+            return WriteZip(_dir, name, nameThenData);
+        }
+
+        internal static string WriteZip(string dir, string name, params object[] nameThenData)
+        {
+            string path = Path.Combine(dir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var zos = new ZipOutputStream(new FileStream(path, FileMode.Create)))
             {
@@ -53,7 +58,7 @@ namespace SollaVel.Tests
         /// <summary>
         /// The given bytes at the given offsets, NUL-padded to length.
         /// </summary>
-        private static byte[] Image(int length, params object[] offsetThenData)
+        internal static byte[] Image(int length, params object[] offsetThenData)
         {
             var image = new byte[length];
             for (int i = 0; i < offsetThenData.Length; i += 2)
@@ -64,7 +69,7 @@ namespace SollaVel.Tests
             return image;
         }
 
-        private static readonly byte[] DeadFace = { 0xDE, 0xAD, 0xFA, 0xCE };
+        internal static readonly byte[] DeadFace = { 0xDE, 0xAD, 0xFA, 0xCE };
 
         private void WriteEmPackages()
         {
