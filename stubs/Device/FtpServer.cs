@@ -11,52 +11,15 @@ using System.Threading;
 
 namespace StandInDevice
 {
-    internal sealed class FtpServer : IDisposable
+    internal sealed class FtpServer : TcpService
     {
         private const int DataTimeoutMs = 60000;
-        private readonly Unit _unit;
-        private readonly TcpListener _listener;
-        private volatile bool _stopped;
 
-        public FtpServer(Unit unit, int port)
+        public FtpServer(Unit unit, int port) : base(unit, port, "ftp " + unit.Address)
         {
-            _unit = unit;
-            _listener = new TcpListener(unit.Address, port);
-            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true, Name = "ftp " + unit.Address }.Start();
         }
 
-        public void Dispose()
-        {
-            _stopped = true;
-            _listener.Stop();
-        }
-
-        private void AcceptLoop()
-        {
-            while (!_stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    if (_stopped)
-                    {
-                        return;
-                    }
-
-                    continue;
-                }
-
-                new Thread(() => Session(client)) { IsBackground = true }.Start();
-            }
-        }
-
-        private void Session(TcpClient client)
+        protected override void Session(TcpClient client)
         {
             TcpListener passive = null;
             try

@@ -10,51 +10,13 @@ using System.Threading;
 
 namespace StandInDevice
 {
-    internal sealed class HttpServer : IDisposable
+    internal sealed class HttpServer : TcpService
     {
-        private readonly Unit _unit;
-        private readonly TcpListener _listener;
-        private volatile bool _stopped;
-
-        public HttpServer(Unit unit)
+        public HttpServer(Unit unit) : base(unit, unit.HttpPort, "http " + unit.HttpPort)
         {
-            _unit = unit;
-            _listener = new TcpListener(unit.Address, unit.HttpPort);
-            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true, Name = "http " + unit.HttpPort }.Start();
         }
 
-        public void Dispose()
-        {
-            _stopped = true;
-            _listener.Stop();
-        }
-
-        private void AcceptLoop()
-        {
-            while (!_stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    if (_stopped)
-                    {
-                        return;
-                    }
-
-                    continue;
-                }
-
-                ThreadPool.QueueUserWorkItem(_ => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Session(TcpClient client)
         {
             try
             {
