@@ -53,6 +53,18 @@ namespace SollaVel.Tests
         }
 
         /// <summary>
+        /// One newer package for each of the five types the runs update.
+        /// </summary>
+        protected void PackagesOfEveryType()
+        {
+            WriteZip(Dir, "bb.zip", "firmware.bb1", BlackBird("1.3.0"));
+            WriteZip(Dir, "digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"));
+            WriteZip(Dir, "em1.zip", "firmware.img", Image(1024, 0, "@@@1.49@@@EM8/GM1@@@"), "webdata.bin", Image(64, 0, "MPFS"));
+            WriteZip(Dir, "em2.zip", "firmware.em2", Image(1024, 0, "@@@2.13@@@EM40/GM40@@@"), "webdata.bn2", "MPFS\0\0\0\0");
+            OwlPackage("3.1.12", "3.1.12");
+        }
+
+        /// <summary>
         /// A public Owl package; the readme gives the package's version and the image carries the
         /// version of the build it is.
         /// </summary>
@@ -125,11 +137,7 @@ namespace SollaVel.Tests
         [Fact]
         public void EveryTypeOfUnitTakesItsNewestFirmwareAndThenReportsItsVersion()
         {
-            WriteZip(Dir, "bb.zip", "firmware.bb1", BlackBird("1.3.0"));
-            WriteZip(Dir, "digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"));
-            WriteZip(Dir, "em1.zip", "firmware.img", Image(1024, 0, "@@@1.49@@@EM8/GM1@@@"), "webdata.bin", Image(64, 0, "MPFS"));
-            WriteZip(Dir, "em2.zip", "firmware.em2", Image(1024, 0, "@@@2.13@@@EM40/GM40@@@"), "webdata.bn2", "MPFS\0\0\0\0");
-            OwlPackage("3.1.12", "3.1.12");
+            PackagesOfEveryType();
 
             var results = Run(false, "bb:127.0.55.1", "digi:127.0.55.2", "em1:127.0.55.3", "em2:127.0.55.4,sw=EM40/GM40", "owl:127.0.55.1");
 
@@ -205,11 +213,7 @@ namespace SollaVel.Tests
         [Fact]
         public void ACancelledRunUploadsNothing()
         {
-            WriteZip(Dir, "bb.zip", "firmware.bb1", BlackBird("1.3.0"));
-            WriteZip(Dir, "digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"));
-            WriteZip(Dir, "em1.zip", "firmware.img", Image(1024, 0, "@@@1.49@@@EM8/GM1@@@"), "webdata.bin", Image(64, 0, "MPFS"));
-            WriteZip(Dir, "em2.zip", "firmware.em2", Image(1024, 0, "@@@2.13@@@EM40/GM40@@@"), "webdata.bn2", "MPFS\0\0\0\0");
-            OwlPackage("3.1.12", "3.1.12");
+            PackagesOfEveryType();
 
             var results = Run(true, "bb:127.0.58.1", "digi:127.0.58.2", "em1:127.0.58.3", "em2:127.0.58.4,sw=EM40/GM40", "owl:127.0.58.1");
 

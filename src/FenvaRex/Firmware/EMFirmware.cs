@@ -226,40 +226,34 @@ namespace FenvaRex.Firmware
 
         public byte[] GetFirmwareImage()
         {
-            if (_firmwareFileEntry == null)
-                throw new NullReferenceException("No firmware image for firmware " + SwType + " in archive " + FirmwarePackageFile + ".");
-            if (_firmwareFileBytes == null)
-            {
-                lock (_firmwareFileLock)
-                {
-                    if (_firmwareFileBytes == null)
-                    {
-                        var firmwareFileBytes = IO.ReadFileFromZip(FirmwarePackageFile, _firmwareFileEntry);
-                        Thread.MemoryBarrier();
-                        _firmwareFileBytes = firmwareFileBytes;
-                    }
-                }
-            }
-            return _firmwareFileBytes;
+            return ReadOnce(_firmwareFileEntry, ref _firmwareFileBytes, _firmwareFileLock, "firmware image");
         }
 
         public byte[] GetWebdataImage()
         {
-            if (_webdataFileEntry == null)
-                throw new NullReferenceException("No web data image for firmware " + SwType + " in archive " + FirmwarePackageFile + ".");
-            if (_webdataFileBytes == null)
+            return ReadOnce(_webdataFileEntry, ref _webdataFileBytes, _webdataFileLock, "web data image");
+        }
+
+        /// <summary>
+        /// Reads an entry of the package on first use and keeps its bytes for later calls.
+        /// </summary>
+        private byte[] ReadOnce(ZipEntry entry, ref byte[] cache, object cacheLock, string what)
+        {
+            if (entry == null)
+                throw new NullReferenceException("No " + what + " for firmware " + SwType + " in archive " + FirmwarePackageFile + ".");
+            if (cache == null)
             {
-                lock (_webdataFileLock)
+                lock (cacheLock)
                 {
-                    if (_webdataFileBytes == null)
+                    if (cache == null)
                     {
-                        var webdataFileBytes = IO.ReadFileFromZip(FirmwarePackageFile, _webdataFileEntry);
+                        var bytes = IO.ReadFileFromZip(FirmwarePackageFile, entry);
                         Thread.MemoryBarrier();
-                        _webdataFileBytes = webdataFileBytes;
+                        cache = bytes;
                     }
                 }
             }
-            return _webdataFileBytes;
+            return cache;
         }
 
         #endregion
