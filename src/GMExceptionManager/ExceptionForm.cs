@@ -8,8 +8,8 @@ namespace GMExceptionManager
 {
     /// <summary>
     /// Error dialog with a type label, the message and a detail box that starts hidden and is
-    /// toggled by the Details button. A close by the user only hides it, so the instance stays
-    /// reusable.
+    /// toggled by the Details button. A close by the user only hides a modeless one, so the
+    /// instance stays reusable.
     /// </summary>
     internal class ExceptionForm : System.Windows.Forms.Form
     {
@@ -162,14 +162,15 @@ namespace GMExceptionManager
 
         private void CloseButton_Click(object sender, EventArgs e)
         {
-            Hide();
+            Close();
         }
 
         private void ExceptionForm_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
         {
-            // Any close reported as UserClosing is turned into a hide so the instance can be shown
-            // again. Other reasons, such as application exit, close normally.
-            if(e.CloseReason == CloseReason.UserClosing)
+            // A close reported as UserClosing on a modeless form is turned into a hide so the
+            // instance can be shown again. A modal form, and other reasons such as application
+            // exit, close normally.
+            if(e.CloseReason == CloseReason.UserClosing && !Modal)
             {
                 e.Cancel = true;
                 Hide();

@@ -1,0 +1,45 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using GMExceptionManager;
+using Xunit;
+
+namespace SollaVel.Tests
+{
+    public class ExceptionManagerTests
+    {
+        [Fact]
+        public void ClosingTheErrorDialogOfAWorkerThreadEnablesTheWindowAgain()
+        {
+            Form window = null;
+            var shown = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                window = new Form();
+                window.Shown += (s, e) => shown.Set();
+                Application.Run(window);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.WaitOne(10000));
+
+            // As FindFirmware reports a package it cannot read: from its own thread, while the window runs.
+            var worker = new Thread(() => ExceptionManager.ShowNonFatalException(new Exception("Unreadable package"), ExceptionManager.ErrorType.Error));
+            worker.Start();
+            Form dialog = null;
+            for (int i = 0; i < 100 && (dialog == null || !dialog.Visible); i++)
+            {
+                Thread.Sleep(100);
+                dialog = Application.OpenForms.OfType<ExceptionForm>().FirstOrDefault();
+            }
+            Assert.NotNull(dialog);
+            dialog.BeginInvoke(new Action(() => ((Button)dialog.Controls.Find("CloseButton", true).Single()).PerformClick()));
+            Assert.True(worker.Join(10000));
+
+            Assert.True((bool)window.Invoke(new Func<bool>(() => window.Enabled)));
+            window.Invoke(new Action(window.Close));
+            ui.Join(10000);
+        }
+    }
+}
