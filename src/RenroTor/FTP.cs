@@ -319,6 +319,7 @@ namespace RenroTor
 
       _commSock.SocketKill();
       _listSock.SocketKill();
+      _sendSock.SocketKill();
 
       _active     = false;
       _theAddress = null;
@@ -352,14 +353,17 @@ namespace RenroTor
       if (_passiveMode)
         sendSock = _sendSock;
       else
-        sendSock = _listSock.Accept();
+        sendSock = _sendSock = _listSock.Accept();
 
       sendSock.SetSocketRecvTimeout(TimeoutStandard);
 
-      // Get the data
-      byte[] data;
-      RecvData(sendSock, out data, 128);
-      string tag = Encoding.ASCII.GetString(data);
+      // Get the data, which may come in several pieces until the unit closes the connection
+      byte[] data = new byte[128];
+      int received = 0, count;
+      sendSock.Blocking = true;
+      while (received < data.Length && (count = sendSock.Receive(data, received, data.Length - received, SocketFlags.None)) > 0)
+        received += count;
+      string tag = Encoding.ASCII.GetString(data, 0, received);
 
       sendSock.SocketKill();
 
@@ -394,7 +398,7 @@ namespace RenroTor
       if (_passiveMode)
         sendSock = _sendSock;
       else
-        sendSock = _listSock.Accept();
+        sendSock = _sendSock = _listSock.Accept();
 
       // Do this so we can see the actual percentage readout in the UI
       p.Text = message;

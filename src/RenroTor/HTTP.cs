@@ -542,9 +542,13 @@ namespace RenroTor
                             else
                                 errMsg = "Unable to contact unit.";
 
+                            if (currentResp != null)
+                                currentResp.Close();
                             throw new HTTPException(errMsg, ex, code);
                         }
                         //else try the next set of credentials
+                        if (currentResp != null)
+                            currentResp.Close();
                     }
                 }
 
@@ -816,7 +820,8 @@ namespace RenroTor
 
         #region SSL methods
         /// <summary>
-        /// Accept all SSL certifications for verification with callback HTTPS requests.
+        /// Certificate check for HTTPS requests: accepts a certificate only when it passed the
+        /// standard checks.
         /// </summary>
         /// <param name="sender">Sending object</param>
         /// <param name="certification">Certification information</param>
@@ -826,7 +831,7 @@ namespace RenroTor
         public static bool AcceptAllCertifications(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification,
             System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
         #endregion
 
@@ -929,11 +934,16 @@ namespace RenroTor
                 if (waitForResponse)
                 {
                     Thread.BeginCriticalRegion();
+                    try
+                    {
+                        wr = (HttpWebResponse)req.GetResponse();
 
-                    wr = (HttpWebResponse)req.GetResponse();
-                    
-                    rb = new HttpResponseBlock(wr);
-                    Thread.EndCriticalRegion();
+                        rb = new HttpResponseBlock(wr);
+                    }
+                    finally
+                    {
+                        Thread.EndCriticalRegion();
+                    }
                 }
                 else
                 {
@@ -970,6 +980,8 @@ namespace RenroTor
                         rb.Response = "Unable to contact unit.";
                 rb.Code = code;
                 p.Text = rb.Response;
+                if (currentResp != null)
+                    currentResp.Close();
             }
 
             finally

@@ -305,6 +305,7 @@ namespace RenroTor {
 				throw;
 			} finally {
 				p.Mode = AnimationMode.Static;
+				pingSender.Dispose();
 			}
 
 			if(success) {

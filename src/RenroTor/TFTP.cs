@@ -338,6 +338,7 @@ namespace RenroTor
                         if ( (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) > waitCount )
                         {
                             fileStream.Write( recvData, 4, recvLen - 4 );
+                            waitCount = lastBlock;
                             oldWaitCnt = 0;
                         }
                         else
@@ -466,17 +467,17 @@ namespace RenroTor
                     // read data in ACK or timeout and send data requests
 
                     if ( recvData[ 1 ] == (int)Opcodes.ACK &&
-                          (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == waitCount )
+                          (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) )
                     {
                         // Blocks are numbered from 1, because ACK 0 answers the request. After the
                         // increment, waitCount is the block just sent and therefore the ACK to
                         // expect. ReadBytes returns fewer than 512 bytes, possibly none, at the
                         // end of the image.
                         sendData = CreateDataPacket( ++waitCount, br.ReadBytes( 512 ) );
-                        tCount += 512;
+                        tCount += sendData.Length - 4;
 
                         // An image that is an exact multiple of 512 shows whole steps. A 2048-byte
-                        // image shows 25, 50, 75 and 100.
+                        // image shows 25, 50, 75 and 100, and its empty last block stays at 100.
                         p.Percent = (float)tCount / (float)imgLen * 100;
 
                         sock.SendTo( sendData, sendData.Length, SocketFlags.None, ep );
@@ -486,14 +487,15 @@ namespace RenroTor
 
                     try
                     {
-                        // The last block is shorter than 516 bytes, so any reply to it ends the
-                        // loop. An image that is an exact multiple of 512 ends with an empty
-                        // 4-byte block.
+                        // The last block is shorter than 516 bytes, so its ACK ends the loop. An
+                        // error or a stale ACK goes round again, where an error throws. An image
+                        // that is an exact multiple of 512 ends with an empty 4-byte block.
                         sock.ReceiveFrom( recvData, ref recvEp );
 
                         // if last packet ends
                         //
-                        if ( sendData.Length < 516 ) break;
+                        if ( sendData.Length < 516 && recvData[ 1 ] == (int)Opcodes.ACK &&
+                             (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) ) break;
                     }
 
                     // lost ACK
@@ -519,7 +521,7 @@ namespace RenroTor
                     }
                 }
 
-                // Reached only after the final block's reply, so 100 marks a finished upload.
+                // Reached only after the final block's ACK, so 100 marks a finished upload.
                 p.Percent = 100;
             }
             finally

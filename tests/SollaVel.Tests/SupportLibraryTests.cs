@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BriveVex;
 using DorteVel;
 using DorteVel.Collections.Generic;
+using GALVITEC;
 using RenroTor;
 using Xunit;
 
@@ -87,6 +91,94 @@ namespace SollaVel.Tests
             finally
             {
                 silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void FtpBuildTagIsTheWholeTagEvenWhenItArrivesInPieces()
+        {
+            var address = IPAddress.Parse("127.0.54.21");
+            var control = new TcpListener(address, 21);
+            control.Start();
+            var unit = Task.Run(() =>
+            {
+                using (var client = control.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var commands = new StreamReader(stream, Encoding.ASCII);
+                    Action<string> reply = line => { var b = Encoding.ASCII.GetBytes(line + "\r\n"); stream.Write(b, 0, b.Length); };
+                    reply("220 ready");
+                    foreach (var answer in new[] { "331 password", "230 logged in", "200 binary" })
+                    {
+                        commands.ReadLine();
+                        reply(answer);
+                    }
+
+                    commands.ReadLine();
+                    var listener = new TcpListener(address, 0);
+                    listener.Start();
+                    int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    reply(string.Format("227 Entering Passive Mode (127,0,54,21,{0},{1})", port / 256, port % 256));
+                    using (var data = listener.AcceptTcpClient())
+                    {
+                        commands.ReadLine();
+                        reply("150 sending");
+                        foreach (var piece in new[] { "@@@1.48@@@", "em_std@@@" })
+                        {
+                            data.GetStream().Write(Encoding.ASCII.GetBytes(piece), 0, piece.Length);
+                            Thread.Sleep(300);
+                        }
+                    }
+
+                    listener.Stop();
+                    reply("226 done");
+                    if (commands.ReadLine() != null) reply("221 bye");
+                }
+            });
+            try
+            {
+                var tag = FTP.GetBuildTag(new NetworkLocation("127.0.54.21", 80),
+                    new List<NetworkCredential> { new NetworkCredential("admin", "admin") }, false, true, new GuiUpdater());
+                Assert.Equal("@@@1.48@@@em_std@@@", tag);
+            }
+            finally
+            {
+                control.Stop();
+                unit.Wait(5000);
+            }
+        }
+
+        [Fact]
+        public void TftpKeepsOneCopyOfABlockTheUnitSendsAgainAndFailsAnUploadWhoseLastBlockIsRefused()
+        {
+            using (var unit = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var tftp = new TFTP("127.0.0.1", ((IPEndPoint)unit.Client.LocalEndPoint).Port);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                var block1 = new byte[516];
+                block1[1] = 3;
+                block1[3] = 1;
+                var download = Task.Run(() =>
+                {
+                    unit.Receive(ref from);
+                    foreach (var packet in new[] { block1, block1, new byte[] { 0, 3, 0, 2, 9, 9 } })
+                    {
+                        unit.Send(packet, packet.Length, from);
+                        unit.Receive(ref from);
+                    }
+                });
+                Assert.Equal(514, tftp.Get("app_desc").Length);
+                download.Wait();
+
+                var upload = Task.Run(() =>
+                {
+                    unit.Receive(ref from);
+                    unit.Send(new byte[] { 0, 4, 0, 0 }, 4, from);
+                    unit.Receive(ref from);
+                    unit.Send(new byte[] { 0, 5, 0, 3, (byte)'F', 0 }, 6, from);
+                });
+                Assert.Throws<TFTP.TFTPException>(() => tftp.Put("firmware.img", new byte[100], new GuiUpdater()));
+                upload.Wait();
             }
         }
 
