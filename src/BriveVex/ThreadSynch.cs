@@ -22,6 +22,7 @@ namespace BriveVex
         {
             internal int MaxThreads;
             internal int NumThreads;
+            internal bool Released;
             internal AutoResetEvent PauseEvent;
         }
 
@@ -32,23 +33,29 @@ namespace BriveVex
         /// </summary>
         public ThreadSynch( int numThreads, int context )
         {
-            if ( WatcherDict.ContainsKey( context ) )
-                throw new DuplicateWaitObjectException();
-
-            var wat = new Watcher
+            lock ( ClassLock )
             {
-                MaxThreads = numThreads,
-                NumThreads = 0,
-                PauseEvent = new AutoResetEvent( false )
-            };
+                if ( WatcherDict.ContainsKey( context ) )
+                    throw new DuplicateWaitObjectException();
 
-            WatcherDict.Add( context, wat );
+                var wat = new Watcher
+                {
+                    MaxThreads = numThreads,
+                    NumThreads = 0,
+                    PauseEvent = new AutoResetEvent( false )
+                };
+
+                WatcherDict.Add( context, wat );
+            }
         }
 
 
         public static void ClearAll()
         {
-            WatcherDict.Clear();
+            lock ( ClassLock )
+            {
+                WatcherDict.Clear();
+            }
         }
 
 
@@ -57,21 +64,25 @@ namespace BriveVex
 
         public Boolean Wait( int context )
         {
-            // Also thrown for a context already removed by a finished round.
-            if ( !WatcherDict.ContainsKey( context ) )
-                throw new ArgumentOutOfRangeException();
-
-            Watcher wat = WatcherDict[ context ];
+            Watcher wat;
             bool rVal;
 
             lock ( ClassLock )
             {
+                // Also thrown for a context already removed by a finished round.
+                if ( !WatcherDict.ContainsKey( context ) )
+                    throw new ArgumentOutOfRangeException();
+
+                wat = WatcherDict[ context ];
+
                 // The thread whose arrival makes the count equal MaxThreads returns true without
-                // blocking.
+                // blocking, and releases the round.
                 wat.NumThreads++;
 
                 // threads = num: then this is the last thread
                 rVal = wat.NumThreads == wat.MaxThreads;
+                if ( rVal )
+                    wat.Released = true;
             }
 
             if ( !rVal )
@@ -79,10 +90,10 @@ namespace BriveVex
                 // Not the last thread, so block ...
                 wat.PauseEvent.WaitOne();
 
-                // ... and double check the count to make sure all is well
+                // ... and check that the round was released, not just this thread continued
                 lock ( ClassLock )
                 {
-                    if ( wat.NumThreads == wat.MaxThreads )
+                    if ( wat.Released )
                     {
                         rVal = true;
                     }
@@ -92,21 +103,21 @@ namespace BriveVex
             lock ( ClassLock )
             {
                 wat.NumThreads--;
-            }
 
-            // The last thread out closes the event and removes the context, so the id can be
-            // reused.
-            if ( wat.NumThreads == 0 )
-            {
-                // clean up event & remove context
-                wat.PauseEvent.Close();
-                WatcherDict.Remove( context );
-            }
-            else if ( !rVal )
-            {
-                // An AutoResetEvent wakes one waiter per Set, so a thread leaving with false sets
-                // it again for the next one.
-                wat.PauseEvent.Set();
+                // The last thread out closes the event and removes the context, so the id can be
+                // reused.
+                if ( wat.NumThreads == 0 )
+                {
+                    // clean up event & remove context
+                    wat.PauseEvent.Close();
+                    WatcherDict.Remove( context );
+                }
+                else
+                {
+                    // An AutoResetEvent wakes one waiter per Set, so each thread leaving sets it
+                    // again for the next one.
+                    wat.PauseEvent.Set();
+                }
             }
 
             return rVal;
@@ -118,19 +129,20 @@ namespace BriveVex
         //
         public void DecrementWaitCount( int context )
         {
-            // Shutting down?
-            if ( !WatcherDict.ContainsKey( context ) ) return;
-
-            var wat = WatcherDict[ context ];
-
             lock ( ClassLock )
             {
-                // Lowering MaxThreads can make the threads already waiting a full set, so one of
-                // them is woken.
+                // Shutting down?
+                if ( !WatcherDict.ContainsKey( context ) ) return;
+
+                var wat = WatcherDict[ context ];
+
+                // Lowering MaxThreads can make the threads already waiting a full set, so the
+                // round is released and one of them is woken; each one leaving wakes the next.
                 wat.MaxThreads--;
 
                 if ( wat.NumThreads == wat.MaxThreads )
                 {
+                    wat.Released = true;
                     wat.PauseEvent.Set();
                 }
             }
@@ -143,10 +155,13 @@ namespace BriveVex
             // ignored.
             Watcher wat;
 
-            // Shutting down?
-            if ( !WatcherDict.TryGetValue( context, out wat ) ) return;
+            lock ( ClassLock )
+            {
+                // Shutting down?
+                if ( !WatcherDict.TryGetValue( context, out wat ) ) return;
 
-            wat.PauseEvent.Set();
+                wat.PauseEvent.Set();
+            }
         }
     }
 }

@@ -68,9 +68,9 @@ namespace DorteVel
         }
 
         /// <summary>
-        /// startPosition is clamped to 0..Length, and a byteLimit of zero or less means Length. The
-        /// array always has byteLimit entries. Example: Length 100, start 40, limit 0 gives 100
-        /// bytes, of which the last 40 stay zero.
+        /// startPosition is clamped to 0..Length, and a byteLimit of zero or less means the rest of
+        /// the stream from there. The array always has byteLimit entries. Example: Length 100,
+        /// start 40, limit 0 gives the last 60 bytes.
         /// </summary>
         static byte[] ReadData(this Stream fs, long byteLimit = -1, long startPosition = 0)
         {
@@ -83,7 +83,7 @@ namespace DorteVel
 
             // Check byteCount is in range
             if (byteLimit <= 0)
-                byteLimit = fs.Length;
+                byteLimit = fs.Length - startPosition;
 
             // Read data from input stream
             if (fs.SkipForward(startPosition) != startPosition)

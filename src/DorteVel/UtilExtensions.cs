@@ -457,7 +457,7 @@ namespace DorteVel {
                 throw new NullReferenceException( "Null BinaryWriter passed to Write." );
 
             bw.Write( data, index, data.Length - index );
-            bw.Write( padding, count - data.Length - index );
+            bw.Write( padding, count - data.Length + index );
         }
 
         [System.Diagnostics.DebuggerStepThrough()]
@@ -578,7 +578,7 @@ namespace DorteVel {
 
             var bytes = new byte[bits.Count / 8];
 
-            //byte 0 will have the first (bits.Count/bytes.Count) bits of the BitArray
+            //byte 0 will have the first (bits.Count/bytes.Count) bits of the BitArray (the last for big endian)
             if( e == Endianness.Little ) {
                 for( int byteNumber = 0; byteNumber < bytes.Length; byteNumber++ ) {
                     for( int bitNumber = 0; bitNumber < 8; bitNumber++ ) {
@@ -589,9 +589,10 @@ namespace DorteVel {
                 }
             } else {
                 //Big endian
-                for( int byteNumber = bytes.Length; byteNumber > 0; byteNumber-- ) {
+                for( int byteNumber = bytes.Length - 1; byteNumber >= 0; byteNumber-- ) {
                     for( int bitNumber = 0; bitNumber < 8; bitNumber++ ) {
-                        bytes[byteNumber] = Convert.ToByte( bytes[byteNumber] | Convert.ToInt32( bits.Get( (byteNumber * 8) + bitNumber ) ) << bitNumber );
+                        // Byte n comes last instead of first, so the bytes are in reverse order.
+                        bytes[bytes.Length - 1 - byteNumber] = Convert.ToByte( bytes[bytes.Length - 1 - byteNumber] | Convert.ToInt32( bits.Get( (byteNumber * 8) + bitNumber ) ) << bitNumber );
                     }
                 }
             }

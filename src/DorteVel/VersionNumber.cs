@@ -119,7 +119,7 @@ namespace DorteVel
 			// either way.
 			if (Rev == -1) {
 				if (Minor == -1) {
-					sb.AppendFormat("v{0:D}.{1}", Major, BetaRev);
+					sb.AppendFormat(string.IsNullOrEmpty(BetaRev) ? "v{0:D}" : "v{0:D}.{1}", Major, BetaRev);
 				} else {
 					if (ZeroPad) {
 						sb.AppendFormat("v{0:D}.{1:D2}{2}", this.Major, this.Minor, this.BetaRev);
@@ -142,8 +142,8 @@ namespace DorteVel
 		/// </summary>
 		[System.Diagnostics.DebuggerStepThrough()]
 		public override bool Equals(Object obj) {
-			if (obj.GetType() != typeof(VersionNumber)) {
-				throw new ArgumentException(string.Format("Invalid comparison of VersionNumber to {0}.", obj.GetType()), "obj");
+			if (obj == null || obj.GetType() != typeof(VersionNumber)) {
+				return false;
 			}
 
 			return Equals(this, (VersionNumber)obj);
@@ -174,7 +174,7 @@ namespace DorteVel
 				if (this.Minor != other.Minor) {
 					return Minor.CompareTo(other.Minor);
 				} else {
-					if (this.Rev == other.Rev || this.Rev == -1) {
+					if (this.Rev == other.Rev) {
 						if (BetaLower) {
 							// When either tag is empty, the arguments are swapped so a plain
 							// release ranks above a tagged one: "1.2.3" > "1.2.3b". Two non-empty
@@ -200,7 +200,7 @@ namespace DorteVel
 		/// </summary>
 		[System.Diagnostics.DebuggerStepThrough()]
 		public static bool operator ==(VersionNumber x, VersionNumber y) {
-			// Nulls are handled here because Equals(object) dereferences its argument.
+			// Nulls are handled here because x.Equals cannot be called on a null x.
 			if (ReferenceEquals(x, null) && ReferenceEquals(y, null)) return true;
 			if (ReferenceEquals(x, null) || ReferenceEquals(y, null)) return false;
 
@@ -252,7 +252,8 @@ namespace DorteVel
 
 		[System.Diagnostics.DebuggerStepThrough()]
 		public override int GetHashCode() {
-			return this.ToString().GetHashCode();
+			// Built from what CompareTo compares, so versions that compare equal hash alike.
+			return Major ^ (Minor << 8) ^ (Rev << 16) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(BetaRev ?? "");
 		}
 
 		/// <summary>

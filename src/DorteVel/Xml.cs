@@ -60,7 +60,9 @@ namespace DorteVel
 			}
 			// Environment.CurrentDirectory is process-wide. It changes only for a non-empty
 			// directory that exists, and the finally block restores it even when reading throws.
+			// The directory is made absolute first, so the combined path below still names the file.
 			if ((directory != "") && Directory.Exists(directory)) {
+				directory = Path.GetFullPath(directory);
 				Environment.CurrentDirectory = directory;
 			}
 			try {
@@ -98,7 +100,9 @@ namespace DorteVel
 		/// </summary>
 		[System.Diagnostics.DebuggerStepThrough()]
 		public static XmlReader CreateXmlValidatingReader(String fileName) {
-			XmlParserContext context = new XmlParserContext(null, null, "", "", "", "", fileName, "", System.Xml.XmlSpace.Default);
+			// The base URI is left to the reader, which takes it from fileName; a second one here
+			// that differs as a string makes Create throw.
+			XmlParserContext context = new XmlParserContext(null, null, "", "", "", "", "", "", System.Xml.XmlSpace.Default);
 			try {
 				return XmlReader.Create(fileName, ValidatorSettings, context);
 			} catch (FileNotFoundException e) {

@@ -114,6 +114,14 @@ namespace SollaVel.Tests
             Assert.Equal("broken.zip", list.SkippedFiles.Single().Key.Name);
         }
 
+        [Fact]
+        public void AnEntryReadFromAnOffsetWithNoLimitIsTheRestOfTheEntry()
+        {
+            string zip = Zip("part.zip", "firmware.bb1", "0123456789");
+
+            Assert.Equal("6789", Encoding.ASCII.GetString(IO.ReadFileFromZip(zip, new ZipEntry("firmware.bb1"), -1, 6)));
+        }
+
         /// <summary>
         /// The unit is typed the way the program does it: DeviceFactory reads data.xml.
         /// </summary>

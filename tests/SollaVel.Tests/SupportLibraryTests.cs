@@ -1,11 +1,14 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using BriveVex;
 using DorteVel;
+using DorteVel.CheckSum;
 using DorteVel.Collections.Generic;
 using RenroTor;
 using Xunit;
@@ -152,6 +155,19 @@ namespace SollaVel.Tests
         }
 
         [Fact]
+        public void ThreadSynchReleasesEveryThreadOnceTheLastArrives()
+        {
+            const int context = 1301;
+            var synch = new ThreadSynch(3, context);
+            var results = new bool[3];
+            var threads = Enumerable.Range(0, 3).Select(i => new Thread(() => results[i] = synch.Wait(context)) { IsBackground = true }).ToList();
+            threads.ForEach(t => t.Start());
+
+            Assert.All(threads, t => Assert.True(t.Join(TimeSpan.FromSeconds(10))));
+            Assert.Equal(new[] { true, true, true }, results);
+        }
+
+        [Fact]
         public void VersionNumbersOrderByPartsThenTag()
         {
             var sorted = new[] { "2.10.3", "1.4.12", "2.9.10", "1.48", "2.10.3b", "1.4.2" }
@@ -160,6 +176,68 @@ namespace SollaVel.Tests
             Assert.Equal(new[] { "v1.4.2", "v1.4.12", "v1.48", "v2.9.10", "v2.10.3", "v2.10.3b" }, sorted);
             Assert.True(new VersionNumber("2.12") > new VersionNumber("2.11"));
             Assert.True(new VersionNumber("1.2.3", true) > new VersionNumber("1.2.3b", true));
+        }
+
+        [Fact]
+        public void VersionNumberWithoutARevisionRanksBelowOneWithItBothWays()
+        {
+            Assert.True(new VersionNumber("1.2") < new VersionNumber("1.2.3"));
+            Assert.True(new VersionNumber("1.2.3") > new VersionNumber("1.2"));
+        }
+
+        [Fact]
+        public void VersionNumbersThatCompareEqualAreOneKeyInASet()
+        {
+            Assert.Single(new HashSet<VersionNumber> { new VersionNumber("1.02.3b"), new VersionNumber("1.2.3B") });
+        }
+
+        [Fact]
+        public void BitArrayGetBytesBigEndianReversesTheByteOrder()
+        {
+            Assert.Equal(new byte[] { 0x80, 0x01 }, new BitArray(new byte[] { 0x01, 0x80 }).GetBytes(Endianness.Big));
+        }
+
+        [Fact]
+        public void WriteFromAnIndexPadsTheFieldToTheFullCount()
+        {
+            var ms = new MemoryStream();
+            using (var bw = new BinaryWriter(ms))
+                bw.Write(new byte[] { 1, 2, 3, 4 }, 2, 5, (byte)0xFF);
+            Assert.Equal(new byte[] { 3, 4, 0xFF, 0xFF, 0xFF }, ms.ToArray());
+        }
+
+        [Fact]
+        public void DeserializeXmlFileReadsAFileInARelativeDirectory()
+        {
+            string dir = "xmltest-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "s.xsd"), "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"string\" type=\"xs:string\"/></xs:schema>");
+                File.WriteAllText(Path.Combine(dir, "v.xml"), "<string xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:noNamespaceSchemaLocation=\"s.xsd\">2.10.3</string>");
+                Assert.Equal("2.10.3", Xml.DeserializeXmlFile<string>("v.xml", dir));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void CheckSummedStreamReaderOpensAFileThatIsOpenForReading()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, "GHash 1.00: MD5 x\r\nline\r\n");
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var reader = new CheckSummedStreamReader(path))
+                    Assert.Equal(CheckSumUtils.HashType.MD5, reader.Algorithm);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }

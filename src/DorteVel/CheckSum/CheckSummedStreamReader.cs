@@ -14,7 +14,7 @@ namespace DorteVel.CheckSum
         private int _bytesRead;
 
         public CheckSummedStreamReader( String fileName ) :
-            base( new FileStream( fileName, FileMode.Open ) )
+            base( new FileStream( fileName, FileMode.Open, FileAccess.Read ) )
         {
             BytesRead = 0;
             EnableHash = false;
@@ -34,11 +34,21 @@ namespace DorteVel.CheckSum
                 var idx = header.IndexOf( ':' ) + 2;
                 var eolIdx = header.IndexOf( ' ', idx );
 
-                // Enum.Parse throws ArgumentException for a name that is not a HashType member.
-                Algorithm = (CheckSumUtils.HashType)Enum.Parse( typeof( CheckSumUtils.HashType ), header.Substring( idx, eolIdx - idx ) );
+                // Enum.Parse throws ArgumentException for a name that is not a HashType member;
+                // the file is closed before the exception leaves the constructor.
+                try
+                {
+                    Algorithm = (CheckSumUtils.HashType)Enum.Parse( typeof( CheckSumUtils.HashType ), header.Substring( idx, eolIdx - idx ) );
+                }
+                catch
+                {
+                    Close();
+                    throw;
+                }
             }
             else
             {
+                Close();
                 throw new FormatException("No validation marker found.");
             }
 

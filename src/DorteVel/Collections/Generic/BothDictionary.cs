@@ -110,13 +110,13 @@ namespace DorteVel.Collections.Generic
         public override bool Equals(object obj)
         {
             // Special case for when LINQ is checking for null elements.
-            if (obj is DBNull)
+            if (obj == null || obj is DBNull)
                 return false;
 
             if (obj is SettableKeyValuePair<TKey, TValue>)
                 return Equals((SettableKeyValuePair<TKey, TValue>)obj);
 
-            // Other types throw instead of returning false. A null argument fails at GetType.
+            // Other types throw instead of returning false.
             throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
         }
 
