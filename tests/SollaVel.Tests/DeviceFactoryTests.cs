@@ -4,6 +4,7 @@ using System.Net;
 using DorteVel;
 using DorteVel.Collections.Generic;
 using FenvaRex.Devices;
+using GALVITEC;
 using GALVITEC.Controls;
 using RenroTor;
 using Xunit;
@@ -59,6 +60,17 @@ namespace SollaVel.Tests
 
                 // A unit that does not answer fails with the HTTP error UpdateUnitData raises.
                 Assert.Throws<HTTP.HTTPException>(() => GDevice.Factory.DetermineHwType(units[3]));
+            }
+        }
+
+        [Fact]
+        public void WaitingForAUnitWhoseDataNeverParsesEndsInFalse()
+        {
+            using (var unit = Unit("not xml <"))
+            {
+                var device = new GDevice(new NetworkLocation("127.0.0.1", (ulong)unit.Port), new GuiUpdater(), null);
+
+                Assert.False(device.WaitForDevicePresence(-1, 1, 1));
             }
         }
     }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using DorteVel;
 using FenvaRex.Devices;
+using FenvaRex.Devices.Meters;
 using FenvaRex.Firmware;
 using GALVITEC;
 using ICSharpCode.SharpZipLib.Zip;
@@ -160,6 +161,87 @@ namespace SollaVel.Tests
             WriteEmPackages();
 
             Assert.Throws<ArgumentException>(() => Scan().GetAllFirmware("PVQ", "EM8/PVQ3-AB", HardwareType.EM));
+        }
+
+        /// <summary>
+        /// One loaded package of each kind: BlackBird, Digi, public Owl, public Quetzal, EM.
+        /// </summary>
+        private IFirmware[] OnePackageOfEachKind()
+        {
+            WriteEmPackages();
+            string owlOrQuetzal = Zip("owl.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 1.4.12");
+            return new IFirmware[]
+            {
+                new BBFirmware(Zip("bb.zip", "firmware.bb1", ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0")),
+                new DigiFirmware(Zip("digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"))),
+                new OwlFirmware(owlOrQuetzal), new QuetzalFirmware(owlOrQuetzal), new EMFirmware(Path.Combine(_dir, "em1.zip")),
+            };
+        }
+
+        [Fact]
+        public void ACopyOfAPackageReportsWhatTheOriginalDoes()
+        {
+            var fws = OnePackageOfEachKind();
+            var bb = (BBFirmware)fws[0];
+            var owl = (OwlFirmware)fws[2];
+
+            Assert.Equal(new[] { "GM", "DPS", "ODS", "ODS" },
+                new IFirmware[] { new BBFirmware(bb), new DigiFirmware((DigiFirmware)fws[1]), new OwlFirmware(owl), new QuetzalFirmware((QuetzalFirmware)fws[3]) }.Select(f => f.OEM));
+            Assert.Equal(bb.GetFirmwareImage(), new BBFirmware(bb).GetFirmwareImage());
+            Assert.Equal("2014-05-06", new OwlFirmware(owl).BuildDate);
+        }
+
+        [Fact]
+        public void APackageEqualsNeitherNullNorAPackageOfAnotherKind()
+        {
+            var fws = OnePackageOfEachKind();
+
+            Assert.All(fws, f => Assert.Equal(new[] { f }, fws.Where(other => f.Equals(other))));
+            Assert.All(fws, f => Assert.False(f.Equals(null)));
+        }
+
+        [Fact]
+        public void APackageWhoseTextSizesStandInDataDescriptorsLoads()
+        {
+            // A stream that cannot seek makes the writer put every size after the entry's data.
+            var unseekable = new Unseekable();
+            using (var zos = new ZipOutputStream(unseekable))
+            {
+                foreach (var entry in new[] { Tuple.Create("firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06")), Tuple.Create("readme.txt", Encoding.ASCII.GetBytes("Version 1.4.12")) })
+                {
+                    zos.PutNextEntry(new ZipEntry(entry.Item1));
+                    zos.Write(entry.Item2, 0, entry.Item2.Length);
+                }
+            }
+            string path = Path.Combine(_dir, "owl.zip");
+            File.WriteAllBytes(path, unseekable.ToArray());
+
+            Assert.Equal("ODS v1.4.12", new OwlFirmware(path).ToString());
+            Assert.Equal("ODS v1.4.12", new QuetzalFirmware(path).ToString());
+        }
+
+        private sealed class Unseekable : MemoryStream
+        {
+            public override bool CanSeek
+            {
+                get { return false; }
+            }
+        }
+
+        [Fact]
+        public void ThePicFileOfThe6621DeltaBootloaderTakesTheSlowPath()
+        {
+            string path = Path.Combine(_dir, "pic.hex");
+            File.WriteAllText(path, ";PIC-1\r\n;MdHA 6.04\r\n:0100000000FF\r\n");
+
+            Assert.True(PicFirmware.LoadFromFile(path)["MDHA"].Values.Single().IsSlowBootloader);
+        }
+
+        [Fact]
+        public void ADm48ModelFindsItsLayout()
+        {
+            Assert.Equal("DM48/GDM27-6CM", MeterLayout.GetEMOEMData("DM48/GDM27-6CM", FirmwareList.DmOem).FirmwareName);
+            Assert.DoesNotContain("EM40/GM27-6CM", MeterLayout.GetAvailableOEMFirmware(FirmwareList.DmOem));
         }
 
         [Fact]

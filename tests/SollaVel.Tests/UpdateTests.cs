@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DorteVel.Collections.Generic;
+using DorteVel.Exceptions;
+using FenvaRex;
 using FenvaRex.Devices;
 using FenvaRex.Firmware;
 using GALVITEC;
@@ -221,6 +223,62 @@ namespace SollaVel.Tests
                 results.Select(r => Row(r.Device)));
             Assert.All(results, r => Assert.False(r.Updated));
             Assert.All(results, r => Assert.Empty(r.StandIn.Uploads));
+        }
+    }
+
+    public class ConversionTests : StandInUpdates
+    {
+        public ConversionTests(ITestOutputHelper output) : base(output)
+        {
+        }
+
+        [Fact]
+        public void AFailedConversionThrowsAndGivesBackTheSlotItWasHanded()
+        {
+            // The EM unit refuses web data that is no MPFS image; the Quetzal image has no version text.
+            string em2 = WriteZip(Dir, "em2.zip", "firmware.em2", Image(1024, 0, "@@@2.13@@@EM8/GM1@@@"), "webdata.bn2", Image(64));
+            string qtz = WriteZip(Dir, "qtz.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 4.1.0");
+            using (var standIns = StandInDevices.Start(new[] { "em2:" + LoopbackHttp.FreePort() + "@127.0.57.5", "qtz:" + LoopbackHttp.FreePort() + "@127.0.57.6" }, log: _ => { }))
+            {
+                var units = standIns.Units.Select(u => GDevice.Factory.DetermineHwType(new GDevice(new NetworkLocation(u.Address.ToString(), (ulong)u.HttpPort),
+                    new GuiUpdater(), new[] { new NetworkCredential("admin", "admin") }))).ToList();
+                var slot = new Semaphore(0, 1);
+
+                Assert.Throws<CancelledException>(() => units[0].ConvertFirmware(new EMFirmware(em2), slot, new ManualResetEvent(true)));
+                Assert.True(slot.WaitOne(0));
+                Assert.ThrowsAny<Exception>(() => units[0].ConvertFirmware(new EMFirmware(em2), slot, null));
+                Assert.True(slot.WaitOne(0));
+
+                Assert.Throws<FenvaRexException>(() => units[1].ConvertFirmware(new QuetzalFirmware(qtz), null, null));
+            }
+        }
+    }
+
+    public class PicUpdateTests
+    {
+        [Fact]
+        public void AnOwlPicVersionMissingAfterTheFirstRefreshIsReadAgain()
+        {
+            int readsAfterUpload = -1;
+            Func<string, string> dataXml = pversion => "<server name=\"Owl\" console-id=\"chh\" product-version=\"3.1.12\"" + pversion
+                + "><devices><device index=\"0\" available=\"1\" type=\"ODS-EC\" name=\"EC\"></device></devices></server>";
+            using (var server = new LoopbackHttp((req, body) =>
+            {
+                if (req.Url.AbsolutePath == "/pic_upload")
+                {
+                    readsAfterUpload = 0;
+                    return "<html>\r\nDONE\r\n</html>";
+                }
+
+                // After the upload the unit reports its PIC version only from the second attempt's refresh on.
+                return req.Url.AbsolutePath != "/data.xml" ? "<html></html>"
+                    : dataXml(readsAfterUpload < 0 ? " pversion=\"4.50\"" : ++readsAfterUpload <= 3 ? "" : " pversion=\"5.00\"");
+            }))
+            {
+                var owl = GDevice.Factory.DetermineHwType(new GDevice(new NetworkLocation("127.0.0.1", (ulong)server.Port), new GuiUpdater(), null));
+
+                Assert.Equal(PicUpdateStatus.Ok, owl.UpdatePIC(0));
+            }
         }
     }
 }

@@ -182,11 +182,13 @@ namespace FenvaRex.Devices
                     throw new CancelledException();
                 }
 
+                updateFailMsg = "firmware";
                 EMFirmware firmwareFile = UploadFirmwareFile();
 
                 // The pause gives the unit a moment before the webdata upload.
                 System.Threading.Thread.Sleep(1000);  // In case the unit is logging....
 
+                updateFailMsg = "webdata";
                 UploadWebdataFile(firmwareFile);
 
                 // Verify correctness.
@@ -268,6 +270,11 @@ namespace FenvaRex.Devices
             // Upload the new firmware.
             if (cancel != null && cancel.WaitOne(0, false))
             {
+                // The caller's slot is given back, as on every other way out.
+                if (activeUpdaters != null)
+                {
+                    activeUpdaters.Release();
+                }
                 throw new CancelledException();
             }
 
@@ -291,11 +298,11 @@ namespace FenvaRex.Devices
                 }
                 throw;
             }
-            // Verify the new firmware.
-            System.Threading.Thread.Sleep(1000);
-            newDevice.UploadWebdataFile((EMFirmware)newFirmware);
             try
             {
+                // Verify the new firmware.
+                System.Threading.Thread.Sleep(1000);
+                newDevice.UploadWebdataFile((EMFirmware)newFirmware);
                 ActivePrinter.Mode = AnimationMode.Spinner;
                 ActivePrinter.Text = "Gathering version data";
 

@@ -69,8 +69,7 @@ namespace FenvaRex.Devices
             this.Version = new VersionNumber("9.9.9x", false);
             this.DeviceType = UnknownDeviceType;
             this.HttpAlive = false;
-            // XmlData starts null here. WaitForDevicePresence with updateUnitData false therefore
-            // needs data loaded first.
+            // XmlData starts null here, until UpdateUnitData loads it.
             this.XmlData = null;
             // A null updater is swapped for DummyPrinter, so ActivePrinter calls need no null
             // test.
@@ -582,8 +581,8 @@ namespace FenvaRex.Devices
             }
 
             // doNotUpdate keeps the loop going after a failed refresh, even if older data already
-            // lists the device. With updateUnitData false, XmlData must be non-null here.
-            while ((doNotUpdate || !this.XmlData.Contains(deviceNumber)) && DateTime.UtcNow < tend)
+            // lists the device. Without loaded data the device counts as not listed.
+            while ((doNotUpdate || this.XmlData == null || !this.XmlData.Contains(deviceNumber)) && DateTime.UtcNow < tend)
             {
                 // Integer division: 30 over 3 attempts gives 10, 10 over 3 gives 3, and more
                 // attempts than seconds gives 0. Only the deadline ends the loop, so the shown
@@ -619,7 +618,7 @@ namespace FenvaRex.Devices
             this.ActivePrinter.Mode = oldMode;
 
             // True if the last loaded data lists the device, even when the deadline was reached.
-            return this.XmlData.Contains(deviceNumber);
+            return this.XmlData != null && this.XmlData.Contains(deviceNumber);
         }
 
         /// <summary>

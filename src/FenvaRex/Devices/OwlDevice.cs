@@ -803,8 +803,9 @@ namespace FenvaRex.Devices
                         ActivePrinter.Mode = AnimationMode.Spinner;
                         UpdateUnitData();
                     }
-                    Sensor.AttributeValue newPicVersionVal = XmlData[deviceNumber].Attributes["pversion"];
-                    string newPicVersionString = newPicVersionVal.Value;
+                    // A version still missing after the refresh fails this attempt, not the update.
+                    Sensor.AttributeValue newPicVersionVal;
+                    string newPicVersionString = XmlData[deviceNumber].Attributes.TryGetValue("pversion", out newPicVersionVal) ? newPicVersionVal.Value : null;
                     if (string.IsNullOrEmpty(newPicVersionString))
                     {
                         throw new FenvaRexException("Unable to get PIC version number.");

@@ -282,8 +282,12 @@ namespace FenvaRex.Devices
 				}
 				if (fw.FileType != QuetzalFirmware.FileFormat.Factory)
 				{
-					// The semaphore is passed as null because this method already holds a slot.
-					UpdateFirmware(null, cancel, true, fw);
+					// The semaphore is passed as null because this method already holds a slot. On
+					// failure, the message that UpdateFirmware left on ActivePrinter is thrown.
+					if (!UpdateFirmware(null, cancel, true, fw))
+					{
+						throw new FenvaRexException(ActivePrinter.Text);
+					}
 					return this;
 				}
 				ActivePrinter.Mode = AnimationMode.Spinner;

@@ -93,9 +93,11 @@ namespace FenvaRex.Firmware
         internal BBFirmware(BBFirmware fw)
         {
             SwType = fw.SwType;
+            OEM = fw.OEM;
             CreateDate = fw.CreateDate;
             Version = new VersionNumber(fw.Version);
             FirmwarePackageFile = fw.FirmwarePackageFile;
+            _format = fw._format;
             _firmwareFileEntry = fw._firmwareFileEntry;
             _firmwareFileBytes = fw._firmwareFileBytes;
             _firmwareFileLength = fw._firmwareFileLength;
@@ -517,14 +519,13 @@ namespace FenvaRex.Firmware
         }
 
         /// <summary>
-        /// Any argument that is not a BBFirmware, null included, throws rather than returning
-        /// false.
+        /// Any argument that is not a BBFirmware, null included, is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (!(obj is BBFirmware))
             {
-                throw new InvalidCastException(String.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+                return false;
             }
             return Equals((BBFirmware)obj);
         }
@@ -557,7 +558,7 @@ namespace FenvaRex.Firmware
             while (readBytes < readmeBytes.Length)
             {
                 int readThisTime = zis.Read(readmeBytes, readBytes, readmeBytes.Length - readBytes);
-                if (readThisTime < 0)
+                if (readThisTime <= 0)
                 {
                     break;
                 }
@@ -585,7 +586,7 @@ namespace FenvaRex.Firmware
             while (readBytes < firmwareBytes.Length)
             {
                 int readThisTime = zis.Read(firmwareBytes, readBytes, firmwareBytes.Length - readBytes);
-                if (readThisTime < 0)
+                if (readThisTime <= 0)
                 {
                     break;
                 }

@@ -56,6 +56,7 @@ namespace FenvaRex.Firmware
         internal DigiFirmware(DigiFirmware fw)
         {
             SwType = fw.SwType;
+            OEM = fw.OEM;
             CreateDate = fw.CreateDate;
             Version = new VersionNumber(fw.Version);
             FirmwarePackageFile = fw.FirmwarePackageFile;
@@ -245,7 +246,7 @@ namespace FenvaRex.Firmware
         public override bool Equals(object obj)
         {
             if (!(obj is DigiFirmware))
-                throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+                return false;
             return Equals((DigiFirmware)obj);
         }
 

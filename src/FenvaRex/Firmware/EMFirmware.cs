@@ -289,7 +289,7 @@ namespace FenvaRex.Firmware
         public override bool Equals(object obj)
         {
             if (!(obj is EMFirmware))
-                throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+                return false;
             return Equals((EMFirmware)obj);
         }
 

@@ -52,7 +52,9 @@ namespace FenvaRex.Firmware
         internal OwlFirmware(OwlFirmware fw)
         {
             SwType = fw.SwType;
+            OEM = fw.OEM;
             CreateDate = fw.CreateDate;
+            BuildDate = fw.BuildDate;
             Version = new VersionNumber(fw.Version);
             FirmwarePackageFile = fw.FirmwarePackageFile;
 
@@ -281,7 +283,7 @@ namespace FenvaRex.Firmware
         {
             if (!(obj is OwlFirmware))
             {
-                throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+                return false;
             }
             return Equals((OwlFirmware)obj);
         }
@@ -457,11 +459,17 @@ namespace FenvaRex.Firmware
 
         /// <summary>
         /// Reads exactly ze.Size bytes and decodes them as ASCII, so bytes above 0x7F become '?'. A
-        /// short read throws IOException.
+        /// short read throws IOException. An entry whose size stands only in a data descriptor
+        /// after its data reports -1 and is read to its end.
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze,
             out string readmeText)
         {
+            if (ze.Size < 0)
+            {
+                readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+                return ze;
+            }
             int bytesRead = 0;
             byte[] tmpbuf = new byte[ze.Size];
             readmeText = null;

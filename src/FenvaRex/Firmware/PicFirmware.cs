@@ -195,14 +195,17 @@ namespace FenvaRex.Firmware
 
         /// <summary>
         /// The 6621 delta bootloader always uses the slow path; the delta PIC and its cloak name
-        /// use it only at major version 6. Names are compared case-sensitively.
+        /// use it only at major version 6. The bootloader name is matched in any case, since
+        /// LoadFromFile uppercases the names it reads.
         /// </summary>
         private bool UseSlowBootloader()
         {
+            if (string.Equals(SwType, PicFirmware.RCDelta6621BootloaderString, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
             switch (SwType)
             {
-                case PicFirmware.RCDelta6621BootloaderString:
-                    return true;
                 case PicFirmware.RCDeltaPicString:
                 case PicFirmware.RCDeltaCloakString:
                     return Version.Major == 6;

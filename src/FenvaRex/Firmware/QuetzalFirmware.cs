@@ -53,6 +53,7 @@ namespace FenvaRex.Firmware
 		internal QuetzalFirmware(QuetzalFirmware fw)
 		{
 			SwType = fw.SwType;
+			OEM = fw.OEM;
 			CreateDate = fw.CreateDate;
 			// The version is copied, but the zip entries and any image bytes already loaded are
 			// shared with the source. An image loaded later by one instance is not seen by the
@@ -270,7 +271,7 @@ namespace FenvaRex.Firmware
 		{
 			if (!(obj is QuetzalFirmware))
 			{
-				throw new InvalidCastException(string.Format("Cannot compare {0} to {1}", obj.GetType(), GetType()));
+				return false;
 			}
 			return Equals((QuetzalFirmware)obj);
 		}
@@ -412,6 +413,13 @@ namespace FenvaRex.Firmware
 
 		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string readmeText)
 		{
+			// An entry whose size stands only in a data descriptor after its data reports -1 and
+			// is read to its end.
+			if (ze.Size < 0)
+			{
+				readmeText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+				return ze;
+			}
 			int iter = 0;
 			// The buffer is sized from the entry's declared size. A short read throws rather than
 			// returning truncated text.

@@ -68,7 +68,7 @@ internal partial class MeterLayout {
         device.Add("DM48/GDM27-3P", EMLayout.Layout_27_3P);
         device.Add("DM48/GDM27-3PY", EMLayout.Layout_27_3PY);
         device.Add("DM48/GDM27-3P-80", EMLayout.Layout_27_3P_80);
-        device.Add("EM40/GM27-6CM", EMLayout.Layout_27_6CM);
+        device.Add("DM48/GDM27-6CM", EMLayout.Layout_27_6CM);
         
         device.Add("DM48/GDM27-60", EMLayout.Layout_27_60);
         device.Add("DM48/GDM28", EMLayout.Layout_28);
