@@ -42,7 +42,15 @@ namespace DorteVel
                     throw new FileNotFoundException(targetFile.Name + " not found in " + zipFileName + ".");
 
                 // GetNextEntry leaves the stream at the matched entry's data, so the read covers
-                // only that entry.
+                // only that entry. An entry whose size stands only in a data descriptor after its
+                // data has no length yet, so it is copied out to its end first.
+                if (target.Size < 0)
+                {
+                    var entry = new MemoryStream();
+                    zis.CopyTo(entry);
+                    entry.Position = 0;
+                    return entry.ReadData(byteLimit, startPosition);
+                }
                 return zis.ReadData(byteLimit, startPosition);
             }
             finally

@@ -209,23 +209,33 @@ namespace SollaVel.Tests
         }
 
         [Fact]
-        public void APackageWhoseTextSizesStandInDataDescriptorsLoads()
+        public void APackageWhoseSizesStandInDataDescriptorsLoadsAndGivesItsImage()
+        {
+            string owl = ZipWithDataDescriptors("owl.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 1.4.12");
+            string bb = ZipWithDataDescriptors("bb.zip", "firmware.bb1", ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0");
+
+            Assert.Equal("ODS v1.4.12", new OwlFirmware(owl).ToString());
+            Assert.Equal("ODS v1.4.12", new QuetzalFirmware(owl).ToString());
+            Assert.Equal(Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), new OwlFirmware(owl).GetFirmwareImage());
+            Assert.Equal("MPFS\0\0\0\0", Encoding.ASCII.GetString(new BBFirmware(bb).GetWebdataImage()));
+        }
+
+        private string ZipWithDataDescriptors(string name, params object[] nameThenData)
         {
             // A stream that cannot seek makes the writer put every size after the entry's data.
             var unseekable = new Unseekable();
             using (var zos = new ZipOutputStream(unseekable))
             {
-                foreach (var entry in new[] { Tuple.Create("firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06")), Tuple.Create("readme.txt", Encoding.ASCII.GetBytes("Version 1.4.12")) })
+                for (int i = 0; i < nameThenData.Length; i += 2)
                 {
-                    zos.PutNextEntry(new ZipEntry(entry.Item1));
-                    zos.Write(entry.Item2, 0, entry.Item2.Length);
+                    byte[] data = nameThenData[i + 1] as byte[] ?? Encoding.ASCII.GetBytes((string)nameThenData[i + 1]);
+                    zos.PutNextEntry(new ZipEntry((string)nameThenData[i]));
+                    zos.Write(data, 0, data.Length);
                 }
             }
-            string path = Path.Combine(_dir, "owl.zip");
+            string path = Path.Combine(_dir, name);
             File.WriteAllBytes(path, unseekable.ToArray());
-
-            Assert.Equal("ODS v1.4.12", new OwlFirmware(path).ToString());
-            Assert.Equal("ODS v1.4.12", new QuetzalFirmware(path).ToString());
+            return path;
         }
 
         private sealed class Unseekable : MemoryStream

@@ -550,6 +550,13 @@ namespace FenvaRex.Firmware
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze, out string readmeText)
         {
+            // An entry whose size stands only in a data descriptor after its data reports -1 and
+            // is read to its end.
+            if (ze.Size < 0)
+            {
+                readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+                return ze;
+            }
             int readBytes = 0;
             byte[] readmeBytes = new byte[ze.Size];
             readmeText = null;
@@ -581,11 +588,19 @@ namespace FenvaRex.Firmware
         {
             int readBytes = 0;
             // The buffer is sized from the current entry's length, and the whole entry is read
-            // before anything is parsed.
-            byte[] firmwareBytes = new byte[zis.Length];
+            // before anything is parsed. An entry whose size stands only in a data descriptor has
+            // no length yet, so it is copied out to its end first.
+            Stream entry = zis;
+            if (ze.Size < 0)
+            {
+                entry = new MemoryStream();
+                zis.CopyTo(entry);
+                entry.Position = 0;
+            }
+            byte[] firmwareBytes = new byte[entry.Length];
             while (readBytes < firmwareBytes.Length)
             {
-                int readThisTime = zis.Read(firmwareBytes, readBytes, firmwareBytes.Length - readBytes);
+                int readThisTime = entry.Read(firmwareBytes, readBytes, firmwareBytes.Length - readBytes);
                 if (readThisTime <= 0)
                 {
                     break;
