@@ -97,7 +97,7 @@ namespace SollaVel.Tests
         }
 
         [Fact]
-        public void FtpBuildTagIsTheWholeTagEvenWhenItArrivesInPieces()
+        public async Task FtpBuildTagIsTheWholeTagEvenWhenItArrivesInPieces()
         {
             var address = IPAddress.Parse("127.0.54.21");
             var control = new TcpListener(address, 21);
@@ -146,12 +146,12 @@ namespace SollaVel.Tests
             finally
             {
                 control.Stop();
-                unit.Wait(5000);
+                await Task.WhenAny(unit, Task.Delay(5000));
             }
         }
 
         [Fact]
-        public void TftpKeepsOneCopyOfABlockTheUnitSendsAgainAndFailsAnUploadWhoseLastBlockIsRefused()
+        public async Task TftpKeepsOneCopyOfABlockTheUnitSendsAgainAndFailsAnUploadWhoseLastBlockIsRefused()
         {
             using (var unit = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
@@ -170,7 +170,7 @@ namespace SollaVel.Tests
                     }
                 });
                 Assert.Equal(514, tftp.Get("app_desc").Length);
-                download.Wait();
+                await download;
 
                 var upload = Task.Run(() =>
                 {
@@ -180,7 +180,7 @@ namespace SollaVel.Tests
                     unit.Send(new byte[] { 0, 5, 0, 3, (byte)'F', 0 }, 6, from);
                 });
                 Assert.Throws<TFTP.TFTPException>(() => tftp.Put("firmware.img", new byte[100], new GuiUpdater()));
-                upload.Wait();
+                await upload;
             }
         }
 
