@@ -564,7 +564,7 @@ namespace GALVITEC
 
         internal static GuiObject GetInstance(Control c, string m, AnimationMode md, bool spinnerOnly = false)
         {
-            return new GuiControl(c, m, md);
+            return new GuiControl(c, m, spinnerOnly ? AnimationMode.SpinnerOnly : md);
         }
 
         internal static GuiObject GetInstance(ToolStripItem t, string m, AnimationMode md)

@@ -202,6 +202,7 @@ namespace GMExceptionManager
             Graphics graph = CreateGraphics();
 
             stringSize = graph.MeasureString(ExcTextLabel.Text, Font);
+            graph.Dispose();
             // Border and caption size is Bounds minus the client area, so the results are full
             // window sizes.
             Rectangle clientArea = RectangleToScreen(ClientRectangle);

@@ -54,7 +54,7 @@ namespace GMExceptionManager
             if (clickedItem != null && _nextMouseUpIsDouble)
             {
                 // Make sure the item has an error/status message
-                ListViewItem.ListViewSubItem errMsg = clickedItem.SubItems[1];
+                ListViewItem.ListViewSubItem errMsg = clickedItem.SubItems[2];
                 string errText = errMsg.Text;
                 // Rows with empty error text do not open a form.
                 if (0 < errText.Length)

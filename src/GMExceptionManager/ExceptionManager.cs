@@ -150,6 +150,11 @@ namespace GMExceptionManager
             {
                 return false;
             }
+            if (_parent.InvokeRequired)
+            {
+                Func<bool> act = DisplayExceptionList;
+                return (bool)_parent.Invoke(act);
+            }
 
             // Show the exception list...
             _listForm.Show();

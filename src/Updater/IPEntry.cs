@@ -155,10 +155,11 @@ namespace Updater {
         private void StatusLabel_TextChanged(object sender, EventArgs e) {
             if (_doneAdding.WaitOne(0, false)) {
                 if (_closing) {
-                    // Waits for the worker to leave its finally block, so _addHandler is null and
-                    // the next FormClosing lets the close through.
-                    while (_addHandler != null && _addHandler.IsAlive) {
-                        Thread.Sleep(0);
+                    // While the worker is still in its finally block, where it waits on this thread,
+                    // the close is left to a later text change; then _addHandler is null and the
+                    // next FormClosing lets the close through.
+                    if (_addHandler != null && _addHandler.IsAlive) {
+                        return;
                     }
                     Close();
                 } else {

@@ -160,6 +160,8 @@ namespace Updater
 					{
 						writer.WriteLine(); // Make the file more human-readable.
 						writer.WriteLine("ip={0}", unit.Address.Host);
+						if (unit.Address.UseHTTPS)
+							writer.WriteLine("https=true");
 						if ((!unit.Address.UseHTTPS && (unit.Address.Port != 80)) ||
 							(unit.Address.UseHTTPS && (unit.Address.Port != 443)))
 						{

@@ -463,8 +463,9 @@ namespace Updater
 						return;
 					}
 
-					MultiCredentialsForm mcf = new MultiCredentialsForm(multiCredentialUnits, _config);
-					mcf.ShowDialog();
+					using (MultiCredentialsForm mcf = new MultiCredentialsForm(multiCredentialUnits, _config)) {
+						mcf.ShowDialog();
+					}
 				}
 			} catch (Exception ex) {
 				Console.WriteLine(ex.Message);
@@ -899,6 +900,7 @@ namespace Updater
 
 				//continue normal execution
 				if (response == DialogResult.Cancel) {
+					_closing = false;
 					return;
 				}
 				SetupCancel();

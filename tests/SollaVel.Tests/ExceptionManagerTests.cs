@@ -41,5 +41,32 @@ namespace SollaVel.Tests
             window.Invoke(new Action(window.Close));
             ui.Join(10000);
         }
+
+        [Fact]
+        public void TheErrorListShowsAgainWhenAWorkerThreadAsksForIt()
+        {
+            Form window = null;
+            UpdaterTests.ShowOnItsOwnThread(() => window = new Form());
+            ExceptionManager.Init(window);
+            try
+            {
+                // A port's error comes from its worker thread; the user then hides the list.
+                ExceptionManager.Show(ExceptionManager.DisplayType.List, ExceptionManager.ErrorType.Error, "No answer", "Timed out", "COM1");
+                var list = Application.OpenForms.OfType<ExceptionListForm>().Single();
+                list.Invoke(new Action(list.Hide));
+
+                bool shown = false;
+                var worker = new Thread(() => shown = ExceptionManager.DisplayExceptionList()) { IsBackground = true };
+                worker.Start();
+                Assert.True(worker.Join(10000));
+                Assert.True(shown);
+                Assert.True((bool)list.Invoke(new Func<bool>(() => list.Visible)));
+            }
+            finally
+            {
+                ExceptionManager.Reset();
+                window.Invoke(new Action(window.Close));
+            }
+        }
     }
 }

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DorteVel;
 using DorteVel.Collections.Generic;
+using GALVITEC;
 using RenroTor;
 using Updater;
 using Updater.Properties;
@@ -54,11 +55,45 @@ namespace SollaVel.Tests
                 .Invoke(form, new object[] { null, EventArgs.Empty });
         }
 
+        /// <summary>
+        /// Runs the form made on a UI thread of its own, as the program's start does, until it is shown.
+        /// </summary>
+        internal static Thread ShowOnItsOwnThread(Func<Form> make)
+        {
+            var shown = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                Form form = make();
+                form.Shown += (s, e) => shown.Set();
+                Application.Run(form);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.WaitOne(10000));
+            return ui;
+        }
+
+        /// <summary>
+        /// Presses a button of the "Updater Alert" box that a form's thread shows.
+        /// </summary>
+        private static void Answer(string button)
+        {
+            Button pressed = null;
+            for (int i = 0; i < 100 && pressed == null; i++)
+            {
+                Thread.Sleep(100);
+                pressed = Application.OpenForms.Cast<Form>().Where(f => f.Text == "Updater Alert")
+                    .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == button);
+            }
+            Assert.NotNull(pressed);
+            pressed.BeginInvoke(new Action(pressed.PerformClick));
+        }
+
         [Fact]
         public void AnIpFileLoadsIntoTheWindowListAndSavesBackAsTheSameSections()
         {
             string file = "<ASU v1.0>\n\nip=127.0.0.1\nport=18080\nuser=admin\npass=s3cret\n\nip=127.0.0.2\nuser=root\npass=toor\n" +
-                "\nip=127.0.0.2\nuser=op\npass=pw\n";
+                "\nip=127.0.0.2\nuser=op\npass=pw\n\nip=127.0.0.3\nhttps=true\nuser=admin\npass=admin\n";
             string path = TempFile(file);
             try
             {
@@ -68,9 +103,9 @@ namespace SollaVel.Tests
                     var bar = new ProgressBar();
                     var cancel = new ManualResetEvent(false);
                     var ips = IPFile.ProcessIPsFile(path, bar, cancel);
-                    Assert.Equal(2, window.AddMultipleIPs(ips, bar, cancel));
+                    Assert.Equal(3, window.AddMultipleIPs(ips, bar, cancel));
 
-                    Assert.Equal(new[] { "127.0.0.1:18080", "127.0.0.2" },
+                    Assert.Equal(new[] { "127.0.0.1:18080", "127.0.0.2", "(s) 127.0.0.3" },
                         window.sw.Items.Cast<ListViewItem>().Select(row => row.SubItems[1].Text));
 
                     // As Save IPs writes them.
@@ -83,6 +118,69 @@ namespace SollaVel.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void ClosingTheWindowDuringAnUpdateAndAnsweringCancelKeepsItOpenAfterACancel()
+        {
+            var release = new ManualResetEvent(false);
+            Settings.Default.UseLocalDirectory = false;
+            Settings.Default.UserFirmwareDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                using (var unit = new LoopbackHttp((req, body) => release.WaitOne() ? null : null))
+                {
+                    UpdaterMainWindow window = null;
+                    var ui = ShowOnItsOwnThread(() => window = new UpdaterMainWindow(new UpdaterConfig("Updater", "Updater", null, null)));
+                    // As Load IPs lists a unit from its own thread; once the firmware is looked for,
+                    // the user presses Start.
+                    window.AddMultipleIPs(Read("127.0.0.1:" + unit.Port), new ProgressBar(), new ManualResetEvent(false));
+                    for (int i = 0; i < 100 && window.CurrWindowState != UpdaterMainWindow.ButtonState.NoFirmware; i++)
+                        Thread.Sleep(100);
+                    window.Invoke(new Action(() => Click(window, "StartButton_Click")));
+                    window.BeginInvoke(new Action(window.Close));
+                    Answer("Cancel");
+                    // Then the user presses Cancel, and the run ends.
+                    window.Invoke(new Action(() => Click(window, "StartButton_Click")));
+                    release.Set();
+
+                    string status = null;
+                    for (int i = 0; i < 300 && ui.IsAlive && status != "Update cancelled."; i++)
+                    {
+                        Thread.Sleep(100);
+                        status = (string)window.Invoke(new Func<string>(() => Field<Label>(window, "statusLabel").Text));
+                    }
+                    Assert.True(ui.IsAlive);
+                    Assert.Equal("Update cancelled.", status);
+                    window.Invoke(new Action(window.Close));
+                    Assert.True(ui.Join(10000));
+                }
+            }
+            finally
+            {
+                Settings.Default.Reset();
+            }
+        }
+
+        [Fact]
+        public void ClosingAddIpsWhileItAddsAndConfirmingClosesTheDialog()
+        {
+            IPEntry entry = null;
+            var ui = ShowOnItsOwnThread(() =>
+            {
+                entry = new IPEntry();
+                // As under the window, whose timer draws the status animations.
+                var timer = new System.Windows.Forms.Timer { Interval = 250 };
+                timer.Tick += GuiUpdater.ProcessSpinners;
+                timer.Start();
+                // An add that runs until it is cancelled.
+                entry.AddMultipleIPs += (ips, bar, cancel) => cancel.WaitOne() ? 0 : 0;
+                return entry;
+            });
+            entry.Invoke(new Action(() => Click(entry, "AddIPsButton_Click")));
+            entry.BeginInvoke(new Action(entry.Close));
+            Answer("OK");
+            Assert.True(ui.Join(10000));
         }
 
         [Fact]

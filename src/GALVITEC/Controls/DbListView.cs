@@ -92,7 +92,7 @@ namespace GALVITEC.Controls
             InsertNewRow(lvi);
         }
 
-        private delegate int InsertIpsCallBack(List<string> ips, ProgressBar p, ManualResetEvent cancel);
+        private delegate int InsertIpsCallBack(IList<string> ips, ProgressBar p, ManualResetEvent cancel);
 
         [DebuggerStepThrough]
         public int InsertIps(IList<string> ips, ProgressBar p, ManualResetEvent cancel)
@@ -137,7 +137,7 @@ namespace GALVITEC.Controls
             return i;
         }
 
-        private delegate int InsertIpHostsCallBack(List<IPHostEntry> ips, ProgressBar p, ManualResetEvent cancel);
+        private delegate int InsertIpHostsCallBack(IEnumerable<IPHostEntry> ips, ProgressBar p, ManualResetEvent cancel);
 
         [DebuggerStepThrough]
         public int InsertIps(IEnumerable<IPHostEntry> ips, ProgressBar p, ManualResetEvent cancel)

@@ -55,10 +55,10 @@ namespace GMDevGUI.Forms
             this.InitializeComponent();
 
             this._firmwareList = firmwareList;
-            // A null path becomes empty so later Length checks need no null test. Trim removes
-            // separators at both ends: "\fw\" becomes "fw", and that length is what InsertFirmware
-            // strips from each package path.
-            this._rootPath = this._firmwareList.Path != null ? this._firmwareList.Path.Trim(PathTrimChars) : string.Empty;
+            // A null path becomes empty so later Length checks need no null test. Only trailing
+            // separators go: "\\srv\fw\" becomes "\\srv\fw", and that length is what InsertFirmware
+            // strips from each package path, which starts the same way.
+            this._rootPath = this._firmwareList.Path != null ? this._firmwareList.Path.TrimEnd(PathTrimChars) : string.Empty;
 
             this.FillTreeView();
         }
