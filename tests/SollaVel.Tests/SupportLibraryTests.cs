@@ -102,7 +102,7 @@ namespace SollaVel.Tests
             var address = IPAddress.Parse("127.0.54.21");
             var control = new TcpListener(address, 21);
             control.Start();
-            var unit = Task.Run(() =>
+            var unit = Task.Factory.StartNew(() =>
             {
                 using (var client = control.AcceptTcpClient())
                 {
@@ -136,7 +136,7 @@ namespace SollaVel.Tests
                     reply("226 done");
                     if (commands.ReadLine() != null) reply("221 bye");
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
             try
             {
                 var tag = FTP.GetBuildTag(new NetworkLocation("127.0.54.21", 80),
@@ -160,7 +160,7 @@ namespace SollaVel.Tests
                 var block1 = new byte[516];
                 block1[1] = 3;
                 block1[3] = 1;
-                var download = Task.Run(() =>
+                var download = Task.Factory.StartNew(() =>
                 {
                     unit.Receive(ref from);
                     foreach (var packet in new[] { block1, block1, new byte[] { 0, 3, 0, 2, 9, 9 } })
@@ -168,17 +168,17 @@ namespace SollaVel.Tests
                         unit.Send(packet, packet.Length, from);
                         unit.Receive(ref from);
                     }
-                });
+                }, TaskCreationOptions.LongRunning);
                 Assert.Equal(514, tftp.Get("app_desc").Length);
                 await download;
 
-                var upload = Task.Run(() =>
+                var upload = Task.Factory.StartNew(() =>
                 {
                     unit.Receive(ref from);
                     unit.Send(new byte[] { 0, 4, 0, 0 }, 4, from);
                     unit.Receive(ref from);
                     unit.Send(new byte[] { 0, 5, 0, 3, (byte)'F', 0 }, 6, from);
-                });
+                }, TaskCreationOptions.LongRunning);
                 Assert.Throws<TFTP.TFTPException>(() => tftp.Put("firmware.img", new byte[100], new GuiUpdater()));
                 await upload;
             }

@@ -128,7 +128,7 @@ namespace SollaVel.Tests
             Settings.Default.UserFirmwareDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             try
             {
-                using (var unit = new LoopbackHttp((req, body) => release.WaitOne() ? null : null))
+                using (var unit = new LoopbackHttp((req, body) => release.WaitOne(30000) ? null : null))
                 {
                     UpdaterMainWindow window = null;
                     var ui = ShowOnItsOwnThread(() => window = new UpdaterMainWindow(new UpdaterConfig("Updater", "Updater", null, null)));
