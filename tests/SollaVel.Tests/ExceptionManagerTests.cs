@@ -13,16 +13,7 @@ namespace SollaVel.Tests
         public void ClosingTheErrorDialogOfAWorkerThreadEnablesTheWindowAgain()
         {
             Form window = null;
-            var shown = new ManualResetEvent(false);
-            var ui = new Thread(() =>
-            {
-                window = new Form();
-                window.Shown += (s, e) => shown.Set();
-                Application.Run(window);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(shown.WaitOne(10000));
+            var ui = UpdaterTests.ShowOnItsOwnThread(() => window = new Form());
 
             // As FindFirmware reports a package it cannot read: from its own thread, while the window runs.
             var worker = new Thread(() => ExceptionManager.ShowNonFatalException(new Exception("Unreadable package"), ExceptionManager.ErrorType.Error));

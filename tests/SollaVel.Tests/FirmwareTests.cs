@@ -72,6 +72,16 @@ namespace SollaVel.Tests
 
         internal static readonly byte[] DeadFace = { 0xDE, 0xAD, 0xFA, 0xCE };
 
+        /// <summary>
+        /// A public Owl image, which takes its version from the package's readme.
+        /// </summary>
+        internal static readonly byte[] OwlImage = Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06");
+
+        /// <summary>
+        /// A BlackBird 2.10.3 image for BB100 units of OEM GM, with its web data.
+        /// </summary>
+        private const string BlackBirdImage = ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0";
+
         private void WriteEmPackages()
         {
             Zip("em1.zip", "firmware.img", Image(1024, 0, "@@@1.48@@@EM8/GM1@@@"), "webdata.bin", Image(64));
@@ -88,10 +98,10 @@ namespace SollaVel.Tests
         public void ScanLoadsEveryKindOfPackageAndListsABrokenZipAsSkipped()
         {
             Zip("digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"));
-            Zip("owl.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 1.4.12");
+            Zip("owl.zip", "firmware.pkg", OwlImage, "readme.txt", "Version 1.4.12");
             Zip("factory/owl.zip", "oeminfo.txt", "ODS Release 1.4.13", "release.elf.bin.pkg", "OWL_MAJICK",
                 "flashfile.bin", Image(63, 0, DeadFace, 32, "2014-05-07"));
-            Zip("bb.zip", "firmware.bb1", ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0"
+            Zip("bb.zip", "firmware.bb1", BlackBirdImage
                 + "\r\n----ROSAS--\r\n" + ";PIC-0\r\n");
             WriteEmPackages();
             File.WriteAllText(Path.Combine(_dir, "broken.zip"), "this is not a zip archive");
@@ -177,10 +187,10 @@ namespace SollaVel.Tests
         private IFirmware[] OnePackageOfEachKind()
         {
             WriteEmPackages();
-            string owlOrQuetzal = Zip("owl.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 1.4.12");
+            string owlOrQuetzal = Zip("owl.zip", "firmware.pkg", OwlImage, "readme.txt", "Version 1.4.12");
             return new IFirmware[]
             {
-                new BBFirmware(Zip("bb.zip", "firmware.bb1", ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0")),
+                new BBFirmware(Zip("bb.zip", "firmware.bb1", BlackBirdImage)),
                 new DigiFirmware(Zip("digi.zip", "image.bin", Image(1024, 0, "@@@1.23@@@RSM_DPS@@@"))),
                 new OwlFirmware(owlOrQuetzal), new QuetzalFirmware(owlOrQuetzal), new EMFirmware(Path.Combine(_dir, "em1.zip")),
             };
@@ -211,12 +221,12 @@ namespace SollaVel.Tests
         [Fact]
         public void APackageWhoseSizesStandInDataDescriptorsLoadsAndGivesItsImage()
         {
-            string owl = ZipWithDataDescriptors("owl.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 1.4.12");
-            string bb = ZipWithDataDescriptors("bb.zip", "firmware.bb1", ";GM-1\r\n;2.10.3\r\n;BB100\r\n:0100000000FF" + "\r\n----ROSAS--\r\n" + "MPFS\0\0\0\0");
+            string owl = ZipWithDataDescriptors("owl.zip", "firmware.pkg", OwlImage, "readme.txt", "Version 1.4.12");
+            string bb = ZipWithDataDescriptors("bb.zip", "firmware.bb1", BlackBirdImage);
 
             Assert.Equal("ODS v1.4.12", new OwlFirmware(owl).ToString());
             Assert.Equal("ODS v1.4.12", new QuetzalFirmware(owl).ToString());
-            Assert.Equal(Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), new OwlFirmware(owl).GetFirmwareImage());
+            Assert.Equal(OwlImage, new OwlFirmware(owl).GetFirmwareImage());
             Assert.Equal("MPFS\0\0\0\0", Encoding.ASCII.GetString(new BBFirmware(bb).GetWebdataImage()));
         }
 

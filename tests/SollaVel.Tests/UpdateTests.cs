@@ -237,7 +237,7 @@ namespace SollaVel.Tests
         {
             // The EM unit refuses web data that is no MPFS image; the Quetzal image has no version text.
             string em2 = WriteZip(Dir, "em2.zip", "firmware.em2", Image(1024, 0, "@@@2.13@@@EM8/GM1@@@"), "webdata.bn2", Image(64));
-            string qtz = WriteZip(Dir, "qtz.zip", "firmware.pkg", Image(66, 0, "ODS", 3, DeadFace, 35, "2014-05-06"), "readme.txt", "Version 4.1.0");
+            string qtz = WriteZip(Dir, "qtz.zip", "firmware.pkg", OwlImage, "readme.txt", "Version 4.1.0");
             using (var standIns = StandInDevices.Start(new[] { "em2:" + LoopbackHttp.FreePort() + "@127.0.57.5", "qtz:" + LoopbackHttp.FreePort() + "@127.0.57.6" }, log: _ => { }))
             {
                 var units = standIns.Units.Select(u => GDevice.Factory.DetermineHwType(new GDevice(new NetworkLocation(u.Address.ToString(), (ulong)u.HttpPort),
