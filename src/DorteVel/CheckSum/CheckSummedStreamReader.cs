@@ -22,7 +22,7 @@ namespace DorteVel.CheckSum
             // Lines before the marker are passed over while EnableHash is still false.
             string header = IO.ReadNextLine(this);
 
-            while ( ( header != null ) && !header.Contains( "GHash 1.00" ) )
+            while ( ( header != null ) && !header.Contains( CheckSumUtils.Marker ) )
             {
                 header = IO.ReadNextLine(this);
             }

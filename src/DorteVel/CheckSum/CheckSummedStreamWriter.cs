@@ -10,10 +10,6 @@ namespace DorteVel.CheckSum
     /// </summary>
     internal class CheckSummedStreamWriter : StreamWriter
     {
-        /// <summary>
-        /// Must match the text the reader searches for.
-        /// </summary>
-        private const string GHASH = "GHash 1.00";
         private static readonly char[] NewLines = new Char[]{'\r', '\n'};
         private bool _hashFinalized;
 
@@ -84,7 +80,7 @@ namespace DorteVel.CheckSum
         {
             get
             {
-                return String.Format( "{0}: {1}", GHASH, Algorithm );
+                return String.Format( "{0}: {1}", CheckSumUtils.Marker, Algorithm );
             }
         }
 
@@ -92,7 +88,7 @@ namespace DorteVel.CheckSum
         {
             get
             {
-                return String.Format( "{0}: End", GHASH );
+                return String.Format( "{0}: End", CheckSumUtils.Marker );
             }
         }
 
@@ -103,7 +99,7 @@ namespace DorteVel.CheckSum
         {
             get
             {
-                return String.Format( "{0}: {1}", GHASH, HashString );
+                return String.Format( "{0}: {1}", CheckSumUtils.Marker, HashString );
             }
         }
 
