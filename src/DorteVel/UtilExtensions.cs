@@ -222,9 +222,9 @@ namespace DorteVel {
         /// </summary>
         [System.Diagnostics.DebuggerStepThrough()]
         public static IList<TValue> Values<TKey, TValue>( this IEnumerable<Collections.Generic.SettableKeyValuePair<TKey, TValue>> items ) {
-            IList<TValue> keys = new List<TValue>();
-            keys.AddRange( items.Select( pair => pair.Value ) );
-            return keys;
+            IList<TValue> values = new List<TValue>();
+            values.AddRange( items.Select( pair => pair.Value ) );
+            return values;
         }
 
         /// <summary>
