@@ -334,8 +334,7 @@ namespace DorteVel {
                 // Only ASCII letters and digits survive, and a string that ends up empty is still
                 // yielded.
                 var r = new Regex( "[^a-zA-Z0-9]" );
-                string temp = r.Replace( s, "" );
-                yield return temp;
+                yield return r.Replace( s, "" );
             }
         }
 
@@ -545,9 +544,8 @@ namespace DorteVel {
             string month = CultureSettings.Culture.DateTimeFormat.GetMonthName( dt.Month );
             // The day name is the first three letters of the DayOfWeek enum name, and day, hour,
             // minute and second are padded to two digits.
-            string ret = string.Format( "{0}, {1} {2} {3} {4}:{5}:{6} GMT", dt.DayOfWeek.ToString().Substring( 0, 3 ), dt.Day < 10 ? "0" + dt.Day : dt.Day.ToString(), month.Substring( 0, 3 ), dt.Year,
+            return string.Format( "{0}, {1} {2} {3} {4}:{5}:{6} GMT", dt.DayOfWeek.ToString().Substring( 0, 3 ), dt.Day < 10 ? "0" + dt.Day : dt.Day.ToString(), month.Substring( 0, 3 ), dt.Year,
                                 dt.TimeOfDay.Hours < 10 ? "0" + dt.TimeOfDay.Hours : dt.TimeOfDay.Hours.ToString(), dt.TimeOfDay.Minutes < 10 ? "0" + dt.TimeOfDay.Minutes : dt.TimeOfDay.Minutes.ToString(), dt.TimeOfDay.Seconds < 10 ? "0" + dt.TimeOfDay.Seconds : dt.TimeOfDay.Seconds.ToString() );
-            return ret;
         }
 
         [System.Diagnostics.DebuggerStepThrough()]

@@ -81,8 +81,7 @@ namespace DorteVel
 					} else {
 						sb.Append(orig.Message);
 					}
-					XmlException n = new XmlException(sb.ToString(), orig);
-					throw n;
+					throw new XmlException(sb.ToString(), orig);
 				} else {
 					throw;
 				}
