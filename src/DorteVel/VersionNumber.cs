@@ -204,7 +204,7 @@ namespace DorteVel
 			if (ReferenceEquals(x, null) && ReferenceEquals(y, null)) return true;
 			if (ReferenceEquals(x, null) || ReferenceEquals(y, null)) return false;
 
-			return x.Equals((object)y);
+			return x.Equals(y);
 		}
 
 		/// <summary>
@@ -215,7 +215,7 @@ namespace DorteVel
 			if (ReferenceEquals(x, null) && ReferenceEquals(y, null)) return false;
 			if (ReferenceEquals(x, null) || ReferenceEquals(y, null)) return true;
 
-			return !x.Equals((object)y);
+			return !x.Equals(y);
 		}
 
 		/// <summary>
