@@ -508,8 +508,7 @@ namespace DorteVel {
 
                 // Each entry is truncated or padded to maxLength bytes, so each record is a fixed
                 // width, and with padToMax the total is arraySize * maxLength.
-                byte[] tempArray = data[i].GetASCIIString( maxLength, true );
-                bw.Write( tempArray );
+                bw.Write( data[i].GetASCIIString( maxLength, true ) );
             }
 
             if( padToMax ) {
