@@ -29,7 +29,7 @@ namespace Updater
 		internal static IList<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>> ProcessIPsFile(string fileName, ProgressBar p, ManualResetEvent cancel)
 		{
 			var IPLocations = new List<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>>();
-			IDictionary<string, IList<NetworkCredential>> ccs = new Dictionary<string, IList<NetworkCredential>>();
+			IDictionary<string, IList<NetworkCredential>> credentialsByHost = new Dictionary<string, IList<NetworkCredential>>();
 			TextReader reader = null;
 
 			if (cancel == null)
@@ -52,26 +52,26 @@ namespace Updater
 					{
 						// ProcessIPFileEntry advances line through the ref parameter, so the loop
 						// ends once it returns null at end of file.
-						var ipc = ProcessIPFileEntry(reader, ref line);
+						var entry = ProcessIPFileEntry(reader, ref line);
 
 						// We don't know if we have a new IP or are just adding a u/p to an existing one,
 						// so process as appropriate.
 
 						// Haven't seen this IP address before so just add it to list 
-						if (ipc != null)
+						if (entry != null)
 						{
 							// Entries are merged by host alone, so a repeated host keeps the port
 							// and HTTPS flag of its first section and only adds credentials.
-							if (!ccs.ContainsKey(ipc.Key.Host))
+							if (!credentialsByHost.ContainsKey(entry.Key.Host))
 							{
-								ccs.Add(ipc.Key.Host, new List<NetworkCredential>());
-								IPLocations.Add(new SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>(ipc.Key, null));
+								credentialsByHost.Add(entry.Key.Host, new List<NetworkCredential>());
+								IPLocations.Add(new SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>(entry.Key, null));
 							}
 
 							// The empty placeholder credential is not stored, so a host listed
 							// without a login ends up with an empty list rather than null.
-							if (ipc.Value != null && ipc.Value.UserName != "")
-								ccs[ipc.Key.Host].Add(ipc.Value);
+							if (entry.Value != null && entry.Value.UserName != "")
+								credentialsByHost[entry.Key.Host].Add(entry.Value);
 						}
 					} while ((line != null) && !cancel.WaitOne(0, false));
 
@@ -80,7 +80,7 @@ namespace Updater
 						// Credentials are attached only after all sections are read, so logins
 						// from later sections for the same host are included; this also runs after
 						// a cancel.
-						ipCreds.Value = ccs[ipCreds.Key.Host];
+						ipCreds.Value = credentialsByHost[ipCreds.Key.Host];
 					}
 				}
 				else
@@ -168,11 +168,8 @@ namespace Updater
 							writer.WriteLine("port={0}", unit.Address.Port);
 						}
 
-						string username = cred.UserName;
-						string password = cred.Password;
-
-						writer.WriteLine("user={0}", username);
-						writer.WriteLine("pass={0}", password);
+						writer.WriteLine("user={0}", cred.UserName);
+						writer.WriteLine("pass={0}", cred.Password);
 					}
 				}
 			}
