@@ -42,9 +42,9 @@ namespace Updater
                 // change the starting boundary on the 0th octet - need to do all the rest
                 //  loops go from iteration [0, 255]
                 if(classA == classAstart)
-                    classBstart = (int)startIP[1];
+                    classBstart = startIP[1];
                 if(classA == classAStop)
-                    classBstop = (int)endIP[1];
+                    classBstop = endIP[1];
 
                 // loop through all the Class Bs
                 for(int classB = classBstart; keepGoing && classB <= classBstop; classB++)
@@ -52,9 +52,9 @@ namespace Updater
                     int classCstart = 0;    int classCstop = 255;
                     // change the starting boundary on the 0th and 1st octets
                     if(classA == classAstart && classB == classBstart)
-                        classCstart = (int)startIP[2];
+                        classCstart = startIP[2];
                     if(classA == classAStop && classB == classBstop)
-                        classCstop = (int)endIP[2];
+                        classCstop = endIP[2];
 
                     // loop through all the Class Cs
                     for(int classC = classCstart; keepGoing && classC <= classCstop; classC++)
@@ -62,9 +62,9 @@ namespace Updater
                         int classDstart = 0;    int classDstop = 255;
                         // change the starting boundary on the 0th, 1st, and 2nd octets
                         if(classA == classAstart && classB == classBstart && classC == classCstart)
-                            classDstart = (int) startIP[3];
+                            classDstart = startIP[3];
                         if(classA == classAStop && classB == classBstop && classC == classCstop)
-                            classDstop = (int) endIP[3];
+                            classDstop = endIP[3];
 
                         // last loop though all the Class Ds
                         for(int classD = classDstart; keepGoing && classD <= classDstop; classD++)
@@ -135,7 +135,7 @@ namespace Updater
                     }
                     else
                     {
-                        ipStatus[currentCount].Value = ICMP.PingUnit(ips[currentCount].Host, 7, cancel, (GuiUpdater)null);
+                        ipStatus[currentCount].Value = ICMP.PingUnit(ips[currentCount].Host, 7, cancel, null);
                     }
 
                     // Steps whether the unit answered or not.
