@@ -168,11 +168,11 @@ namespace GMDevGUI.Forms
             if (this._firmwareList.BlackBirdFirmware.Count > 0)
             {
                 rootNode.Nodes.Add(key: "BlackBird", text: string.Format("BlackBird ({0})", this._firmwareList.BlackBirdFirmware.Count));
-                var owlNode = rootNode.Nodes["BlackBird"];
+                var blackBirdNode = rootNode.Nodes["BlackBird"];
                 foreach (var r in from key in this._firmwareList.BlackBirdFirmware.Keys orderby key select key)
                 {
-                    owlNode.Nodes.Add(key: r, text: r + string.Format(" ({0})", this._firmwareList.BlackBirdFirmware[r].Count));
-                    var revNode = owlNode.Nodes[r];
+                    blackBirdNode.Nodes.Add(key: r, text: r + string.Format(" ({0})", this._firmwareList.BlackBirdFirmware[r].Count));
+                    var revNode = blackBirdNode.Nodes[r];
                     foreach (var oSet in from key in this._firmwareList.BlackBirdFirmware[r].Keys orderby key select key)
                     {
                         // Only the label is uppercased; the key keeps its original case.
