@@ -318,14 +318,14 @@ namespace GALVITEC
                 // count shown.
                 if ((null != cancel) && (cancel.WaitOne(0, false)))
                     throw new CancelledException("By user.");
-                string num;
+                string countText;
                 // From 60 upward the count is shown as minutes:seconds, for example 125 gives
                 // "2:05" and 60 gives "1:00". Below 60 it is the plain number.
                 if (59 < timeOut)
-                    num = String.Format("{0}:{1:D2}", timeOut/60, (timeOut%60));
+                    countText = String.Format("{0}:{1:D2}", timeOut/60, (timeOut%60));
                 else
-                    num = Convert.ToString(timeOut, CultureSettings.Culture);
-                Text = string.Format("{0}{1}", message, num);
+                    countText = Convert.ToString(timeOut, CultureSettings.Culture);
+                Text = string.Format("{0}{1}", message, countText);
                 timeOut--;
                 // Each step sleeps a full second, so the whole countdown takes at least timeOut
                 // seconds.
