@@ -168,8 +168,7 @@ namespace GMExceptionManager
             {
                 // A Fatal error is wrapped as the inner exception and downgraded to Error, so this
                 // path never exits the application.
-                var newExc = new ArgumentException("Fatal error sent to non-fatal exception handler:", "errorType", e);
-                e = newExc;
+                e = new ArgumentException("Fatal error sent to non-fatal exception handler:", "errorType", e);
                 errorType = ErrorType.Error;
             }
             GenericExceptionHandler(e, errorType);
