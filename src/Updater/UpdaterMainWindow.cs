@@ -356,10 +356,10 @@ namespace Updater
 				p.PerformStep(ips.UpdateAndRemoveDuplicates(Units.Keys().GetListOfAddresses()));
 
 				//Display all the ips
-				IEnumerable<string> temp = ips.Select(ip => ip.Key.ToString());
+				IEnumerable<string> addresses = ips.Select(ip => ip.Key.ToString());
 
 				//the number of the ips actually added
-				int numAdded = sw.InsertIps(temp.ToList(), p, cancel);
+				int numAdded = sw.InsertIps(addresses.ToList(), p, cancel);
 
 				//Now create device objects for all the devices and set up their GUI elements
 				Units.AddRange(GDevice.Factory.CreateUnknownDeviceList(ips.GetRange(0, numAdded), Units.Count, sw), false);
@@ -930,15 +930,15 @@ namespace Updater
 		/// </summary>
 		private void StatusWindow_DragDrop(object sender, DragEventArgs e)
 		{
-			string[] tempList = (string[])e.Data.GetData(DataFormats.FileDrop);
+			string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
 
 			// The extension check ignores case. Files without a .txt extension are dropped
 			// silently. An empty result still runs HandleIpFileList, which only resets the
 			// controls.
-			List<string> realList = tempList.Where(s => s.EndsWith(".TXT", StringComparison.OrdinalIgnoreCase)).ToList();
-			tempList = new string[realList.Count];
-			realList.CopyTo(tempList);
-			Thread dragAndDropIpThread = new Thread(() => HandleIpFileList(tempList));
+			List<string> textFiles = files.Where(s => s.EndsWith(".TXT", StringComparison.OrdinalIgnoreCase)).ToList();
+			files = new string[textFiles.Count];
+			textFiles.CopyTo(files);
+			Thread dragAndDropIpThread = new Thread(() => HandleIpFileList(files));
 
 			dragAndDropIpThread.Start();
 		}
@@ -990,9 +990,9 @@ namespace Updater
 		/// </summary>
 		private void RemoveSelectedToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			List<int> tempList = sw.SelectedIndices.Cast<int>().ToList();
-			tempList.Sort();
-			RemoveUnits(tempList);
+			List<int> indices = sw.SelectedIndices.Cast<int>().ToList();
+			indices.Sort();
+			RemoveUnits(indices);
 			SetStatusBarState();
 		}
 
@@ -1001,17 +1001,17 @@ namespace Updater
 		/// </summary>
 		private void RemoveSuccessfulToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			List<int> tempList = new List<int>();
+			List<int> indices = new List<int>();
 
 			//lockdown - lost control of Units special case
 			lock (_unitLock) {
 				for (int i = 0; i < Units.Count; i++) {
 					if (Units[i].Value) {
-						tempList.Add(i);
+						indices.Add(i);
 					}
 				}
 			}
-			RemoveUnits(tempList);
+			RemoveUnits(indices);
 			SetStatusBarState();
 		}
 
@@ -1099,17 +1099,17 @@ namespace Updater
 		/// </summary>
 		private void RemoveFailedToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			List<int> tempList = new List<int>();
+			List<int> indices = new List<int>();
 
 			//lockdown - lost control of Units special case
 			lock (_unitLock) {
 				for (int i = 0; i < Units.Count; i++) {
 					if (!Units[i].Value) {
-						tempList.Add(i);
+						indices.Add(i);
 					}
 				}
 			}
-			RemoveUnits(tempList);
+			RemoveUnits(indices);
 			SetStatusBarState();
 		}
 
@@ -1128,14 +1128,14 @@ namespace Updater
 		{
 			//Area selection is inclusive, so this *should* work (from my reading)
 			//see http://msdn.microsoft.com/en-us/library/system.windows.forms.listview.selectedindexcollection.aspx
-			List<int> tempList = sw.SelectedIndices.Cast<int>().ToList();
-			List<GDevice> devList = new List<GDevice>(tempList.Count);
+			List<int> indices = sw.SelectedIndices.Cast<int>().ToList();
+			List<GDevice> devList = new List<GDevice>(indices.Count);
 
-			tempList.Sort();
+			indices.Sort();
 
 			lock (_unitLock) {
 				//Convert indicies to unit plain text
-				devList.AddRange(tempList.Select(t => Units[t].Key));
+				devList.AddRange(indices.Select(t => Units[t].Key));
 			}
 
 			using (MultiCredentialsForm mcf = new MultiCredentialsForm(devList, _config)) {
