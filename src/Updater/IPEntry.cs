@@ -19,7 +19,7 @@ namespace Updater {
         private Thread _addHandler;
         private bool _closing;
         private ButtonState _currWindowState;
-        private GuiUpdater _p;
+        private GuiUpdater _statusLabelUpdater;
         private string _prevButtonText;
         private ButtonState _prevWindowState;
 
@@ -133,8 +133,8 @@ namespace Updater {
                 // When the form is closing, the status text is left alone and the closing path
                 // finishes the work.
                 if (!_closing) {
-                    _p.Mode = AnimationMode.Static;
-                    _p.Text = BuildStatusMessage(ipsFound, locations.Count, scanForIPsMode.Checked);
+                    _statusLabelUpdater.Mode = AnimationMode.Static;
+                    _statusLabelUpdater.Text = BuildStatusMessage(ipsFound, locations.Count, scanForIPsMode.Checked);
                     GuiUpdater.UpdateVisibleState(ipProgressBar, false);
                     GuiUpdater.UpdateVisibleState(statusLabel, true);
                 }
@@ -250,9 +250,9 @@ namespace Updater {
             // stays set until FinishCancel resets it.
             if (!_cancel.WaitOne(0, false)) {
                 _cancel.Set();
-                _p.Text = "Waiting for threads to exit";
-                _p.Mode = AnimationMode.Dots;
-                _p.Register();
+                _statusLabelUpdater.Text = "Waiting for threads to exit";
+                _statusLabelUpdater.Mode = AnimationMode.Dots;
+                _statusLabelUpdater.Register();
                 GuiUpdater.UpdateVisibleState(statusLabel, true);
                 GuiUpdater.UpdateVisibleState(ipProgressBar, false);
                 statusLabel.TextChanged += StatusLabel_TextChanged;
@@ -262,8 +262,8 @@ namespace Updater {
 
         private void FinishCancel() {
             statusLabel.TextChanged -= StatusLabel_TextChanged;
-            _p.Mode = AnimationMode.Static;
-            _p.Unregister();
+            _statusLabelUpdater.Mode = AnimationMode.Static;
+            _statusLabelUpdater.Unregister();
             // HandleAddIPs never clears _cancel, so without this reset the next run would start
             // out cancelled.
             _cancel.Reset();
@@ -339,8 +339,9 @@ namespace Updater {
         }
 
         private void IPEntry_Load(object sender, EventArgs e) {
-            // _p is created here, and SetButtonState, SetupCancel and the worker all rely on it.
-            _p = new GuiUpdater(statusLabel, "", AnimationMode.Static, false);
+            // _statusLabelUpdater is created here, and SetButtonState, SetupCancel and the worker
+            // all rely on it.
+            _statusLabelUpdater = new GuiUpdater(statusLabel, "", AnimationMode.Static, false);
 
             httpPort.Value = Settings.Default.DefaultHTTPPort;
             useHTTPSCheckBox.Checked = Settings.Default.DefaultUseHTTPS;
@@ -367,8 +368,8 @@ namespace Updater {
         }
 
         private void statusLabel_Resize(object sender, EventArgs e) {
-            if (_p != null) {
-                statusLabel.CenterInRectangle(_p.Text, ClientRectangle);
+            if (_statusLabelUpdater != null) {
+                statusLabel.CenterInRectangle(_statusLabelUpdater.Text, ClientRectangle);
             }
         }
 
