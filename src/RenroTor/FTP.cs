@@ -163,9 +163,9 @@ namespace RenroTor
       }
       catch(System.Net.Sockets.SocketException se)
       {
-        string str = String.Format("Connection lost at {0:F2}%.", p.Percent);
-        p.Text = str;
-        throw new FTPException(str, se);
+        string msg = String.Format("Connection lost at {0:F2}%.", p.Percent);
+        p.Text = msg;
+        throw new FTPException(msg, se);
       }
       catch(Exception xc)
       {
@@ -690,13 +690,13 @@ namespace RenroTor
       string localComIPThree = match.Groups[3].Value;
       string localComIPFour = match.Groups[4].Value;
 
-      int localComHopery = this._localPort / 256;
-      int localComSkippy = this._localPort - (256 * localComHopery);
+      int localPortHigh = this._localPort / 256;
+      int localPortLow = this._localPort - (256 * localPortHigh);
 
 
       // Create the new command
       string dataPortMsg = "PORT " + localComIPOne + "," + localComIPTwo + "," + localComIPThree +
-                           "," + localComIPFour + "," + localComHopery + "," + localComSkippy + MsgEOL;
+                           "," + localComIPFour + "," + localPortHigh + "," + localPortLow + MsgEOL;
 
       try
       {
@@ -808,11 +808,11 @@ namespace RenroTor
       // Verify the file transfer
       _commSock.SetSocketRecvTimeout(TimeoutLong);
 
-      string str;
-      RecvMsg(_commSock, out str);
+      string reply;
+      RecvMsg(_commSock, out reply);
 
       // Test for the transfer flag
-      if (!Regex.Match(str, CodeXferClose).Success)
+      if (!Regex.Match(reply, CodeXferClose).Success)
       {
         throw new FTPException(String.Format("FTP XferCheck failed on {0}", _theAddress));
       }
