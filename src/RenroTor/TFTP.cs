@@ -309,7 +309,7 @@ namespace RenroTor
                                 continue;
                             }
 
-                            var eCode = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                            var eCode = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
                             var eMsg   = System.Text.Encoding.ASCII.GetString( recvData, 4, recvData.Length - 5 );
 
                             throw new TFTPException( eCode, eMsg.Trim( new char[] { '\0' } ) );
@@ -322,7 +322,7 @@ namespace RenroTor
                     {
                         // The error code is big-endian in bytes 2 and 3. Bytes 0x00 0x01 give code
                         // 1. The text starts at byte 4, with NUL padding trimmed.
-                        var eCode = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                        var eCode = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
                         var eMsg   = System.Text.Encoding.ASCII.GetString( recvData, 4, recvData.Length - 5 );
 
                         throw new TFTPException( eCode, eMsg.Trim( new char[] { '\0' } ) );
@@ -330,12 +330,12 @@ namespace RenroTor
 
                     // read data xfer & send ACK
 
-                    lastBlock = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                    lastBlock = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
 
                     // Only DATA packets are stored and ACKed. Other opcodes are passed over.
                     if ( recvData[ 1 ] == (int)Opcodes.DATA )
                     {
-                        if ( (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) > waitCount )
+                        if ( (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) > waitCount )
                         {
                             fileStream.Write( recvData, 4, recvLen - 4 );
                             waitCount = lastBlock;
@@ -348,7 +348,7 @@ namespace RenroTor
 
                         if ( oldWaitCnt > 10 )
                         {
-                            var eCode = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                            var eCode = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
                             var eMsg   = System.Text.Encoding.ASCII.GetString( recvData, 4, recvData.Length - 5 );
 
                             throw new TFTPException( eCode, eMsg.Trim( new char[] { '\0' } ) );
@@ -458,7 +458,7 @@ namespace RenroTor
                     {
                         br.Close( );
                         sock.Close( );
-                        var eCode = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                        var eCode = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
                         var eMsg   = System.Text.Encoding.ASCII.GetString( recvData, 4, recvData.Length - 5 );
 
                         throw new TFTPException( eCode, eMsg.Trim( new char[] { '\0' } ) );
@@ -467,7 +467,7 @@ namespace RenroTor
                     // read data in ACK or timeout and send data requests
 
                     if ( recvData[ 1 ] == (int)Opcodes.ACK &&
-                          (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) )
+                          (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) )
                     {
                         // Blocks are numbered from 1, because ACK 0 answers the request. After the
                         // increment, waitCount is the block just sent and therefore the ACK to
@@ -495,7 +495,7 @@ namespace RenroTor
                         // if last packet ends
                         //
                         if ( sendData.Length < 516 && recvData[ 1 ] == (int)Opcodes.ACK &&
-                             (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) ) break;
+                             (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) ) break;
                     }
 
                     // lost ACK
@@ -512,7 +512,7 @@ namespace RenroTor
                         if ( oldTCnt > 10 )
                         {
                             // timeout, distination unreachable
-                            var eCode = (int)(recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
+                            var eCode = (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] );
                             var eMsg   = System.Text.Encoding.ASCII.GetString( recvData, 4, recvData.Length - 5 );
                             throw new TFTPException( eCode, eMsg.Trim( new char[] { '\0' } ) );
                         }
