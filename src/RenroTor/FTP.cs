@@ -415,7 +415,7 @@ namespace RenroTor
       for (int i = 0; i < blockCount; ++i)
       {
         SendData(sendSock, buffer, 512, i * 512);
-        p.Percent = Convert.ToDouble(Convert.ToDouble((i + 1) * 512) / Convert.ToDouble(buffer.Length) * 100.0);
+        p.Percent = Convert.ToDouble((i + 1) * 512) / Convert.ToDouble(buffer.Length) * 100.0;
       }
 
       if (blockRem > 0)

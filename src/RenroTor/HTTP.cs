@@ -246,8 +246,8 @@ namespace RenroTor
                                 requestStream.Flush();
                                 bytesSent += buffSize;
                                 bytesAttempted += buffSize;
-                                p.Percent = Convert.ToDouble((Convert.ToDouble(bytesSent) /
-                                    Convert.ToDouble(reqLength)) * 100);
+                                p.Percent = (Convert.ToDouble(bytesSent) /
+                                    Convert.ToDouble(reqLength)) * 100;
                                 Thread.Sleep(0);
                             }
                         }
@@ -261,8 +261,8 @@ namespace RenroTor
                                 requestStream.Flush();
                                 bytesSent += buffSize;
                                 bytesAttempted += buffSize;
-                                p.Percent = Convert.ToDouble((Convert.ToDouble(bytesSent) /
-                                    Convert.ToDouble(reqLength)) * 100);
+                                p.Percent = (Convert.ToDouble(bytesSent) /
+                                    Convert.ToDouble(reqLength)) * 100;
                                 Thread.Sleep(0);
                             }
                         }
