@@ -240,14 +240,14 @@ namespace RenroTor {
 
 	internal static class IP {
 		public static int CompareIPs(byte[] startIP, byte[] endIP) {
-			int isHighHost = 0;
+			int difference = 0;
 
 			if(startIP == null) throw new ArgumentNullException("startIP", "Null starting IP passed to CompareIPs.");
 			if(endIP == null) throw new ArgumentNullException("endIP", "Null ending IP passed to CompareIPs.");
 
-			for(int i = 0; i < startIP.Length && isHighHost == 0; ++i)
-				isHighHost = endIP[i] - startIP[i];
-			return isHighHost;
+			for(int i = 0; i < startIP.Length && difference == 0; ++i)
+				difference = endIP[i] - startIP[i];
+			return difference;
 		}
 	}
 
@@ -320,11 +320,11 @@ namespace RenroTor {
 
 	internal static class NetworkExtensions {
 		public static IList<string> Hosts(this IList<NetworkLocation> nls) {
-			IList<string> tmp = new List<string>(nls.Count);
+			IList<string> hosts = new List<string>(nls.Count);
 
-			tmp.AddRange(nls.Select(t => t.Host));
+			hosts.AddRange(nls.Select(t => t.Host));
 
-			return tmp;
+			return hosts;
 		}
 
 		#region NetworkCredential
@@ -419,16 +419,16 @@ namespace RenroTor {
 		}
 
 		public static int MergeDuplicates(this IList<SettableKeyValuePair<NetworkLocation, IList<NetworkCredential>>> newUnitIPs) {
-			var tmp = new Dictionary<NetworkLocation, IList<NetworkCredential>>();
+			var credentialsByLocation = new Dictionary<NetworkLocation, IList<NetworkCredential>>();
 
 			int amount = newUnitIPs.Count;
 
 			for(int i = 0; i < newUnitIPs.Count; ++i) {
-				if(!tmp.ContainsKey(newUnitIPs[i].Key)) {
+				if(!credentialsByLocation.ContainsKey(newUnitIPs[i].Key)) {
 					if(newUnitIPs[i].Value == null) newUnitIPs[i].Value = new List<NetworkCredential>();
-					tmp.Add(newUnitIPs[i].Key, newUnitIPs[i].Value);
+					credentialsByLocation.Add(newUnitIPs[i].Key, newUnitIPs[i].Value);
 				} else {
-					tmp[newUnitIPs[i].Key].AddRange(newUnitIPs[i].Value);
+					credentialsByLocation[newUnitIPs[i].Key].AddRange(newUnitIPs[i].Value);
 					newUnitIPs.RemoveAt(i);
 					i--;
 					continue;
@@ -436,8 +436,8 @@ namespace RenroTor {
 			}
 
 			foreach(var v in newUnitIPs) {
-				RemoveDuplicates(tmp[v.Key]);
-				v.Value = tmp[v.Key];
+				RemoveDuplicates(credentialsByLocation[v.Key]);
+				v.Value = credentialsByLocation[v.Key];
 			}
 
 			return amount - newUnitIPs.Count;
