@@ -393,9 +393,7 @@ namespace RenroTor {
 		[DebuggerStepThrough]
 		public static string GenerateCredentialsString(this NetworkCredential credentials) {
 			string userpass = String.Format("{0}:{1}", credentials.UserName, credentials.Password);
-			userpass = Convert.ToBase64String(Encoding.ASCII.GetBytes(userpass));
-
-			return userpass;
+			return Convert.ToBase64String(Encoding.ASCII.GetBytes(userpass));
 		}
 
 		#endregion
