@@ -828,7 +828,7 @@ namespace RenroTor
         /// <param name="chain">Chain information</param>
         /// <param name="sslPolicyErrors">Certification errors</param>
         /// <returns>Certification acceptance.</returns>
-        public static bool AcceptAllCertifications(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification,
+        public static bool AcceptValidCertificates(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification,
             System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
