@@ -246,8 +246,8 @@ namespace RenroTor
                                 requestStream.Flush();
                                 bytesSent += buffSize;
                                 bytesAttempted += buffSize;
-                                p.Percent = Convert.ToDouble((Convert.ToDouble(bytesSent) /
-                                    Convert.ToDouble(reqLength)) * 100);
+                                p.Percent = (Convert.ToDouble(bytesSent) /
+                                    Convert.ToDouble(reqLength)) * 100;
                                 Thread.Sleep(0);
                             }
                         }
@@ -261,8 +261,8 @@ namespace RenroTor
                                 requestStream.Flush();
                                 bytesSent += buffSize;
                                 bytesAttempted += buffSize;
-                                p.Percent = Convert.ToDouble((Convert.ToDouble(bytesSent) /
-                                    Convert.ToDouble(reqLength)) * 100);
+                                p.Percent = (Convert.ToDouble(bytesSent) /
+                                    Convert.ToDouble(reqLength)) * 100;
                                 Thread.Sleep(0);
                             }
                         }
@@ -828,7 +828,7 @@ namespace RenroTor
         /// <param name="chain">Chain information</param>
         /// <param name="sslPolicyErrors">Certification errors</param>
         /// <returns>Certification acceptance.</returns>
-        public static bool AcceptAllCertifications(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification,
+        public static bool AcceptValidCertificates(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification,
             System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
