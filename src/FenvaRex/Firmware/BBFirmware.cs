@@ -26,7 +26,7 @@ namespace FenvaRex.Firmware
         /// </summary>
         internal const string OverrideOEM = "ALL";
 
-        private static IDictionary<string, string> InitSwConverstions()
+        private static IDictionary<string, string> InitSwConversions()
         {
             return new ReadOnlyDictionary<string, string>(
                 new Dictionary<string, string>()
@@ -62,7 +62,7 @@ namespace FenvaRex.Firmware
         /// <summary>
         /// This is a read-only map of device type conversions, exposed through DeviceConversions.
         /// </summary>
-        private static readonly IDictionary<string, string> SwTypeConversions = InitSwConverstions();
+        private static readonly IDictionary<string, string> SwTypeConversions = InitSwConversions();
 
         private byte[] _fullFirmwareBytes;
         private byte[] _firmwareFileBytes;

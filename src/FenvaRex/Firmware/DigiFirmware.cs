@@ -29,7 +29,7 @@ namespace FenvaRex.Firmware
         private readonly ZipEntry _firmwareFileEntry;
         private byte[] _firmwareFileBytes;
 
-        private static IDictionary<string, string> InitConverstions()
+        private static IDictionary<string, string> InitConversions()
         {
             IDictionary<string, string> ret = new ReadOnlyDictionary<string,string>(new Dictionary<string, string>
                                             {
@@ -45,7 +45,7 @@ namespace FenvaRex.Firmware
         /// <summary>
         /// Built once per process and shared by every instance through OEMConversions.
         /// </summary>
-        private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+        private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
 
         #endregion
 

@@ -33,7 +33,7 @@ namespace FenvaRex.Firmware
         /// Read-only, so callers reaching it through OEMConversions cannot change the shared static
         /// table.
         /// </summary>
-        private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+        private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
         private byte[] _firmwareFileBytes;
         private ZipEntry _firmwareFileEntry;
 
@@ -297,7 +297,7 @@ namespace FenvaRex.Firmware
             return ToString().GetHashCode();
         }
 
-        private static IDictionary<string, string> InitConverstions()
+        private static IDictionary<string, string> InitConversions()
         {
             return new ReadOnlyDictionary<string, string>(
                 new Dictionary<string, string>

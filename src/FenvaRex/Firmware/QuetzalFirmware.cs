@@ -23,7 +23,7 @@ namespace FenvaRex.Firmware
 		/// The table is wrapped read-only because OEMConversions hands the same instance to every
 		/// caller.
 		/// </summary>
-		private static IDictionary<string, string> InitConverstions()
+		private static IDictionary<string, string> InitConversions()
 		{
 			return new DorteVel.Collections.Generic.ReadOnlyDictionary<string, string>(new Dictionary<string, string>
 			{
@@ -33,7 +33,7 @@ namespace FenvaRex.Firmware
 
 		#region Fields
 
-		private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+		private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
 		private readonly object _firmwareFileLock = new object();
 
 		private byte[] _firmwareFileBytes;
