@@ -370,9 +370,7 @@ namespace FenvaRex.Firmware
         {
             Converter<BBFirmware, IFirmware> converter = ToBase;
 
-            List<IFirmware> otherList = list.ConvertAll(converter);
-
-            return otherList;
+            return list.ConvertAll(converter);
         }
 
         #endregion

@@ -31,14 +31,13 @@ namespace FenvaRex.Firmware
 
         private static IDictionary<string, string> InitConversions()
         {
-            IDictionary<string, string> ret = new ReadOnlyDictionary<string,string>(new Dictionary<string, string>
+            return new ReadOnlyDictionary<string,string>(new Dictionary<string, string>
                                             {
                                               {"RSM_DPS", "RSM_ZALBEZO"},
                                               {"RCM_DPS", "RCM_ZALBEZO"},
                                               {"RCM250V_DPS", "RCM250V_ZALBEZO"},
 
                                             });
-            return ret;
         }
 
 
@@ -152,8 +151,7 @@ namespace FenvaRex.Firmware
         public static List<IFirmware> ToListOfBase(List<DigiFirmware> list)
         {
             Converter<DigiFirmware, IFirmware> converter = ToBase;
-            List<IFirmware> ret = list.ConvertAll(converter);
-            return ret;
+            return list.ConvertAll(converter);
         }
 
         #endregion

@@ -218,8 +218,7 @@ namespace FenvaRex.Firmware
         public static List<IFirmware> ToListOfBase(List<OwlFirmware> list)
         {
             Converter<OwlFirmware, IFirmware> converter = ToBase;
-            List<IFirmware> baseList = list.ConvertAll(converter);
-            return baseList;
+            return list.ConvertAll(converter);
         }
 
         public byte[] GetFirmwareImage()

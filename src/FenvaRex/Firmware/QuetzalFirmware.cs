@@ -213,9 +213,8 @@ namespace FenvaRex.Firmware
 
 		public static List<IFirmware> ToListOfBase(List<QuetzalFirmware> list)
 		{
-			Converter<QuetzalFirmware, IFirmware> del = ToBase;
-			List<IFirmware> newLsit = list.ConvertAll(del);
-			return newLsit;
+			Converter<QuetzalFirmware, IFirmware> converter = ToBase;
+			return list.ConvertAll(converter);
 		}
 
 		public byte[] GetFirmwareImage()
@@ -305,12 +304,11 @@ namespace FenvaRex.Firmware
 				throw new System.IO.FileNotFoundException(string.Format("Could not find flashfile.bin file in firmware package \"{0}\"", zipFileName));
 			}
 
-			var details = oemInfoText;
 			// The first three word characters become the brand, an optional word may follow, and
 			// then comes a version. For example, "XYZ build 2.10.4a" gives the brand "XYZ" and the
 			// version "2.10.4a". The major version must be a single digit.
 			var reg = new Regex("(\\w{3})\\s*\\w*\\s+(\\d\\.\\d+\\.\\d+\\w*)", RegexOptions.IgnoreCase);
-			var m = reg.Match(details);
+			var m = reg.Match(oemInfoText);
 			if (m.Success)
 			{
 				var brand = m.Groups[1].Value;
