@@ -618,7 +618,7 @@ namespace FenvaRex.Firmware
             webdataFileLength = 0;
             picFileOffset = 0;
             picFileLength = 0;
-            int version;
+            int lineCount;
             if (boundaryLocations.Length > 0)
             {
                 // Offsets are derived from the marker positions. With markers at 40000 and 90000
@@ -639,7 +639,7 @@ namespace FenvaRex.Firmware
                 }
                 firmwareBinary = new byte[firmwareFileLength];
                 Array.Copy(firmwareBytes, firmwareBinary, firmwareBinary.Length);
-                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
+                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out lineCount, null);
 
                 // The decoded program must contain at least three CRLF pairs. The line after the
                 // first is the version and the line after the second is the device type. With
@@ -676,8 +676,8 @@ namespace FenvaRex.Firmware
                     byte[] tmpPicBuffer = new byte[picFileLength];
                     Array.Copy(firmwareBytes, picFileOffset, tmpPicBuffer, 0, tmpPicBuffer.Length);
                     string picOem;
-                    int picVersion;
-                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picVersion, null);
+                    int picLineCount;
+                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picLineCount, null);
                 }
             }
             else
@@ -685,7 +685,7 @@ namespace FenvaRex.Firmware
                 // Without a boundary marker the whole entry is treated as the program. The version
                 // and device type are left empty, which makes the constructor classify the package
                 // as PreProduction.
-                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
+                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out lineCount, null);
                 firmwareFileLength = firmwareBinary.Length;
                 versionString = "";
                 deviceType = "";
