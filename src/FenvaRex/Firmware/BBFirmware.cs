@@ -647,11 +647,11 @@ namespace FenvaRex.Firmware
                 boundaryLocations = firmwareBinary.Locate(Encoding.ASCII.GetBytes("\r\n"));
                 // A line that begins with ';' has that character skipped, so the text starts 3
                 // bytes past the CRLF instead of 2.
-                int lf = ((char)firmwareBinary[boundaryLocations[0] + 2]) == ';' ? 3 : 2;
+                int lf = firmwareBinary[boundaryLocations[0] + 2] == ';' ? 3 : 2;
                 versionString = Encoding.ASCII.GetString(
                     firmwareBinary, boundaryLocations[0] + lf,
                     boundaryLocations[1] - boundaryLocations[0] - lf);
-                lf = ((char)firmwareBinary[boundaryLocations[1] + 2]) == ';' ? 3 : 2;
+                lf = firmwareBinary[boundaryLocations[1] + 2] == ';' ? 3 : 2;
                 deviceType = Encoding.ASCII.GetString(
                     firmwareBinary, boundaryLocations[1] + lf,
                     boundaryLocations[2] - boundaryLocations[1] - lf);

@@ -226,11 +226,11 @@ namespace FenvaRex.Firmware
             // Double-checked locking means each instance reads the image from the archive only
             // once it is first needed. The barrier ensures the array becomes visible to other
             // threads only after it is fully read.
-            if ((_firmwareFileBytes == null))
+            if (_firmwareFileBytes == null)
             {
                 lock (_firmwareFileLock)
                 {
-                    if ((_firmwareFileBytes == null))
+                    if (_firmwareFileBytes == null)
                     {
                         var firmwareFileBytes = IO.ReadFileFromZip(FirmwarePackageFile, _firmwareFileEntry);
                         Thread.MemoryBarrier(); // Ensure all writes are completed before setting the read bytes.
