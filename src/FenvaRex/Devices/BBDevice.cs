@@ -101,8 +101,8 @@ namespace FenvaRex.Devices
 				// caller says it changed.
 				if( oemChanged || string.IsNullOrEmpty( OEM ) || OEM == UnknownDeviceType || OEM == UnknownOEMCode )
 				{
-					Int32 statusCode;
-                    var resp = Network.HTTPWrapper.SendGet( this, "/fw.bin", timeoutSeconds, out statusCode, null, false );
+					Int32 credentialsIndex;
+                    var resp = Network.HTTPWrapper.SendGet( this, "/fw.bin", timeoutSeconds, out credentialsIndex, null, false );
 
 					if( resp.Code == HttpStatusCode.OK && resp.Response.Length > 0 ) // will be empty if not programmed...
 					{

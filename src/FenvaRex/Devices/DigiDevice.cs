@@ -191,8 +191,8 @@ namespace FenvaRex.Devices
 					int timeOut = 10;
 					if (Address.UseHTTPS)
 						timeOut = 60;
-					int code;
-					RenroTor.HTTP.HttpResponseBlock response = Network.HTTPWrapper.SendGet(this, "/", timeOut, out code, (IList<RenroTor.HTTP.PostVariable>)null, false);
+					int credentialsIndex;
+					RenroTor.HTTP.HttpResponseBlock response = Network.HTTPWrapper.SendGet(this, "/", timeOut, out credentialsIndex, null, false);
 					if (response.Code == HttpStatusCode.OK)
 						success = true;
 				}

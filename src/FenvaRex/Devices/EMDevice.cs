@@ -454,8 +454,8 @@ namespace FenvaRex.Devices
                     vars.Add("02", "on");
                     vars.Add("01", @"Restore+Defaults");
                     vars.Add("03", "true");
-                    int statusCode;
-                    HTTPWrapper.SendGet(this, "/3", 10, out statusCode, vars, false);
+                    int credentialsIndex;
+                    HTTPWrapper.SendGet(this, "/3", 10, out credentialsIndex, vars, false);
                 }
                 else if (Version.Major == 2)
                 {
@@ -681,8 +681,8 @@ namespace FenvaRex.Devices
                 return;
             }
 
-            int statusCode;
-            HttpResponseBlock resp = HTTPWrapper.SendGet(this, "config.htm", 10, out statusCode, null, false);
+            int credentialsIndex;
+            HttpResponseBlock resp = HTTPWrapper.SendGet(this, "config.htm", 10, out credentialsIndex, null, false);
             string id13 = "";
             string id14 = "";
             string id18 = "";
@@ -717,7 +717,7 @@ namespace FenvaRex.Devices
             vars.Add("15", id15);
             vars.Add("05", @"Save+Changes");
             // Only HTTP 200 counts as a successful save.
-            if (HTTPWrapper.SendGet(this, "/2", 5, out statusCode, vars, false).Code != HttpStatusCode.OK)
+            if (HTTPWrapper.SendGet(this, "/2", 5, out credentialsIndex, vars, false).Code != HttpStatusCode.OK)
             {
                 throw new DeviceNotProgrammedException("Unit failed to save configuration data.");
             }

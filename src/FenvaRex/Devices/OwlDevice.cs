@@ -436,10 +436,10 @@ namespace FenvaRex.Devices
 
         private void CheckForFlashFile(string buildDate)
         {
-            int localRetries;
+            int credentialsIndex;
             // The unit's page must contain the firmware build date and must not report an empty
             // flash file system.
-            HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/merlin.htm", 10, out localRetries, null, false);
+            HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/merlin.htm", 10, out credentialsIndex, null, false);
             if (!hrb.Response.Contains(buildDate))
             {
                 throw new FenvaRexException("Failed flash file upload verification: Could not find build date.");
@@ -470,8 +470,8 @@ namespace FenvaRex.Devices
                 // goes up to 60 seconds for HTTPS
                 if (oemChanged || String.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
                 {
-                    int localTimeout;
-                    HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/", httpTimeout, out localTimeout, null, false);
+                    int credentialsIndex;
+                    HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/", httpTimeout, out credentialsIndex, null, false);
                     // A unit in its bootloader is recognized by its Server header, before the
                     // generic pattern below is tried.
                     if (hrb.Server.ToUpperInvariant().Contains(BootloaderHeader))

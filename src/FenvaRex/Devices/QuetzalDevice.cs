@@ -403,12 +403,12 @@ namespace FenvaRex.Devices
 					}
 					if (oemChanged || string.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
 					{
-						int responseTime; //Don't bother logging response time on this operation
+						int credentialsIndex;
 						// The root page's Server header "<Word> Embedded Web Server" gives the
 						// type from the word's first three letters in upper case, mapped through
 						// DevToFwTranslations when listed. If the root page does not answer OK, a
 						// reachable factory.html marks the unit as FACTORY.
-						HttpResponseBlock responseBlock = HTTPWrapper.SendGet(this, "/", timeout, out responseTime);
+						HttpResponseBlock responseBlock = HTTPWrapper.SendGet(this, "/", timeout, out credentialsIndex);
 						if (responseBlock.Code == Net.HttpStatusCode.OK)
 						{
 							Match match = System.Text.RegularExpressions.Regex.Match(responseBlock.Server, @"(\w+) Embedded Web Server");
@@ -422,7 +422,7 @@ namespace FenvaRex.Devices
 						}
 						else
 						{
-							responseBlock = HTTPWrapper.SendGet(this, "factory.html", timeout, out responseTime);
+							responseBlock = HTTPWrapper.SendGet(this, "factory.html", timeout, out credentialsIndex);
 							if (responseBlock.Code == Net.HttpStatusCode.OK)
 							{
 								SwType = FactoryOEMCode;
