@@ -58,7 +58,7 @@ namespace FenvaRex.Devices
 		{
 			// Returns false on any failure. Every exception below is caught and only its message
 			// is shown on ActivePrinter.
-			bool tempAborted = false;
+			bool semaphoreReleased = false;
 			bool successful = false;
 			if (activeUpdaters != null)
 			{
@@ -106,7 +106,7 @@ namespace FenvaRex.Devices
 				if (activeUpdaters != null) activeUpdaters.Release();
 				// Marks the semaphore slot as already released, so the finally block does not
 				// release it a second time.
-				tempAborted = true;
+				semaphoreReleased = true;
 				ActivePrinter.PrintWaitCountDown(15, "Waiting for reboot",
 				                                 null);
 				if (!Reboot(false))
@@ -138,7 +138,7 @@ namespace FenvaRex.Devices
 			finally
 			{
 				ActivePrinter.Mode = AnimationMode.Static;
-				if (!tempAborted && activeUpdaters != null)
+				if (!semaphoreReleased && activeUpdaters != null)
 					activeUpdaters.Release();
 			}
 			return successful;
@@ -157,10 +157,10 @@ namespace FenvaRex.Devices
 			{
 				passwords = Factory.GetUnitFtpPasswords(this);
 			}
-			string strtmp = FTP.GetBuildTag(Address, passwords, true, false, ActivePrinter);
+			string buildTag = FTP.GetBuildTag(Address, passwords, true, false, ActivePrinter);
 			// A build tag such as "@@@5.10@@@XYZ@@@" gives version "5.10" and type "XYZ". The
 			// version needs a digit, a dot and at least two more digits.
-			Match match = Regex.Match(strtmp, "@@@(\\d\\.\\d\\d+?\\S{0,})@@@(\\S.+)@@@");
+			Match match = Regex.Match(buildTag, "@@@(\\d\\.\\d\\d+?\\S{0,})@@@(\\S.+)@@@");
 			if (match.Success)
 			{
 				Version = new VersionNumber(match.Groups[1].Value, false);
