@@ -974,8 +974,7 @@ namespace FenvaRex.Devices
                         Sensor.AttributeValue picVerAVal = XmlData[0].Attributes["PicVerA"];
                         if (!string.IsNullOrEmpty(picVerAVal.Value))
                         {
-                            Sensor.AttributeValue picVerAAttr = XmlData[0].Attributes["PicVerA"];
-                            fanAVersion = new VersionNumber(picVerAAttr.Value, true);
+                            fanAVersion = new VersionNumber(picVerAVal.Value, true);
                             PicFirmware newPicF = FirmwareList.GetNewestPicFirmware("ODS-FAN", fanAVersion);
                             if (newPicF == null || newPicF.MinVersion > fanAVersion)
                             {
@@ -987,8 +986,8 @@ namespace FenvaRex.Devices
             }
             if (XmlData[0].Attributes.ContainsKey("fanBtype"))
             {
-                Sensor.AttributeValue fanAtypeAttr = XmlData[0].Attributes["fanBtype"];
-                if (fanAtypeAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("fanBID"))
+                Sensor.AttributeValue fanBtypeAttr = XmlData[0].Attributes["fanBtype"];
+                if (fanBtypeAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("fanBID"))
                 {
                     Sensor.AttributeValue fanBIDAttr = XmlData[0].Attributes["fanBID"];
                     if (fanBIDAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("PicVerB"))
@@ -997,8 +996,7 @@ namespace FenvaRex.Devices
                         Sensor.AttributeValue picVerBVal = XmlData[0].Attributes["PicVerB"];
                         if (!string.IsNullOrEmpty(picVerBVal.Value))
                         {
-                            Sensor.AttributeValue picVerBAttr = XmlData[0].Attributes["PicVerB"];
-                            fanBVersion = new VersionNumber(picVerBAttr.Value, true);
+                            fanBVersion = new VersionNumber(picVerBVal.Value, true);
                             PicFirmware newPicF = FirmwareList.GetNewestPicFirmware("ODS-FAN", fanBVersion);
                             if (newPicF == null || newPicF.MinVersion > fanBVersion)
                             {
