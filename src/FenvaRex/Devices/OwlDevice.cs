@@ -542,7 +542,7 @@ namespace FenvaRex.Devices
         {
             ActivePrinter.Text = "Waiting for reboot";
             ActivePrinter.Mode = AnimationMode.Spinner;
-            bool rtv = true;
+            bool rebootVerified = true;
 
             int remainingTime = GetRebootTime();
 
@@ -564,9 +564,9 @@ namespace FenvaRex.Devices
                 // Pings for up to 60 seconds. If ping or HTTP is not up, HTTP is then polled every
                 // 250 ms for up to 30 more seconds. That poll only delays the return; the result
                 // still comes from the ping check.
-                rtv = PingCheckUnit(60.0, out httpAlive);
+                rebootVerified = PingCheckUnit(60.0, out httpAlive);
 
-                if (!rtv || !httpAlive)
+                if (!rebootVerified || !httpAlive)
                 {
                     DateTime start = DateTime.UtcNow;
                     DateTime counter = start.AddSeconds(30.0);
@@ -584,15 +584,15 @@ namespace FenvaRex.Devices
             {
                 // Marks the attempt as failed so the finally block shows "Failed to reboot" before
                 // the exception propagates.
-                rtv = false;
+                rebootVerified = false;
                 throw;
             }
             finally
             {
-                ActivePrinter.Text = rtv ? "OK" : "Failed to reboot";
+                ActivePrinter.Text = rebootVerified ? "OK" : "Failed to reboot";
                 ActivePrinter.Mode = AnimationMode.Static;
             }
-            return rtv;
+            return rebootVerified;
         }
 
         public override void RestoreDefaults()
