@@ -304,10 +304,10 @@ namespace FenvaRex.Devices
 					// file check below only needs "succeeded".
 					if (responseBlock.Response.ToLowerInvariant().Contains("image upload succeeded") == false)
 					{
-						string[] strArray = responseBlock.Response.Split('\n');
-						int lastIndex = Array.FindLastIndex(strArray, new Predicate<string>(UtilExtensions.ContainsHTML));
-						if (lastIndex < 2) lastIndex = strArray.Length + 1;
-						throw new FenvaRexException(string.Format("Failed: {0}.", strArray[lastIndex - 2]), Address);
+						string[] responseLines = responseBlock.Response.Split('\n');
+						int lastIndex = Array.FindLastIndex(responseLines, UtilExtensions.ContainsHTML);
+						if (lastIndex < 2) lastIndex = responseLines.Length + 1;
+						throw new FenvaRexException(string.Format("Failed: {0}.", responseLines[lastIndex - 2]), Address);
 					}
 					ActivePrinter.Mode = AnimationMode.Static;
 				}
@@ -331,10 +331,10 @@ namespace FenvaRex.Devices
 						webImage, fw.FirmwareFileName, this, "ffs_upload", "ffs_image", null, null, null, MerlinUploadPages);
 					if (responseBlock.Response.ToLowerInvariant().Contains("succeeded") == false)
 					{
-						string[] strArray = responseBlock.Response.Split('\n');
-						int lastIndex = Array.FindLastIndex(strArray, new Predicate<string>(UtilExtensions.ContainsHTML));
-						if (lastIndex < 2) lastIndex = strArray.Length + 1;
-						throw new FenvaRexException(string.Format("Failed: {0}.", strArray[lastIndex - 2]), Address);
+						string[] responseLines = responseBlock.Response.Split('\n');
+						int lastIndex = Array.FindLastIndex(responseLines, UtilExtensions.ContainsHTML);
+						if (lastIndex < 2) lastIndex = responseLines.Length + 1;
+						throw new FenvaRexException(string.Format("Failed: {0}.", responseLines[lastIndex - 2]), Address);
 					}
 					if (activeUpdaters != null)
 						activeUpdaters.Release();
