@@ -602,15 +602,15 @@ namespace FenvaRex.Devices
 			VersionNumber oldVersion = null;
 			if (XmlData.Contains(deviceNumber) && XmlData[deviceNumber].Attributes.ContainsKey("pversion"))
 			{
-				Sensor.AttributeValue strPica = XmlData[deviceNumber].Attributes["pversion"];
-				string picaVersion = strPica.Value;
-				oldVersion = new VersionNumber(picaVersion, true);
+				Sensor.AttributeValue pversionAttr = XmlData[deviceNumber].Attributes["pversion"];
+				string pversionString = pversionAttr.Value;
+				oldVersion = new VersionNumber(pversionString, true);
 			}
 			else if (deviceNumber != -1 && XmlData.Contains(deviceNumber) && XmlData[deviceNumber].Attributes.ContainsKey("version"))
 			{
-				Sensor.AttributeValue str = XmlData[deviceNumber].Attributes["version"];
-				string picbVersion = str.Value;
-				oldVersion = new VersionNumber(picbVersion, true);
+				Sensor.AttributeValue versionAttr = XmlData[deviceNumber].Attributes["version"];
+				string versionString = versionAttr.Value;
+				oldVersion = new VersionNumber(versionString, true);
 			}
 			if (f == null || oldVersion == null)
 			{
