@@ -394,7 +394,7 @@ namespace FenvaRex.Devices
 
                 count++;
             }
-            while (resp.Code != System.Net.HttpStatusCode.OK && count <= (2 + 0));
+            while (resp.Code != System.Net.HttpStatusCode.OK && count <= 2);
 
             if (resp.Code != System.Net.HttpStatusCode.OK)
             {
@@ -413,11 +413,11 @@ namespace FenvaRex.Devices
             {
                 // The response text is re-encoded as UTF-8 for the parser.
                 ms = new MemoryStream(Encoding.UTF8.GetBytes(resp.Response));
-                var i = XmlDataParse.Parse(ms);
+                var parsedData = XmlDataParse.Parse(ms);
                 // A null parse result returns false and leaves XmlData as it was.
-                if (i != null)
+                if (parsedData != null)
                 {
-                    this.XmlData = i;
+                    this.XmlData = parsedData;
                     // The base DetermineSoftwareType throws. A subclass that reports a known
                     // HwType must override it, or this method throws NotSupportedException.
                     if (this.HwType != HardwareType.Unknown)
