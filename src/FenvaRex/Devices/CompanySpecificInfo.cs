@@ -190,7 +190,7 @@ namespace FenvaRex.Devices
 
 			emInfo.Add( "PM", jalsarix );
 
-			CompanySpecificInfo @sra = new CompanySpecificInfo();
+			CompanySpecificInfo sra = new CompanySpecificInfo();
 			sra.CompanyName = "Wingtip Cabinetry";
 			sra.CompanyEmail = "support@wingtip.example";
 			sra.CompanyPhone = "+61 2 5550 0107";

@@ -662,7 +662,7 @@ namespace FenvaRex.Devices
                     XmlData[-1].Attributes.ContainsKey("bootldr-rev"))
                 {
                     // A value that does not parse leaves 0, which counts as not updated.
-                    Int32.TryParse(XmlData[-1].Attributes["bootldr-rev"].Value, out bootldrRev); ;
+                    Int32.TryParse(XmlData[-1].Attributes["bootldr-rev"].Value, out bootldrRev);
                 }
 
                 // Need update if no record of being updated (2.11 bootloader not installed yet)
