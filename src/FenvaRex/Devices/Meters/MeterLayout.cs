@@ -377,8 +377,8 @@ namespace FenvaRex.Devices.Meters
     {
 
       // Not Null Terminated
-      System.IO.MemoryStream msOive = new System.IO.MemoryStream();
-      System.IO.BinaryWriter bw = new System.IO.BinaryWriter(msOive);
+      System.IO.MemoryStream msEM = new System.IO.MemoryStream();
+      System.IO.BinaryWriter bw = new System.IO.BinaryWriter(msEM);
 
       // The header is "OEM", then bytes 0 and 1, then a 16-bit format number.
       bw.Write("OEM".GetASCIIString());
@@ -474,12 +474,12 @@ namespace FenvaRex.Devices.Meters
 
       // At this point the length minus 5 is a multiple of 64. For example, a 1000-byte stream gets
       // 29 bytes of 0xFF to reach 1029, and 1029 - 5 = 1024 = 16 * 64.
-      byte[] output = new byte[ msOive.Length ];
+      byte[] output = new byte[ msEM.Length ];
 
       // GetBuffer returns the whole internal buffer, which can be longer than the data, so only
       // Length bytes are copied. The copy must happen before Close, because Length can no longer
       // be read after it.
-      Array.Copy(msOive.GetBuffer(), output, msOive.Length);
+      Array.Copy(msEM.GetBuffer(), output, msEM.Length);
       bw.Close();
       return output;
     }
