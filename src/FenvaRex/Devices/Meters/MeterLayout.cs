@@ -263,7 +263,7 @@ namespace FenvaRex.Devices.Meters
             //  if the <R> version of the firmware is selected, however, the aux is still enabled for the board.  so you get the old things with the mains, yay.  But doing it
             //  by this way gives priority to the XML/HTML/CSV file, which we don't save without outlet switching enabled.  Anyway, this is a recipe for bugs, but it shouldn't
             //  actually break anything
-            if ((byte)((byte)Flags1 & 8) == 8)
+            if ((Flags1 & EMFlags1.ShowName) == EMFlags1.ShowName)
             {
               // With Flags1 bit 3 (value 8) set, aux names come from OutletWebNames and only the
               // entries past the aux channels are blanked. With it clear, every entry from
