@@ -423,7 +423,7 @@ namespace FenvaRex.Devices.Meters
 
       // This is an 8-byte block with at most 3 encoded bytes each for the enterprise and family
       // IDs: 2 + 3 + 3 = 8.
-      bw.Write(GetEncodedEnterpriseId((byte)8, (byte)3, (byte)3));
+      bw.Write(GetEncodedEnterpriseId(8, 3, 3));
 
       bw.Write(DefDevFriendly.GetASCIIString(26, true));
       bw.Write(FirmwareName.GetASCIIString(26, true));
