@@ -176,9 +176,7 @@ namespace FenvaRex.Devices
 				// exception rethrown, unlike UpdateFirmware, which returns false.
 				BBFirmware fw = (BBFirmware)newFirmware;
 
-				IList<NetworkCredential> credentials = Credentials;
-
-				PerformUpdate( activeUpdaters, cancel, fw, credentials, true, out released );
+				PerformUpdate( activeUpdaters, cancel, fw, Credentials, true, out released );
 			}
 			catch( Exception e )
 			{
