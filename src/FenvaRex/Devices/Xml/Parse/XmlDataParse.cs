@@ -171,8 +171,8 @@ namespace FenvaRex.Devices.Xml.Parse
 				HandleOutletAttributes(reader, currentOutlet);
 				if (currentOutlet.Num == -1)
 				{
-					int currentIndex = ((IXmlLineInfo)reader).LineNumber;
-					throw new XmlException(string.Format("Missing outlet index at line {0}", currentIndex));
+					int lineNumber = ((IXmlLineInfo)reader).LineNumber;
+					throw new XmlException(string.Format("Missing outlet index at line {0}", lineNumber));
 				}
 
 				tempOutlets.Add(currentOutlet.Num, currentOutlet);
@@ -200,8 +200,8 @@ namespace FenvaRex.Devices.Xml.Parse
 				HandleRelayAttributes(reader, currentRelay);
 				if (currentRelay.Num == -1)
 				{
-					int currentIndex = ((IXmlLineInfo)reader).LineNumber;
-					throw new XmlException(string.Format("Missing relay index at line {0}", currentIndex));
+					int lineNumber = ((IXmlLineInfo)reader).LineNumber;
+					throw new XmlException(string.Format("Missing relay index at line {0}", lineNumber));
 				}
 
 				tempRelays.Add(currentRelay.Num, currentRelay);
