@@ -58,22 +58,22 @@ namespace FenvaRex.Devices
 					else
 					{
 						// The number in DM file names is always written as 01.
-						var filename = System.String.Format("oem_{0}.{1:D2}_web.bin", layout.DMFirmwareType, (ushort)1);
+						var filename = System.String.Format("oem_{0}.{1:D2}_web.bin", layout.DMFirmwareType, 1);
 						var fileWriter = new System.IO.BinaryWriter(new System.IO.FileStream(System.IO.Path.Combine(outputDirectory, filename), System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite));
 						fileWriter.Write(layout.GetDMBinary(MeterLayout.DMBinaryFormat.Web));
 						fileWriter.Close();
 
-						filename = System.String.Format("oem_{0}.{1:D2}_owl.bin", layout.DMFirmwareType, (ushort)1);
+						filename = System.String.Format("oem_{0}.{1:D2}_owl.bin", layout.DMFirmwareType, 1);
 						fileWriter = new System.IO.BinaryWriter(new System.IO.FileStream(System.IO.Path.Combine(outputDirectory, filename), System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite));
 						fileWriter.Write(layout.GetDMBinary(MeterLayout.DMBinaryFormat.OwlData));
 						fileWriter.Close();
 
-						filename = System.String.Format("oem_{0}.{1:D2}_pic.bin", layout.DMFirmwareType, (ushort)1);
+						filename = System.String.Format("oem_{0}.{1:D2}_pic.bin", layout.DMFirmwareType, 1);
 						fileWriter = new System.IO.BinaryWriter(new System.IO.FileStream(System.IO.Path.Combine(outputDirectory, filename), System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite));
 						fileWriter.Write(layout.GetDMBinary(MeterLayout.DMBinaryFormat.PICConfig));
 						fileWriter.Close();
 
-						filename = System.String.Format("oem_{0}.{1:D2}_serial.bin", layout.DMFirmwareType, (ushort)1);
+						filename = System.String.Format("oem_{0}.{1:D2}_serial.bin", layout.DMFirmwareType, 1);
 						fileWriter = new System.IO.BinaryWriter(new System.IO.FileStream(System.IO.Path.Combine(outputDirectory, filename), System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite));
 						fileWriter.Write(layout.GetDMBinary(MeterLayout.DMBinaryFormat.SerialData));
 						fileWriter.Close();
