@@ -207,7 +207,7 @@ namespace FenvaRex.Devices
 			{
 				BBFirmware fw = (BBFirmware)FirmwareList.GetNewestFirmware( AvailableFirmware );
 				// Firmware with OEM "ALL" is applied only through ConvertFirmware.
-				if( fw.OEM == "ALL" )
+				if( fw.IsOverride )
 					throw new FenvaRexException( "Unable to update using override firmware." );
 
 				PerformUpdate( activeUpdaters, cancel, fw, null, false, out released );
