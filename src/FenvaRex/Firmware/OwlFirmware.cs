@@ -462,16 +462,16 @@ namespace FenvaRex.Firmware
         /// after its data reports -1 and is read to its end.
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze,
-            out string readmeText)
+            out string fileText)
         {
             if (ze.Size < 0)
             {
-                readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+                fileText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
                 return ze;
             }
             int bytesRead = 0;
             byte[] tmpbuf = new byte[ze.Size];
-            readmeText = null;
+            fileText = null;
 
             while (bytesRead < tmpbuf.Length)
             {
@@ -485,7 +485,7 @@ namespace FenvaRex.Firmware
                 throw new IOException(String.Format("Failed to read data from file \"{0}\"", ze.Name));
             }
 
-            readmeText = Encoding.ASCII.GetString(tmpbuf);
+            fileText = Encoding.ASCII.GetString(tmpbuf);
             return ze;
         }
 

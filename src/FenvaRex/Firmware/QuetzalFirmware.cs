@@ -409,20 +409,20 @@ namespace FenvaRex.Firmware
 			}
 		}
 
-		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string readmeText)
+		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string fileText)
 		{
 			// An entry whose size stands only in a data descriptor after its data reports -1 and
 			// is read to its end.
 			if (ze.Size < 0)
 			{
-				readmeText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+				fileText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
 				return ze;
 			}
 			int iter = 0;
 			// The buffer is sized from the entry's declared size. A short read throws rather than
 			// returning truncated text.
 			var buffer = new byte[ze.Size];
-			readmeText = null;
+			fileText = null;
 			while (iter < buffer.Length)
 			{
 				int bytesRead = zis.Read(buffer, iter, buffer.Length - iter);
@@ -436,7 +436,7 @@ namespace FenvaRex.Firmware
 			{
 				throw new System.IO.IOException(string.Format("Failed to read data from file \"{0}\"", ze.Name));
 			}
-			readmeText = Encoding.ASCII.GetString(buffer);
+			fileText = Encoding.ASCII.GetString(buffer);
 			return ze;
 		}
 
