@@ -101,8 +101,8 @@ namespace FenvaRex.Devices
 				// caller says it changed.
 				if( oemChanged || string.IsNullOrEmpty( OEM ) || OEM == UnknownDeviceType || OEM == UnknownOEMCode )
 				{
-					Int32 statusCode;
-                    var resp = Network.HTTPWrapper.SendGet( this, "/fw.bin", timeoutSeconds, out statusCode, null, false );
+					Int32 credentialsIndex;
+                    var resp = Network.HTTPWrapper.SendGet( this, "/fw.bin", timeoutSeconds, out credentialsIndex, null, false );
 
 					if( resp.Code == HttpStatusCode.OK && resp.Response.Length > 0 ) // will be empty if not programmed...
 					{
@@ -176,9 +176,7 @@ namespace FenvaRex.Devices
 				// exception rethrown, unlike UpdateFirmware, which returns false.
 				BBFirmware fw = (BBFirmware)newFirmware;
 
-				IList<NetworkCredential> credentials = Credentials;
-
-				PerformUpdate( activeUpdaters, cancel, fw, credentials, true, out released );
+				PerformUpdate( activeUpdaters, cancel, fw, Credentials, true, out released );
 			}
 			catch( Exception e )
 			{
@@ -209,7 +207,7 @@ namespace FenvaRex.Devices
 			{
 				BBFirmware fw = (BBFirmware)FirmwareList.GetNewestFirmware( AvailableFirmware );
 				// Firmware with OEM "ALL" is applied only through ConvertFirmware.
-				if( fw.OEM == "ALL" )
+				if( fw.IsOverride )
 					throw new FenvaRexException( "Unable to update using override firmware." );
 
 				PerformUpdate( activeUpdaters, cancel, fw, null, false, out released );

@@ -436,10 +436,10 @@ namespace FenvaRex.Devices
 
         private void CheckForFlashFile(string buildDate)
         {
-            int localRetries;
+            int credentialsIndex;
             // The unit's page must contain the firmware build date and must not report an empty
             // flash file system.
-            HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/merlin.htm", 10, out localRetries, null, false);
+            HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/merlin.htm", 10, out credentialsIndex, null, false);
             if (!hrb.Response.Contains(buildDate))
             {
                 throw new FenvaRexException("Failed flash file upload verification: Could not find build date.");
@@ -470,8 +470,8 @@ namespace FenvaRex.Devices
                 // goes up to 60 seconds for HTTPS
                 if (oemChanged || String.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
                 {
-                    int localTimeout;
-                    HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/", httpTimeout, out localTimeout, null, false);
+                    int credentialsIndex;
+                    HttpResponseBlock hrb = HTTPWrapper.SendGet(this, "/", httpTimeout, out credentialsIndex, null, false);
                     // A unit in its bootloader is recognized by its Server header, before the
                     // generic pattern below is tried.
                     if (hrb.Server.ToUpperInvariant().Contains(BootloaderHeader))
@@ -542,7 +542,7 @@ namespace FenvaRex.Devices
         {
             ActivePrinter.Text = "Waiting for reboot";
             ActivePrinter.Mode = AnimationMode.Spinner;
-            bool rtv = true;
+            bool rebootVerified = true;
 
             int remainingTime = GetRebootTime();
 
@@ -564,9 +564,9 @@ namespace FenvaRex.Devices
                 // Pings for up to 60 seconds. If ping or HTTP is not up, HTTP is then polled every
                 // 250 ms for up to 30 more seconds. That poll only delays the return; the result
                 // still comes from the ping check.
-                rtv = PingCheckUnit(60.0, out httpAlive);
+                rebootVerified = PingCheckUnit(60.0, out httpAlive);
 
-                if (!rtv || !httpAlive)
+                if (!rebootVerified || !httpAlive)
                 {
                     DateTime start = DateTime.UtcNow;
                     DateTime counter = start.AddSeconds(30.0);
@@ -584,15 +584,15 @@ namespace FenvaRex.Devices
             {
                 // Marks the attempt as failed so the finally block shows "Failed to reboot" before
                 // the exception propagates.
-                rtv = false;
+                rebootVerified = false;
                 throw;
             }
             finally
             {
-                ActivePrinter.Text = rtv ? "OK" : "Failed to reboot";
+                ActivePrinter.Text = rebootVerified ? "OK" : "Failed to reboot";
                 ActivePrinter.Mode = AnimationMode.Static;
             }
-            return rtv;
+            return rebootVerified;
         }
 
         public override void RestoreDefaults()
@@ -974,8 +974,7 @@ namespace FenvaRex.Devices
                         Sensor.AttributeValue picVerAVal = XmlData[0].Attributes["PicVerA"];
                         if (!string.IsNullOrEmpty(picVerAVal.Value))
                         {
-                            Sensor.AttributeValue picVerAAttr = XmlData[0].Attributes["PicVerA"];
-                            fanAVersion = new VersionNumber(picVerAAttr.Value, true);
+                            fanAVersion = new VersionNumber(picVerAVal.Value, true);
                             PicFirmware newPicF = FirmwareList.GetNewestPicFirmware("ODS-FAN", fanAVersion);
                             if (newPicF == null || newPicF.MinVersion > fanAVersion)
                             {
@@ -987,8 +986,8 @@ namespace FenvaRex.Devices
             }
             if (XmlData[0].Attributes.ContainsKey("fanBtype"))
             {
-                Sensor.AttributeValue fanAtypeAttr = XmlData[0].Attributes["fanBtype"];
-                if (fanAtypeAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("fanBID"))
+                Sensor.AttributeValue fanBtypeAttr = XmlData[0].Attributes["fanBtype"];
+                if (fanBtypeAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("fanBID"))
                 {
                     Sensor.AttributeValue fanBIDAttr = XmlData[0].Attributes["fanBID"];
                     if (fanBIDAttr.Value != "00" && XmlData[0].Attributes.ContainsKey("PicVerB"))
@@ -997,8 +996,7 @@ namespace FenvaRex.Devices
                         Sensor.AttributeValue picVerBVal = XmlData[0].Attributes["PicVerB"];
                         if (!string.IsNullOrEmpty(picVerBVal.Value))
                         {
-                            Sensor.AttributeValue picVerBAttr = XmlData[0].Attributes["PicVerB"];
-                            fanBVersion = new VersionNumber(picVerBAttr.Value, true);
+                            fanBVersion = new VersionNumber(picVerBVal.Value, true);
                             PicFirmware newPicF = FirmwareList.GetNewestPicFirmware("ODS-FAN", fanBVersion);
                             if (newPicF == null || newPicF.MinVersion > fanBVersion)
                             {

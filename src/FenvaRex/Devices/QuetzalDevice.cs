@@ -304,10 +304,10 @@ namespace FenvaRex.Devices
 					// file check below only needs "succeeded".
 					if (responseBlock.Response.ToLowerInvariant().Contains("image upload succeeded") == false)
 					{
-						string[] strArray = responseBlock.Response.Split('\n');
-						int lastIndex = Array.FindLastIndex(strArray, new Predicate<string>(UtilExtensions.ContainsHTML));
-						if (lastIndex < 2) lastIndex = strArray.Length + 1;
-						throw new FenvaRexException(string.Format("Failed: {0}.", strArray[lastIndex - 2]), Address);
+						string[] responseLines = responseBlock.Response.Split('\n');
+						int lastIndex = Array.FindLastIndex(responseLines, UtilExtensions.ContainsHTML);
+						if (lastIndex < 2) lastIndex = responseLines.Length + 1;
+						throw new FenvaRexException(string.Format("Failed: {0}.", responseLines[lastIndex - 2]), Address);
 					}
 					ActivePrinter.Mode = AnimationMode.Static;
 				}
@@ -331,10 +331,10 @@ namespace FenvaRex.Devices
 						webImage, fw.FirmwareFileName, this, "ffs_upload", "ffs_image", null, null, null, MerlinUploadPages);
 					if (responseBlock.Response.ToLowerInvariant().Contains("succeeded") == false)
 					{
-						string[] strArray = responseBlock.Response.Split('\n');
-						int lastIndex = Array.FindLastIndex(strArray, new Predicate<string>(UtilExtensions.ContainsHTML));
-						if (lastIndex < 2) lastIndex = strArray.Length + 1;
-						throw new FenvaRexException(string.Format("Failed: {0}.", strArray[lastIndex - 2]), Address);
+						string[] responseLines = responseBlock.Response.Split('\n');
+						int lastIndex = Array.FindLastIndex(responseLines, UtilExtensions.ContainsHTML);
+						if (lastIndex < 2) lastIndex = responseLines.Length + 1;
+						throw new FenvaRexException(string.Format("Failed: {0}.", responseLines[lastIndex - 2]), Address);
 					}
 					if (activeUpdaters != null)
 						activeUpdaters.Release();
@@ -403,12 +403,12 @@ namespace FenvaRex.Devices
 					}
 					if (oemChanged || string.IsNullOrEmpty(SwType) || SwType == UnknownDeviceType || SwType == UnknownOEMCode)
 					{
-						int responseTime; //Don't bother logging response time on this operation
+						int credentialsIndex;
 						// The root page's Server header "<Word> Embedded Web Server" gives the
 						// type from the word's first three letters in upper case, mapped through
 						// DevToFwTranslations when listed. If the root page does not answer OK, a
 						// reachable factory.html marks the unit as FACTORY.
-						HttpResponseBlock responseBlock = HTTPWrapper.SendGet(this, "/", timeout, out responseTime);
+						HttpResponseBlock responseBlock = HTTPWrapper.SendGet(this, "/", timeout, out credentialsIndex);
 						if (responseBlock.Code == Net.HttpStatusCode.OK)
 						{
 							Match match = System.Text.RegularExpressions.Regex.Match(responseBlock.Server, @"(\w+) Embedded Web Server");
@@ -422,7 +422,7 @@ namespace FenvaRex.Devices
 						}
 						else
 						{
-							responseBlock = HTTPWrapper.SendGet(this, "factory.html", timeout, out responseTime);
+							responseBlock = HTTPWrapper.SendGet(this, "factory.html", timeout, out credentialsIndex);
 							if (responseBlock.Code == Net.HttpStatusCode.OK)
 							{
 								SwType = FactoryOEMCode;
@@ -602,15 +602,15 @@ namespace FenvaRex.Devices
 			VersionNumber oldVersion = null;
 			if (XmlData.Contains(deviceNumber) && XmlData[deviceNumber].Attributes.ContainsKey("pversion"))
 			{
-				Sensor.AttributeValue strPica = XmlData[deviceNumber].Attributes["pversion"];
-				string picaVersion = strPica.Value;
-				oldVersion = new VersionNumber(picaVersion, true);
+				Sensor.AttributeValue pversionAttr = XmlData[deviceNumber].Attributes["pversion"];
+				string pversionString = pversionAttr.Value;
+				oldVersion = new VersionNumber(pversionString, true);
 			}
 			else if (deviceNumber != -1 && XmlData.Contains(deviceNumber) && XmlData[deviceNumber].Attributes.ContainsKey("version"))
 			{
-				Sensor.AttributeValue str = XmlData[deviceNumber].Attributes["version"];
-				string picbVersion = str.Value;
-				oldVersion = new VersionNumber(picbVersion, true);
+				Sensor.AttributeValue versionAttr = XmlData[deviceNumber].Attributes["version"];
+				string versionString = versionAttr.Value;
+				oldVersion = new VersionNumber(versionString, true);
 			}
 			if (f == null || oldVersion == null)
 			{

@@ -26,7 +26,7 @@ namespace FenvaRex.Firmware
         /// </summary>
         internal const string OverrideOEM = "ALL";
 
-        private static IDictionary<string, string> InitSwConverstions()
+        private static IDictionary<string, string> InitSwConversions()
         {
             return new ReadOnlyDictionary<string, string>(
                 new Dictionary<string, string>()
@@ -62,7 +62,7 @@ namespace FenvaRex.Firmware
         /// <summary>
         /// This is a read-only map of device type conversions, exposed through DeviceConversions.
         /// </summary>
-        private static readonly IDictionary<string, string> SwTypeConversions = InitSwConverstions();
+        private static readonly IDictionary<string, string> SwTypeConversions = InitSwConversions();
 
         private byte[] _fullFirmwareBytes;
         private byte[] _firmwareFileBytes;
@@ -370,9 +370,7 @@ namespace FenvaRex.Firmware
         {
             Converter<BBFirmware, IFirmware> converter = ToBase;
 
-            List<IFirmware> otherList = list.ConvertAll(converter);
-
-            return otherList;
+            return list.ConvertAll(converter);
         }
 
         #endregion
@@ -620,7 +618,7 @@ namespace FenvaRex.Firmware
             webdataFileLength = 0;
             picFileOffset = 0;
             picFileLength = 0;
-            int version;
+            int lineCount;
             if (boundaryLocations.Length > 0)
             {
                 // Offsets are derived from the marker positions. With markers at 40000 and 90000
@@ -641,7 +639,7 @@ namespace FenvaRex.Firmware
                 }
                 firmwareBinary = new byte[firmwareFileLength];
                 Array.Copy(firmwareBytes, firmwareBinary, firmwareBinary.Length);
-                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
+                firmwareBinary = PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out lineCount, null);
 
                 // The decoded program must contain at least three CRLF pairs. The line after the
                 // first is the version and the line after the second is the device type. With
@@ -649,11 +647,11 @@ namespace FenvaRex.Firmware
                 boundaryLocations = firmwareBinary.Locate(Encoding.ASCII.GetBytes("\r\n"));
                 // A line that begins with ';' has that character skipped, so the text starts 3
                 // bytes past the CRLF instead of 2.
-                int lf = ((char)firmwareBinary[boundaryLocations[0] + 2]) == ';' ? 3 : 2;
+                int lf = firmwareBinary[boundaryLocations[0] + 2] == ';' ? 3 : 2;
                 versionString = Encoding.ASCII.GetString(
                     firmwareBinary, boundaryLocations[0] + lf,
                     boundaryLocations[1] - boundaryLocations[0] - lf);
-                lf = ((char)firmwareBinary[boundaryLocations[1] + 2]) == ';' ? 3 : 2;
+                lf = firmwareBinary[boundaryLocations[1] + 2] == ';' ? 3 : 2;
                 deviceType = Encoding.ASCII.GetString(
                     firmwareBinary, boundaryLocations[1] + lf,
                     boundaryLocations[2] - boundaryLocations[1] - lf);
@@ -678,8 +676,8 @@ namespace FenvaRex.Firmware
                     byte[] tmpPicBuffer = new byte[picFileLength];
                     Array.Copy(firmwareBytes, picFileOffset, tmpPicBuffer, 0, tmpPicBuffer.Length);
                     string picOem;
-                    int picVersion;
-                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picVersion, null);
+                    int picLineCount;
+                    PicFirmware.VerifyAndDecode(tmpPicBuffer, out picOem, out picLineCount, null);
                 }
             }
             else
@@ -687,7 +685,7 @@ namespace FenvaRex.Firmware
                 // Without a boundary marker the whole entry is treated as the program. The version
                 // and device type are left empty, which makes the constructor classify the package
                 // as PreProduction.
-                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out version, null);
+                PicFirmware.VerifyAndDecode(firmwareBinary, out oemTag, out lineCount, null);
                 firmwareFileLength = firmwareBinary.Length;
                 versionString = "";
                 deviceType = "";

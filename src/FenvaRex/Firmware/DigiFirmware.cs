@@ -29,23 +29,22 @@ namespace FenvaRex.Firmware
         private readonly ZipEntry _firmwareFileEntry;
         private byte[] _firmwareFileBytes;
 
-        private static IDictionary<string, string> InitConverstions()
+        private static IDictionary<string, string> InitConversions()
         {
-            IDictionary<string, string> ret = new ReadOnlyDictionary<string,string>(new Dictionary<string, string>
+            return new ReadOnlyDictionary<string,string>(new Dictionary<string, string>
                                             {
                                               {"RSM_DPS", "RSM_ZALBEZO"},
                                               {"RCM_DPS", "RCM_ZALBEZO"},
                                               {"RCM250V_DPS", "RCM250V_ZALBEZO"},
 
                                             });
-            return ret;
         }
 
 
         /// <summary>
         /// Built once per process and shared by every instance through OEMConversions.
         /// </summary>
-        private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+        private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
 
         #endregion
 
@@ -152,8 +151,7 @@ namespace FenvaRex.Firmware
         public static List<IFirmware> ToListOfBase(List<DigiFirmware> list)
         {
             Converter<DigiFirmware, IFirmware> converter = ToBase;
-            List<IFirmware> ret = list.ConvertAll(converter);
-            return ret;
+            return list.ConvertAll(converter);
         }
 
         #endregion
@@ -228,11 +226,11 @@ namespace FenvaRex.Firmware
             // Double-checked locking means each instance reads the image from the archive only
             // once it is first needed. The barrier ensures the array becomes visible to other
             // threads only after it is fully read.
-            if ((_firmwareFileBytes == null))
+            if (_firmwareFileBytes == null)
             {
                 lock (_firmwareFileLock)
                 {
-                    if ((_firmwareFileBytes == null))
+                    if (_firmwareFileBytes == null)
                     {
                         var firmwareFileBytes = IO.ReadFileFromZip(FirmwarePackageFile, _firmwareFileEntry);
                         Thread.MemoryBarrier(); // Ensure all writes are completed before setting the read bytes.

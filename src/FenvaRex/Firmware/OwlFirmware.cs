@@ -33,7 +33,7 @@ namespace FenvaRex.Firmware
         /// Read-only, so callers reaching it through OEMConversions cannot change the shared static
         /// table.
         /// </summary>
-        private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+        private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
         private byte[] _firmwareFileBytes;
         private ZipEntry _firmwareFileEntry;
 
@@ -218,8 +218,7 @@ namespace FenvaRex.Firmware
         public static List<IFirmware> ToListOfBase(List<OwlFirmware> list)
         {
             Converter<OwlFirmware, IFirmware> converter = ToBase;
-            List<IFirmware> baseList = list.ConvertAll(converter);
-            return baseList;
+            return list.ConvertAll(converter);
         }
 
         public byte[] GetFirmwareImage()
@@ -297,7 +296,7 @@ namespace FenvaRex.Firmware
             return ToString().GetHashCode();
         }
 
-        private static IDictionary<string, string> InitConverstions()
+        private static IDictionary<string, string> InitConversions()
         {
             return new ReadOnlyDictionary<string, string>(
                 new Dictionary<string, string>
@@ -463,16 +462,16 @@ namespace FenvaRex.Firmware
         /// after its data reports -1 and is read to its end.
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze,
-            out string readmeText)
+            out string fileText)
         {
             if (ze.Size < 0)
             {
-                readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+                fileText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
                 return ze;
             }
             int bytesRead = 0;
             byte[] tmpbuf = new byte[ze.Size];
-            readmeText = null;
+            fileText = null;
 
             while (bytesRead < tmpbuf.Length)
             {
@@ -486,7 +485,7 @@ namespace FenvaRex.Firmware
                 throw new IOException(String.Format("Failed to read data from file \"{0}\"", ze.Name));
             }
 
-            readmeText = Encoding.ASCII.GetString(tmpbuf);
+            fileText = Encoding.ASCII.GetString(tmpbuf);
             return ze;
         }
 

@@ -23,7 +23,7 @@ namespace FenvaRex.Firmware
 		/// The table is wrapped read-only because OEMConversions hands the same instance to every
 		/// caller.
 		/// </summary>
-		private static IDictionary<string, string> InitConverstions()
+		private static IDictionary<string, string> InitConversions()
 		{
 			return new DorteVel.Collections.Generic.ReadOnlyDictionary<string, string>(new Dictionary<string, string>
 			{
@@ -33,7 +33,7 @@ namespace FenvaRex.Firmware
 
 		#region Fields
 
-		private static readonly IDictionary<string, string> FirmwareConversions = InitConverstions();
+		private static readonly IDictionary<string, string> FirmwareConversions = InitConversions();
 		private readonly object _firmwareFileLock = new object();
 
 		private byte[] _firmwareFileBytes;
@@ -213,9 +213,8 @@ namespace FenvaRex.Firmware
 
 		public static List<IFirmware> ToListOfBase(List<QuetzalFirmware> list)
 		{
-			Converter<QuetzalFirmware, IFirmware> del = ToBase;
-			List<IFirmware> newLsit = list.ConvertAll(del);
-			return newLsit;
+			Converter<QuetzalFirmware, IFirmware> converter = ToBase;
+			return list.ConvertAll(converter);
 		}
 
 		public byte[] GetFirmwareImage()
@@ -305,12 +304,11 @@ namespace FenvaRex.Firmware
 				throw new System.IO.FileNotFoundException(string.Format("Could not find flashfile.bin file in firmware package \"{0}\"", zipFileName));
 			}
 
-			var details = oemInfoText;
 			// The first three word characters become the brand, an optional word may follow, and
 			// then comes a version. For example, "XYZ build 2.10.4a" gives the brand "XYZ" and the
 			// version "2.10.4a". The major version must be a single digit.
 			var reg = new Regex("(\\w{3})\\s*\\w*\\s+(\\d\\.\\d+\\.\\d+\\w*)", RegexOptions.IgnoreCase);
-			var m = reg.Match(details);
+			var m = reg.Match(oemInfoText);
 			if (m.Success)
 			{
 				var brand = m.Groups[1].Value;
@@ -411,20 +409,20 @@ namespace FenvaRex.Firmware
 			}
 		}
 
-		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string readmeText)
+		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string fileText)
 		{
 			// An entry whose size stands only in a data descriptor after its data reports -1 and
 			// is read to its end.
 			if (ze.Size < 0)
 			{
-				readmeText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
+				fileText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
 				return ze;
 			}
 			int iter = 0;
 			// The buffer is sized from the entry's declared size. A short read throws rather than
 			// returning truncated text.
 			var buffer = new byte[ze.Size];
-			readmeText = null;
+			fileText = null;
 			while (iter < buffer.Length)
 			{
 				int bytesRead = zis.Read(buffer, iter, buffer.Length - iter);
@@ -438,7 +436,7 @@ namespace FenvaRex.Firmware
 			{
 				throw new System.IO.IOException(string.Format("Failed to read data from file \"{0}\"", ze.Name));
 			}
-			readmeText = Encoding.ASCII.GetString(buffer);
+			fileText = Encoding.ASCII.GetString(buffer);
 			return ze;
 		}
 

@@ -263,7 +263,7 @@ namespace FenvaRex.Devices.Meters
             //  if the <R> version of the firmware is selected, however, the aux is still enabled for the board.  so you get the old things with the mains, yay.  But doing it
             //  by this way gives priority to the XML/HTML/CSV file, which we don't save without outlet switching enabled.  Anyway, this is a recipe for bugs, but it shouldn't
             //  actually break anything
-            if ((byte)((byte)Flags1 & 8) == 8)
+            if ((Flags1 & EMFlags1.ShowName) == EMFlags1.ShowName)
             {
               // With Flags1 bit 3 (value 8) set, aux names come from OutletWebNames and only the
               // entries past the aux channels are blanked. With it clear, every entry from
@@ -377,8 +377,8 @@ namespace FenvaRex.Devices.Meters
     {
 
       // Not Null Terminated
-      System.IO.MemoryStream msOive = new System.IO.MemoryStream();
-      System.IO.BinaryWriter bw = new System.IO.BinaryWriter(msOive);
+      System.IO.MemoryStream msEM = new System.IO.MemoryStream();
+      System.IO.BinaryWriter bw = new System.IO.BinaryWriter(msEM);
 
       // The header is "OEM", then bytes 0 and 1, then a 16-bit format number.
       bw.Write("OEM".GetASCIIString());
@@ -423,7 +423,7 @@ namespace FenvaRex.Devices.Meters
 
       // This is an 8-byte block with at most 3 encoded bytes each for the enterprise and family
       // IDs: 2 + 3 + 3 = 8.
-      bw.Write(GetEncodedEnterpriseId((byte)8, (byte)3, (byte)3));
+      bw.Write(GetEncodedEnterpriseId(8, 3, 3));
 
       bw.Write(DefDevFriendly.GetASCIIString(26, true));
       bw.Write(FirmwareName.GetASCIIString(26, true));
@@ -474,12 +474,12 @@ namespace FenvaRex.Devices.Meters
 
       // At this point the length minus 5 is a multiple of 64. For example, a 1000-byte stream gets
       // 29 bytes of 0xFF to reach 1029, and 1029 - 5 = 1024 = 16 * 64.
-      byte[] output = new byte[ msOive.Length ];
+      byte[] output = new byte[ msEM.Length ];
 
       // GetBuffer returns the whole internal buffer, which can be longer than the data, so only
       // Length bytes are copied. The copy must happen before Close, because Length can no longer
       // be read after it.
-      Array.Copy(msOive.GetBuffer(), output, msOive.Length);
+      Array.Copy(msEM.GetBuffer(), output, msEM.Length);
       bw.Close();
       return output;
     }
