@@ -42,22 +42,30 @@ namespace DorteVel
                     throw new FileNotFoundException(targetFile.Name + " not found in " + zipFileName + ".");
 
                 // GetNextEntry leaves the stream at the matched entry's data, so the read covers
-                // only that entry. An entry whose size stands only in a data descriptor after its
-                // data has no length yet, so it is copied out to its end first.
-                if (target.Size < 0)
-                {
-                    var entry = new MemoryStream();
-                    zis.CopyTo(entry);
-                    entry.Position = 0;
-                    return entry.ReadData(byteLimit, startPosition);
-                }
-                return zis.ReadData(byteLimit, startPosition);
+                // only that entry.
+                return zis.WithKnownLength(target).ReadData(byteLimit, startPosition);
             }
             finally
             {
                 if (zis != null)
                     zis.Close();
             }
+        }
+
+        /// <summary>
+        /// The entry that GetNextEntry has just opened on zis, as a stream whose Length is known:
+        /// zis itself, or, for an entry whose size stands only in a data descriptor after its data,
+        /// a copy of the entry read to its end.
+        /// </summary>
+        public static Stream WithKnownLength(this ZipInputStream zis, ZipEntry entry)
+        {
+            if (entry.Size >= 0)
+                return zis;
+
+            var copy = new MemoryStream();
+            zis.CopyTo(copy);
+            copy.Position = 0;
+            return copy;
         }
 
         public static byte[] ReadFileFromDisk(string fileName, long byteLimit = -1, long startPosition = 0)

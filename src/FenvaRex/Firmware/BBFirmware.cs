@@ -543,26 +543,20 @@ namespace FenvaRex.Firmware
         }
 
         /// <summary>
-        /// The buffer is sized from the entry's recorded size. A short read becomes an IOException.
+        /// The buffer is sized from the entry's length. A short read becomes an IOException.
         /// The text is decoded as ASCII, so bytes above 127 become '?'.
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze, out string readmeText)
         {
-            // An entry whose size stands only in a data descriptor after its data reports -1 and
-            // is read to its end.
-            if (ze.Size < 0)
-            {
-                readmeText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
-                return ze;
-            }
+            Stream entry = zis.WithKnownLength(ze);
             int readBytes = 0;
-            byte[] readmeBytes = new byte[ze.Size];
+            byte[] readmeBytes = new byte[entry.Length];
             readmeText = null;
 
 
             while (readBytes < readmeBytes.Length)
             {
-                int readThisTime = zis.Read(readmeBytes, readBytes, readmeBytes.Length - readBytes);
+                int readThisTime = entry.Read(readmeBytes, readBytes, readmeBytes.Length - readBytes);
                 if (readThisTime <= 0)
                 {
                     break;
@@ -586,15 +580,8 @@ namespace FenvaRex.Firmware
         {
             int readBytes = 0;
             // The buffer is sized from the current entry's length, and the whole entry is read
-            // before anything is parsed. An entry whose size stands only in a data descriptor has
-            // no length yet, so it is copied out to its end first.
-            Stream entry = zis;
-            if (ze.Size < 0)
-            {
-                entry = new MemoryStream();
-                zis.CopyTo(entry);
-                entry.Position = 0;
-            }
+            // before anything is parsed.
+            Stream entry = zis.WithKnownLength(ze);
             byte[] firmwareBytes = new byte[entry.Length];
             while (readBytes < firmwareBytes.Length)
             {

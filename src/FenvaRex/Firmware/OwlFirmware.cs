@@ -457,25 +457,20 @@ namespace FenvaRex.Firmware
         }
 
         /// <summary>
-        /// Reads exactly ze.Size bytes and decodes them as ASCII, so bytes above 0x7F become '?'. A
-        /// short read throws IOException. An entry whose size stands only in a data descriptor
-        /// after its data reports -1 and is read to its end.
+        /// Reads the whole entry and decodes it as ASCII, so bytes above 0x7F become '?'. A
+        /// short read throws IOException.
         /// </summary>
         private static ZipEntry LoadFile(ZipInputStream zis, ZipEntry ze,
             out string fileText)
         {
-            if (ze.Size < 0)
-            {
-                fileText = new StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
-                return ze;
-            }
+            Stream entry = zis.WithKnownLength(ze);
             int bytesRead = 0;
-            byte[] tmpbuf = new byte[ze.Size];
+            byte[] tmpbuf = new byte[entry.Length];
             fileText = null;
 
             while (bytesRead < tmpbuf.Length)
             {
-                int tmp = zis.Read(tmpbuf, bytesRead, tmpbuf.Length - bytesRead);
+                int tmp = entry.Read(tmpbuf, bytesRead, tmpbuf.Length - bytesRead);
                 if (tmp <= 0) break;
                 bytesRead += tmp;
             }

@@ -411,21 +411,15 @@ namespace FenvaRex.Firmware
 
 		private static ICSharpCode.SharpZipLib.Zip.ZipEntry LoadFile(ICSharpCode.SharpZipLib.Zip.ZipInputStream zis, ICSharpCode.SharpZipLib.Zip.ZipEntry ze, out string fileText)
 		{
-			// An entry whose size stands only in a data descriptor after its data reports -1 and
-			// is read to its end.
-			if (ze.Size < 0)
-			{
-				fileText = new System.IO.StreamReader(zis, Encoding.ASCII, false).ReadToEnd();
-				return ze;
-			}
+			var entry = DorteVel.IO.WithKnownLength(zis, ze);
 			int iter = 0;
-			// The buffer is sized from the entry's declared size. A short read throws rather than
+			// The buffer is sized from the entry's length. A short read throws rather than
 			// returning truncated text.
-			var buffer = new byte[ze.Size];
+			var buffer = new byte[entry.Length];
 			fileText = null;
 			while (iter < buffer.Length)
 			{
-				int bytesRead = zis.Read(buffer, iter, buffer.Length - iter);
+				int bytesRead = entry.Read(buffer, iter, buffer.Length - iter);
 				if (bytesRead <= 0)
 				{
 					break;
