@@ -335,7 +335,7 @@ namespace RenroTor
                     // Only DATA packets are stored and ACKed. Other opcodes are passed over.
                     if ( recvData[ 1 ] == (int)Opcodes.DATA )
                     {
-                        if ( (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) > waitCount )
+                        if ( lastBlock > waitCount )
                         {
                             fileStream.Write( recvData, 4, recvLen - 4 );
                             waitCount = lastBlock;
@@ -466,8 +466,7 @@ namespace RenroTor
 
                     // read data in ACK or timeout and send data requests
 
-                    if ( recvData[ 1 ] == (int)Opcodes.ACK &&
-                          (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) )
+                    if ( IsAckOf( recvData, waitCount ) )
                     {
                         // Blocks are numbered from 1, because ACK 0 answers the request. After the
                         // increment, waitCount is the block just sent and therefore the ACK to
@@ -494,8 +493,7 @@ namespace RenroTor
 
                         // if last packet ends
                         //
-                        if ( sendData.Length < 516 && recvData[ 1 ] == (int)Opcodes.ACK &&
-                             (recvData[ 2 ] << 8 & 0xFF00 | recvData[ 3 ] ) == ( waitCount & 0xFFFF ) ) break;
+                        if ( sendData.Length < 516 && IsAckOf( recvData, waitCount ) ) break;
                     }
 
                     // lost ACK
@@ -581,6 +579,16 @@ namespace RenroTor
             packet[ 3 ] = (byte)( blockNum & 0xFF );
 
             return packet;
+        }
+
+        /// <summary>
+        /// True for the ACK of block blockNum. Block numbers on the wire are 16 bits, so they
+        /// are compared modulo 65536.
+        /// </summary>
+        private static bool IsAckOf( byte[] packet, int blockNum )
+        {
+            return packet[ 1 ] == (int)Opcodes.ACK &&
+                   ( packet[ 2 ] << 8 & 0xFF00 | packet[ 3 ] ) == ( blockNum & 0xFFFF );
         }
     }
 }
