@@ -155,8 +155,9 @@ namespace Updater
 					}
 
 					// One section per login: the reader takes one user and password from each
-					// section and joins the sections of a host.
-					foreach (var cred in unit.Credentials)
+					// section and joins the sections of a host. A unit with no login gets one
+					// section without user= and pass=, which reads back as that unit with no login.
+					foreach (var cred in unit.Credentials.Count > 0 ? unit.Credentials : new NetworkCredential[] { null })
 					{
 						writer.WriteLine(); // Make the file more human-readable.
 						writer.WriteLine("ip={0}", unit.Address.Host);
@@ -168,8 +169,11 @@ namespace Updater
 							writer.WriteLine("port={0}", unit.Address.Port);
 						}
 
-						writer.WriteLine("user={0}", cred.UserName);
-						writer.WriteLine("pass={0}", cred.Password);
+						if (cred != null)
+						{
+							writer.WriteLine("user={0}", cred.UserName);
+							writer.WriteLine("pass={0}", cred.Password);
+						}
 					}
 				}
 			}

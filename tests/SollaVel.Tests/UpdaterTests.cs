@@ -93,7 +93,7 @@ namespace SollaVel.Tests
         public void AnIpFileLoadsIntoTheWindowListAndSavesBackAsTheSameSections()
         {
             string file = "<ASU v1.0>\n\nip=127.0.0.1\nport=18080\nuser=admin\npass=s3cret\n\nip=127.0.0.2\nuser=root\npass=toor\n" +
-                "\nip=127.0.0.2\nuser=op\npass=pw\n\nip=127.0.0.3\nhttps=true\nuser=admin\npass=admin\n";
+                "\nip=127.0.0.2\nuser=op\npass=pw\n\nip=127.0.0.3\nhttps=true\nuser=admin\npass=admin\n\nip=127.0.0.4\nport=18083\n";
             string path = TempFile(file);
             try
             {
@@ -103,9 +103,9 @@ namespace SollaVel.Tests
                     var bar = new ProgressBar();
                     var cancel = new ManualResetEvent(false);
                     var ips = IPFile.ProcessIPsFile(path, bar, cancel);
-                    Assert.Equal(3, window.AddMultipleIPs(ips, bar, cancel));
+                    Assert.Equal(4, window.AddMultipleIPs(ips, bar, cancel));
 
-                    Assert.Equal(new[] { "127.0.0.1:18080", "127.0.0.2", "(s) 127.0.0.3" },
+                    Assert.Equal(new[] { "127.0.0.1:18080", "127.0.0.2", "(s) 127.0.0.3", "127.0.0.4:18083" },
                         window.sw.Items.Cast<ListViewItem>().Select(row => row.SubItems[1].Text));
 
                     // As Save IPs writes them.
